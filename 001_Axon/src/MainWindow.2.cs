@@ -1,0 +1,54 @@
+using System.Collections;
+using System.Windows.Media.Media3D;
+using Microsoft.Windows.Controls.Ribbon;
+
+namespace Axon
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+	public partial class MainWindow : RibbonWindow
+	{
+        private struct TranslatedMeshLimits
+        {
+            public double MinZ, MaxZ, MinX, MaxX, MinY, MaxY;
+        }
+
+        /// <summary>
+        /// Per-model record for the 3D view; modelShells holds the ModelVisual3D objects that make
+        /// up the model, and extents stores its bounds as computed elsewhere.
+        /// </summary>
+        private class ModelsInfo
+        {
+            public int modelID;
+            public ArrayList modelNames;
+            public ArrayList modelShells;
+            public double[] extents;
+            public TranslateTransform3D TranslateTransform3D;
+            public bool modelSelected;
+            public Model modelFromCreation;
+
+            /// <summary>
+            /// Each pass replaces the result, so only the last shell's positions are returned; with
+            /// no shells the collection is empty. Every shell must carry a GeometryModel3D with a
+            /// MeshGeometry3D or the dereference throws.
+            /// </summary>
+            public Point3DCollection PointCollectionBounds()
+            {
+                Point3DCollection bounds = new Point3DCollection();
+                GeometryModel3D geometry;
+                MeshGeometry3D meshGeometry;
+                foreach (ModelVisual3D shell in modelShells)
+                {
+                    //get all the points from current mesh object
+                    geometry = shell.Content as GeometryModel3D;
+                    meshGeometry = new MeshGeometry3D();
+                    meshGeometry = geometry.Geometry as MeshGeometry3D;
+                    bounds = new Point3DCollection(meshGeometry.Positions);
+                }
+                return bounds;
+                
+            }
+        }
+	}
+}
