@@ -5,7 +5,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using System.ComponentModel.Design;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 
 namespace Axon
 {
