@@ -7,9 +7,6 @@ using System.Windows.Controls;
 
 namespace Axon
 {
-    public delegate void DELEGATE_UpdateBuildProgress(string txt, int value);
-    public delegate void DELEGATE_UpdateMulitBuildProgress(string txt);
-
     /// <summary>
     /// Interaction logic for DlgBuildProgress.xaml
     /// </summary>
