@@ -56,12 +56,6 @@ namespace Axon
       PLAABS
    };
 
-   public enum MODEL_TYPE
-   {
-      STL = 0,        // stl placeholder
-      STL_SUPPORTS,   // stl with supports
-   };
-
    // for painting the surface for support placmenet
    enum PAINTBRSTATE
    {
@@ -73,14 +67,5 @@ namespace Axon
       FindTriIntersctns,
       CutMesh,
       TessellateHoles,
-   };
-
-   /// <summary>
-   /// Inch values are scaled by 25.4 to millimetres when archives are loaded.
-   /// </summary>
-   public enum Units
-   {
-      Inch,
-      MM
    };
 }

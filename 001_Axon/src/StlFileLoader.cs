@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Windows.Media.Media3D;
+using Cubify;
 
 namespace Axon
 {
