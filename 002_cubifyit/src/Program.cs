@@ -217,9 +217,7 @@ namespace cubifyit
                 Model temp7 = new Model(fileModelColor, fileDefaultCUBE_LAYER_THICKNESS, fileModelType, i);
                 temp7.ModelName = str1;
                 temp7.ModelWorkName = WorkFileName( str1);
-                // If the path has no backslash, LastIndexOf returns -1, so the whole string is
-                // kept.
-                temp7.ModelNameOnly = str1.Substring(str1.LastIndexOf("\\")+1);
+                temp7.ModelNameOnly = Path.GetFileName(str1);
                 temp7.ModelUnits = modelUnits;
 
                 temp7.OverrideConfigurationParams = fileOverrideConfigurationParams;
@@ -234,7 +232,7 @@ namespace cubifyit
                 temp7.NewRetraction = fileNewRetraction;
                 temp7.HatchRetraction = fileHatchRetraction;
                 temp7.FillRetraction = fileFillRetraction;
-                temp7.FillSpacing = fileFillDownSpacing;
+                temp7.FillDownSpacing = fileFillDownSpacing;
                 temp7.FillSpacing = fileFillSpacing;
                 temp7.FillMinium = fileFillMinimum;
                 temp7.Scale = fileScale;
@@ -645,7 +643,7 @@ namespace cubifyit
                         Model model = new Model(ModelColor, fileDefaultCUBE_LAYER_THICKNESS, fileModelType, id);
                         model.ModelName = fileStlname;
                         model.ModelWorkName = WorkFileName( fileStlname);
-                        model.ModelNameOnly = fileStlname.Substring(fileStlname.LastIndexOf("\\")+1);
+                        model.ModelNameOnly = Path.GetFileName(fileStlname);
                         model.ModelUnits = modelUnits;
 
                         model.OverrideConfigurationParams = fileOverrideConfigurationParams;
@@ -746,17 +744,17 @@ namespace cubifyit
             // profile whose support type is neither Lines nor Points, the path stays empty.
             if (buildStyleProfile == null)
             {
-                supportTypePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + m_Config.SupportStyleFile;
+                supportTypePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), m_Config.SupportStyleFile);
             }
             else if (buildStyleProfile.SupportMaterialLayerThicknessDensityProfile != null)
             {
                 if (buildStyleProfile.SupportType == BuildStyleProfile.SupportType_.Lines)
                 {
-                    supportTypePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + buildStyleProfile.SupportMaterialLayerThicknessDensityProfile.SupportTypeLinesFileName;
+                    supportTypePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), buildStyleProfile.SupportMaterialLayerThicknessDensityProfile.SupportTypeLinesFileName);
                 }
                 else if (buildStyleProfile.SupportType == BuildStyleProfile.SupportType_.Points)
                 {
-                    supportTypePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + buildStyleProfile.SupportMaterialLayerThicknessDensityProfile.SupportTypePointsFileName;
+                    supportTypePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), buildStyleProfile.SupportMaterialLayerThicknessDensityProfile.SupportTypePointsFileName);
                 }
             }
             string_data[3] = supportTypePath;
@@ -908,7 +906,7 @@ namespace cubifyit
 
                             // Config colours are 0–255, while Model takes values from 0 to 1. For
                             // example, red 255 gives 1.0.
-                            float[] ModelColor = {m_Config.m_ModelColor.red/255F, m_Config.m_ModelColor.green/255F, m_Config.m_ModelColor.blue/255F};
+                            float[] ModelColor = {m_Config.ModelColor.red/255F, m_Config.ModelColor.green/255F, m_Config.ModelColor.blue/255F};
                             Model modelS;
                             if (buildStyleProfile == null)
                             {
@@ -1096,7 +1094,7 @@ namespace cubifyit
             if( !abortPrint && ret == 0)
             {
                 string fileWorkNameCube = CubeFileName;
-                fileWorkNameCube = fileWorkNameCube.Substring(fileWorkNameCube.LastIndexOf("\\")+1);
+                fileWorkNameCube = Path.GetFileName(fileWorkNameCube);
 
                 // Speeds and temperatures are pushed from the config only when there is no build
                 // style profile. With a profile, CreateCubeFile3 receives the profile instead.
@@ -1644,7 +1642,7 @@ namespace cubifyit
                                 fileStlname = xmlReader.ReadString();
                                 // The stored name is rebased onto the folder of the creation file,
                                 // so the path saved in the file is not used as is.
-                                fileStlname = Path.GetDirectoryName( filename) + "\\" + Path.GetFileName( fileStlname);
+                                fileStlname = Path.Combine(Path.GetDirectoryName( filename), Path.GetFileName( fileStlname));
                             }
                         }
                     }
@@ -2130,14 +2128,14 @@ namespace cubifyit
                     }
                     Model firstModel = (Model)ModelList[0];
                     string fileWorkName = firstModel.ModelName;
-                    fileWorkName = fileWorkName.Substring(fileWorkName.LastIndexOf("\\")+1);
+                    fileWorkName = Path.GetFileName(fileWorkName);
                     //If there is no build style profile specified we default to the old build style Cube2
                     if (buildStyleProfile == null)
                     {
                         // The output goes next to the input file. For example, part.stl gives
                         // part.cube in the same folder.
                         fileWorkName = fileWorkName.Remove(fileWorkName.LastIndexOf('.')) + ".cube";
-                        fileWorkName = Path.GetDirectoryName(pathName) + "\\" + fileWorkName;
+                        fileWorkName = Path.Combine(Path.GetDirectoryName(pathName), fileWorkName);
                         returnCode = PrintModels( fileWorkName, m_Config, null, null, 0);
                     }
                     else
@@ -2147,7 +2145,7 @@ namespace cubifyit
                         // With a build style profile, the output takes the .build extension. It is
                         // placed in the folder of the first model rather than the folder of the
                         // input path.
-                        fileWorkName = Path.GetDirectoryName(firstModel.ModelName) + "\\" + fileWorkName;
+                        fileWorkName = Path.Combine(Path.GetDirectoryName(firstModel.ModelName), fileWorkName);
 
                         returnCode = PrintModels(fileWorkName, m_Config, printerConfig, buildStyleProfile, partIndex);
                     }
