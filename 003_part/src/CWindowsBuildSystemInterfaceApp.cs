@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using BuildConfigData;
 
 public class CWindowsBuildSystemInterfaceApp
@@ -6,6 +7,22 @@ public class CWindowsBuildSystemInterfaceApp
    public CWindowsBuildSystemInterfaceApp()
    {
    }
+
+    [DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl)]
+    static extern unsafe int CreateCubeFile3(string fileNamePtr, float platformX, float platformY, int units, bool licenseKey, CBuildConfig* buildConfig);
+
+    /// <summary>
+    /// Writes the build file of the slice models added to the native build library, with the
+    /// raft, support and part settings of the printer configuration and build style profile.
+    /// Returns the native status, 0 on success.
+    /// </summary>
+    public unsafe int CreateCubeFile3(string fileNamePtr, float platformX, float platformY, int units, bool licenseKey,
+        PrinterConfig printerConfig, BuildStyleProfile buildStyleProfile, byte partIndex)
+    {
+        CBuildConfig buildConfig = new CBuildConfig();
+        CopyBuildComponentParameters(&buildConfig, printerConfig, buildStyleProfile, partIndex);
+        return CreateCubeFile3(fileNamePtr, platformX, platformY, units, licenseKey, &buildConfig);
+    }
 
     /// <summary>
     /// Copies raft, support and part material settings into the native build config. buildConfig
