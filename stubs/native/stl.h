@@ -19,10 +19,11 @@ static inline locale_t use_c_numbers(void)
     return uselocale(c_locale);
 }
 
-/* Reads a binary or an ASCII STL file. A file whose length is 84 bytes plus 50 per facet counted
-   in its header is binary; otherwise it must be text starting with "solid". Sets *vertices to 9
-   floats per facet (free() it) and returns the number of facets, or -1 when the file cannot be
-   read. */
+/* Reads a binary or an ASCII STL file, or a work STL as cubifyit's WriteSTL writes it (80-byte
+   header, 4 zero bytes, the facet count, the facets, zeros up to a multiple of 8 bytes). A file
+   whose length is 84 bytes plus 50 per facet counted in its header is binary; otherwise it must be
+   text starting with "solid". Sets *vertices to 9 floats per facet (free() it) and returns the
+   number of facets, or -1 when the file cannot be read. */
 static inline long read_stl(const char *path, float **vertices)
 {
     FILE *file = fopen(path, "rb");
@@ -40,15 +41,22 @@ static inline long read_stl(const char *path, float **vertices)
     fclose(file);
     data[size] = 0;
 
-    long count = -1;
-    uint32_t binary_count = 0;
+    long count = -1, start = 84;
+    uint32_t binary_count = 0, work_count = 0;
+    if (size >= 88)
+        memcpy(&work_count, data + 84, 4);
     if (size >= 84)
         memcpy(&binary_count, data + 80, 4);
-    if (size >= 84 && 84 + 50L * binary_count == size) {
+    if (size >= 84 && 84 + 50L * binary_count == size)
         count = binary_count;
+    else if (binary_count == 0 && size >= 88 + 50L * work_count && size < 96 + 50L * work_count) {
+        count = work_count;
+        start = 88;
+    }
+    if (count >= 0) {
         *vertices = malloc(sizeof(float) * 9 * (count + 1));
         for (long i = 0; i < count; i++)
-            memcpy(*vertices + 9 * i, data + 84 + 50 * i + 12, 36);
+            memcpy(*vertices + 9 * i, data + start + 50 * i + 12, 36);
     } else {
         char *text = data;
         while (*text == ' ' || *text == '\t' || *text == '\r' || *text == '\n')
