@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Axon;
+using BuildConfigData;
+using cubifyit;
+using Xunit;
+
+namespace AxonTests
+{
+    /// <summary>
+    /// Runs cubifyit's jobs as its Main and as Axon run them, each test in a folder of its own.
+    /// </summary>
+    public abstract class CubifyitJobs : IDisposable
+    {
+        protected readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        static readonly int[] CubeFacets = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4,
+            1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+
+        protected CubifyitJobs()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public virtual void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// The 12 facets of a cube from 0 to side, 9 coordinates each.
+        /// </summary>
+        protected static float[] Cube(float side)
+        {
+            float[] vertices = new float[CubeFacets.Length * 3];
+            for (int i = 0; i < CubeFacets.Length; i++)
+            {
+                int corner = CubeFacets[i];
+                vertices[3 * i] = ((corner + 1) / 2 % 2) * side;
+                vertices[3 * i + 1] = (corner / 2 % 2) * side;
+                vertices[3 * i + 2] = (corner / 4) * side;
+            }
+            return vertices;
+        }
+
+        protected static byte[] BinaryStl(float[] vertices)
+        {
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(stream);
+            writer.Write(new byte[80]);
+            writer.Write(vertices.Length / 9);
+            for (int i = 0; i < vertices.Length; i += 9)
+            {
+                writer.Write(new byte[12]);
+                for (int j = 0; j < 9; j++)
+                {
+                    writer.Write(vertices[i + j]);
+                }
+                writer.Write((short)0);
+            }
+            return stream.ToArray();
+        }
+
+        protected string WriteStl(string name, float side, bool ascii)
+        {
+            string path = Path.Combine(folder, name);
+            float[] v = Cube(side);
+            if (!ascii)
+            {
+                File.WriteAllBytes(path, BinaryStl(v));
+                return path;
+            }
+            StringBuilder text = new StringBuilder("solid cube\n");
+            for (int i = 0; i < v.Length; i += 9)
+            {
+                text.Append(" facet normal 0 0 0\n  outer loop\n");
+                for (int j = i; j < i + 9; j += 3)
+                {
+                    text.Append(string.Format(CultureInfo.InvariantCulture, "   vertex {0} {1} {2}\n", v[j], v[j + 1], v[j + 2]));
+                }
+                text.Append("  endloop\n endfacet\n");
+            }
+            File.WriteAllText(path, text.Append("endsolid cube\n").ToString());
+            return path;
+        }
+
+        protected static int RunMain(params string[] args)
+        {
+            return (int)typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { args });
+        }
+
+        /// <summary>
+        /// The contours of a build file: the moves from each travel move to the next extruder off,
+        /// each move as X, Y, Z.
+        /// </summary>
+        protected static List<List<float[]>> Contours(string buildFile)
+        {
+            Regex move = new Regex(@"^G1\sX(.*)\sY(.*)\sZ(.*)\sF(.*)");
+            List<List<float[]>> contours = new List<List<float[]>>();
+            foreach (string line in File.ReadAllLines(buildFile))
+            {
+                Match match = move.Match(line);
+                if (match.Success)
+                {
+                    if (match.Groups[4].Value == "4200.0")
+                    {
+                        contours.Add(new List<float[]>());
+                    }
+                    contours[contours.Count - 1].Add(new[] { 1, 2, 3 }.Select(g => float.Parse(match.Groups[g].Value, CultureInfo.InvariantCulture)).ToArray());
+                }
+            }
+            return contours;
+        }
+
+        protected static float Width(List<float[]> contour, int axis)
+        {
+            return contour.Max(p => p[axis]) - contour.Min(p => p[axis]);
+        }
+    }
+
+    public class CubifyitTests : CubifyitJobs
+    {
+        [Fact]
+        public void NoArgumentStartsAndExitsZero()
+        {
+            Assert.Equal(0, RunMain());
+        }
+
+        [Theory]
+        [InlineData(false, 10.0f, "", 10.0f)]
+        [InlineData(true, 10.0f, "", 10.0f)]
+        [InlineData(false, 1.0f, "-i", 25.4f)]
+        public void CubeBuildsItsLayersUpToTheTopInsideItsOutline(bool ascii, float side, string unitFlag, float builtSide)
+        {
+            string stl = WriteStl("part.stl", side, ascii);
+
+            Assert.Equal(0, RunMain(stl, unitFlag));
+
+            string cube = Path.Combine(folder, "part.cube");
+            Tests.VerifySolmelorGcode(cube);
+            List<List<float[]>> contours = Contours(cube);
+            float[] layers = contours.Select(c => c[0][2]).Distinct().ToArray();
+            Assert.Equal(0.25f, layers[0]);
+            Assert.Equal((float)Math.Round(builtSide / 0.25f) * 0.25f, layers[layers.Length - 1]);
+            Assert.Equal(layers.Length, contours.Count);
+            Assert.All(layers, z => Assert.Equal(0.0, z % 0.25f, 3));
+            float minX = contours[0].Min(p => p[0]), minY = contours[0].Min(p => p[1]);
+            Assert.All(contours.SelectMany(c => c), p => Assert.InRange(p[0], minX, minX + builtSide + 0.001f));
+            Assert.All(contours.SelectMany(c => c), p => Assert.InRange(p[1], minY, minY + builtSide + 0.001f));
+            Assert.All(contours, c => Assert.Equal(builtSide, Width(c, 0), 2));
+        }
+
+        [Fact]
+        public void UnreadableStlExitsOneWithTheErrorLogged()
+        {
+            string stl = Path.Combine(folder, "part.stl");
+            File.WriteAllText(stl, "not a model");
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                Assert.Equal(1, RunMain(stl));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Model load error: Not an STL file", log.ToString());
+            Assert.False(File.Exists(Path.Combine(folder, "part.cube")));
+        }
+    }
+
+    /// <summary>
+    /// Builds with a build style profile and a printer configuration, as Axon does; the profiles
+    /// live in a local application data folder of the test's own.
+    /// </summary>
+    public class CubifyitProfileTests : CubifyitJobs
+    {
+        readonly string savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+        public CubifyitProfileTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            PrinterConfig.ProductName = "CubeX";
+            ProfileManager.InitialiseProfiles();
+        }
+
+        public override void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedDataHome);
+            base.Dispose();
+        }
+
+        [Fact]
+        public void DefaultBuildStyleWritesThePartsBuildFile()
+        {
+            PrinterConfig printerConfig = PrinterConfig.Load();
+            printerConfig.NumExtruders = 3;
+            printerConfig.Extruder1MaterialProfile = ProfileManager.LoadMaterialProfile("ABS white");
+            printerConfig.Extruder2MaterialProfile = ProfileManager.LoadMaterialProfile("PLA blue");
+            printerConfig.Extruder3MaterialProfile = ProfileManager.LoadMaterialProfile("PLA white");
+            BuildStyleProfile buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
+            buildStyleProfile.LoadMaterials();
+            string stl = WriteStl("part.stl", 10.0f, false);
+
+            Assert.Equal(0, new Program().NORLAVEXBuild(stl, printerConfig, buildStyleProfile, 0));
+
+            string build = Path.Combine(folder, "part.build");
+            Tests.VerifySolmelorGcode(build);
+            int extruder = (int)printerConfig.GetExtruderFromMaterial(buildStyleProfile.PartMaterialProfile(0));
+            Assert.Contains("M" + extruder + "04 S" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile(0).Part_Temperature, File.ReadAllLines(build));
+            List<List<float[]>> contours = Contours(build);
+            Assert.Equal(buildStyleProfile.LayerThickness, contours[0][0][2]);
+            Assert.Equal(10.0f, Width(contours[0], 0), 2);
+        }
+    }
+}
