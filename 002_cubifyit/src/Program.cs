@@ -660,7 +660,7 @@ namespace cubifyit
                         model.NewRetraction = fileNewRetraction;
                         model.HatchRetraction = fileHatchRetraction;
                         model.FillRetraction = fileFillRetraction;
-                        model.FillSpacing = fileFillDownSpacing;
+                        model.FillDownSpacing = fileFillDownSpacing;
                         model.FillSpacing = fileFillSpacing;
                         model.FillMinium = fileFillMinimum;
 
@@ -1979,7 +1979,6 @@ namespace cubifyit
                 if( loadFlag) {
                     foreach( Model model in filelist) {
                         string temp8 = model.ReadBinarySTL(ref stlMemStream);
-                        stlMemStream.Close();
                         if (temp8 != "OK") {
                             LogMessage("Model load error: "+ temp8, LogFilePath);
                             ret=1;
@@ -2025,6 +2024,7 @@ namespace cubifyit
                         }
                     }
                 }
+                stlMemStream.Close();
                 return ret;
             }
         }
@@ -2063,7 +2063,9 @@ namespace cubifyit
             
                 // The extension test ignores case, so .XML and .Stl are accepted.
                 if (string.Compare(str2, ".xml", true) == 0) {
-                    returnCode = readXmlFile(pathName, m_Config, buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partIndex));
+                    // With no build style profile the shrink factors come from the config, as for .stl and .creation.
+                    returnCode = readXmlFile(pathName, m_Config, (buildStyleProfile != null) ? buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partIndex) :
+                        new MaterialLayerThicknessDensityProfile { ShrinkFactorX = m_Config.ShrinkFactorX, ShrinkFactorY = m_Config.ShrinkFactorY, ShrinkFactorZ = m_Config.ShrinkFactorZ });
                     if (returnCode>0) {
                         Console.WriteLine( "Abort CubifyIt");
                         throw new System.ApplicationException( "Error reading config file");
