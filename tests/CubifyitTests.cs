@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Axon;
 using BuildConfigData;
 using cubifyit;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
 using Xunit;
 
 namespace AxonTests
@@ -95,6 +98,25 @@ namespace AxonTests
         }
 
         /// <summary>
+        /// Runs Main and gives back what it logged.
+        /// </summary>
+        protected static string RunMainLogged(out int exitCode, params string[] args)
+        {
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                exitCode = RunMain(args);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
+        /// <summary>
         /// The contours of a build file: the moves from each travel move to the next extruder off,
         /// each move as X, Y, Z.
         /// </summary>
@@ -160,19 +182,89 @@ namespace AxonTests
         {
             string stl = Path.Combine(folder, "part.stl");
             File.WriteAllText(stl, "not a model");
-            TextWriter console = Console.Out;
-            StringWriter log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                Assert.Equal(1, RunMain(stl));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains("Model load error: Not an STL file", log.ToString());
+
+            Assert.Contains("Model load error: Not an STL file", RunMainLogged(out int exitCode, stl));
+            Assert.Equal(1, exitCode);
             Assert.False(File.Exists(Path.Combine(folder, "part.cube")));
+        }
+
+        /// <summary>
+        /// Two models of widths 10 and width: the first layer has one contour of each, apart.
+        /// </summary>
+        static void AssertTwoModelsPlacedApart(string buildFile, float width)
+        {
+            Tests.VerifySolmelorGcode(buildFile);
+            List<List<float[]>> firstLayer = Contours(buildFile).Where(c => c[0][2] == 0.25f).OrderBy(c => c.Min(p => p[0])).ToList();
+            Assert.Equal(2, firstLayer.Count);
+            Assert.Equal(10.0f, Width(firstLayer[0], 0), 2);
+            Assert.Equal(width, Width(firstLayer[1], 0), 2);
+            Assert.True(firstLayer[0].Max(p => p[0]) < firstLayer[1].Min(p => p[0]));
+        }
+
+        [Fact]
+        public void XmlJobBuildsItsModelsInOneCube()
+        {
+            string a = WriteStl("a.stl", 10.0f, false);
+            string b = WriteStl("b.stl", 0.25f, true);
+            string job = Path.Combine(folder, "job.xml");
+            File.WriteAllText(job, "<?xml version=\"1.0\"?>\n<job>\n<default_units>MM</default_units>\n" +
+                "<Model>\n<id>1</id>\n<name>" + a + "</name>\n<units>MM</units>\n</Model>\n" +
+                "<Model>\n<id>2</id>\n<name>" + b + "</name>\n<units>Inch</units>\n<scale>2</scale>\n</Model>\n</job>\n");
+
+            Assert.Equal(0, RunMain(job));
+
+            AssertTwoModelsPlacedApart(Path.Combine(folder, "a.cube"), 12.7f);
+        }
+
+        /// <summary>
+        /// A .creation file: a 4-byte XML length, the XML and the STLs, enciphered as a whole
+        /// with the program's key.
+        /// </summary>
+        string WriteCreation(int xmlLength, string xml, params byte[][] stls)
+        {
+            MemoryStream stream = new MemoryStream();
+            stream.Write(BitConverter.GetBytes(xmlLength));
+            stream.Write(Encoding.UTF8.GetBytes(xml));
+            foreach (byte[] stl in stls)
+            {
+                stream.Write(stl);
+            }
+            stream.SetLength((stream.Length + 7) / 8 * 8);
+            byte[] data = stream.ToArray();
+            string key = (string)typeof(Program).GetField("keyString", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            BlowfishEngine blowfish = new BlowfishEngine();
+            blowfish.Init(true, new KeyParameter(Encoding.ASCII.GetBytes(BlowFishCSharp.Blowfish.UnScrambleKey(key))));
+            for (int i = 0; i < data.Length; i += 8)
+            {
+                blowfish.ProcessBlock(data, i, data, i);
+            }
+            string path = Path.Combine(folder, "models.creation");
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        [Fact]
+        public void CreationFileBuildsItsModelsInOneCubeWithItsKey()
+        {
+            string xml = "<?xml version=\"1.0\"?>\n<creation>\n<key_id>K1</key_id>\n<default_units>MM</default_units>\n" +
+                "<Model>\n<id>1</id>\n<name>a.stl</name>\n<units>MM</units>\n</Model>\n" +
+                "<Model>\n<id>2</id>\n<name>b.stl</name>\n<units>MM</units>\n</Model>\n</creation>\n";
+            string creation = WriteCreation(Encoding.UTF8.GetByteCount(xml), xml, BinaryStl(Cube(10.0f)), BinaryStl(Cube(5.0f)));
+
+            Assert.Equal(0, RunMain(creation));
+
+            string cube = Path.Combine(folder, "a.cube");
+            AssertTwoModelsPlacedApart(cube, 5.0f);
+            Assert.Contains("^DRM:K1", File.ReadAllLines(cube));
+        }
+
+        [Fact]
+        public void CreationFileWhoseHeaderRunsPastTheEndExitsOne()
+        {
+            string creation = WriteCreation(1000, "<");
+
+            Assert.Contains("Invalid creation file header.", RunMainLogged(out int exitCode, creation));
+            Assert.Equal(1, exitCode);
         }
     }
 
