@@ -8,7 +8,7 @@ namespace Axon
 {
     public class NORLAVEXGcodeMerge
     {
-        const string ScrambledBlowfishKey = "BLOWFISH_KEY_PLACEHOLDER";
+        internal const string ScrambledBlowfishKey = "BLOWFISH_KEY_PLACEHOLDER";
         const string CRLF = "\r\n";
         const int StepsPerExtruderRev = 3200;
 
