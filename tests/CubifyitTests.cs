@@ -269,14 +269,14 @@ namespace AxonTests
     }
 
     /// <summary>
-    /// Builds with a build style profile and a printer configuration, as Axon does; the profiles
-    /// live in a local application data folder of the test's own.
+    /// Jobs that build with a build style profile and a printer configuration, as Axon does; the
+    /// profiles live in a local application data folder of the test's own.
     /// </summary>
-    public class CubifyitProfileTests : CubifyitJobs
+    public abstract class ProfileJobs : CubifyitJobs
     {
         readonly string savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-        public CubifyitProfileTests()
+        protected ProfileJobs()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
             PrinterConfig.ProductName = "CubeX";
@@ -288,6 +288,10 @@ namespace AxonTests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedDataHome);
             base.Dispose();
         }
+    }
+
+    public class CubifyitProfileTests : ProfileJobs
+    {
 
         [Fact]
         public void DefaultBuildStyleWritesThePartsBuildFile()

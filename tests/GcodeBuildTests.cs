@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Axon;
+using BuildConfigData;
+using Xunit;
+
+namespace AxonTests
+{
+    /// <summary>
+    /// Axon's build of print files: single and multi-material builds as the main window starts
+    /// them, and the build files they leave.
+    /// </summary>
+    public class GcodeBuildTests : ProfileJobs
+    {
+        readonly PrinterConfig printerConfig;
+        readonly BuildStyleProfile buildStyleProfile;
+        readonly List<string> phases = new List<string>();
+        readonly ManualResetEventSlim ended = new ManualResetEventSlim();
+        string result;
+        GcodeStatistics statistics;
+
+        public GcodeBuildTests()
+        {
+            printerConfig = PrinterConfig.Load();
+            printerConfig.NumExtruders = 2;
+            printerConfig.Extruder1MaterialProfile = ProfileManager.LoadMaterialProfile("ABS white");
+            printerConfig.Extruder2MaterialProfile = ProfileManager.LoadMaterialProfile("PLA blue");
+            printerConfig.Extruder3MaterialProfile = ProfileManager.LoadMaterialProfile("PLA white");
+            buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
+            buildStyleProfile.PartMaterialProfileName[1] = "PLA blue";
+            buildStyleProfile.LoadMaterials();
+        }
+
+        public override void Dispose()
+        {
+            // The build writer keeps the key Axon gave it; cubifyit's own builds are written plain.
+            NORLAVEXGcodeMerge.Blowfish("");
+            base.Dispose();
+        }
+
+        void Progress(string phase, int percent)
+        {
+            lock (phases)
+            {
+                phases.Add(phase);
+            }
+        }
+
+        void Completed(string result, GcodeStatistics statistics)
+        {
+            this.result = result;
+            this.statistics = statistics;
+            ended.Set();
+        }
+
+        NORLAVEXGcodeBuild BeginBuild(string stl)
+        {
+            NORLAVEXGcodeBuild build = new NORLAVEXGcodeBuild();
+            build.BeginBuildNORLAVEXGcode(stl, printerConfig, buildStyleProfile, 0, Progress, Completed);
+            return build;
+        }
+
+        void AwaitEnd()
+        {
+            Assert.True(ended.Wait(TimeSpan.FromMinutes(2)));
+        }
+
+        /// <summary>
+        /// A cube of side 2 standing at height z.
+        /// </summary>
+        static float[] CubeAt(float z)
+        {
+            return Cube(2.0f).Select((v, i) => i % 3 == 2 ? v + z : v).ToArray();
+        }
+
+        string WriteStl(string name, float[] vertices)
+        {
+            string path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, BinaryStl(vertices));
+            return path;
+        }
+
+        [Fact]
+        public void CubeBuildEndsWithItsStatisticsAndItsFileHandsOverEveryLayer()
+        {
+            BeginBuild(WriteStl("part.stl", CubeAt(0)));
+            AwaitEnd();
+
+            Assert.Equal("Build ended", result);
+            Assert.Contains("Slicing layers", phases);
+            Assert.Contains("Build complete", phases);
+            // 8 layers of one 8 mm outline
+            Assert.Equal(64.0, statistics.Extruder1LengthMm, 3);
+            Assert.Equal(0, statistics.Extruder2LengthMm);
+            Assert.NotEqual("0:00:00", statistics.BuildTime);
+            SortedSet<double> layers = new SortedSet<double>();
+            GcodeFile.ReadFile(Path.Combine(folder, "part.build"), (x, y, z, extruder, percent) =>
+            {
+                if (extruder == 1)
+                {
+                    layers.Add(z);
+                }
+            });
+            Assert.Equal(Enumerable.Range(1, 8).Select(i => i * 0.25), layers);
+        }
+
+        [Fact]
+        public void AbortedBuildDoesNotEnd()
+        {
+            NORLAVEXGcodeBuild build = BeginBuild(WriteStl("part.stl", Cube(10.0f)));
+            Assert.True(SpinWait.SpinUntil(() => { lock (phases) { return phases.Count > 0; } }, TimeSpan.FromMinutes(1)));
+
+            build.AbortBuild();
+            AwaitEnd();
+
+            Assert.EndsWith("build error", result);
+            Assert.Contains("Build aborted", phases);
+        }
+
+        [Fact]
+        public void MultiMaterialBuildMergesBothMaterialsUpwards()
+        {
+            // Material B stands on material A; the combined part is both.
+            string[] stls = { WriteStl("combined.stl", CubeAt(0).Concat(CubeAt(2.0f)).ToArray()),
+                              WriteStl("a.stl", CubeAt(0)), WriteStl("b.stl", CubeAt(2.0f)), "" };
+            string merged = null;
+
+            new NORLAVEXMultiMaterialBuild().MultiMaterialBuild(printerConfig, buildStyleProfile, stls, new double[] { 0, 0, 2.0, 0 }, Progress,
+                (mergedFilePath, gcodeStatistics) => { merged = mergedFilePath; Completed("", gcodeStatistics); });
+            AwaitEnd();
+
+            Assert.Equal(Path.Combine(folder, "combined_mrg.build"), merged);
+            Assert.True(statistics.Extruder1LengthMm > 0);
+            Assert.True(statistics.Extruder2LengthMm > 0);
+            List<string> lines = new List<string>();
+            using (StreamReader reader = GcodeFile.OpenRead(merged))
+            {
+                for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                {
+                    lines.Add(line);
+                }
+            }
+            Assert.Contains("^Material2:" + printerConfig.Extruder2MaterialProfile.MaterialCode, lines);
+            Regex move = new Regex(@"^G1 .*Z(\S+)");
+            double[] zs = lines.Select(l => move.Match(l)).Where(m => m.Success).Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(4.0, zs.Last());
+            Assert.All(zs.Skip(1).Zip(zs), pair => Assert.True(pair.First >= pair.Second));
+        }
+
+        [Fact]
+        public void FileThatIsNoBuildFileIsRefused()
+        {
+            string path = Path.Combine(folder, "part.build");
+            File.WriteAllText(path, "G1 X1.000 Y2.000 Z0.250 F3000\r\n");
+
+            Assert.Throws<ApplicationException>(() => GcodeFile.ReadFile(path, null));
+        }
+    }
+}
