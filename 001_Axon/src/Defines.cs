@@ -21,6 +21,24 @@ namespace Axon
       public RECT normalPosition;
    }
 
+   [Serializable]
+   [StructLayout(LayoutKind.Sequential)]
+   public struct POINT
+   {
+      public int X;
+      public int Y;
+   }
+
+   [Serializable]
+   [StructLayout(LayoutKind.Sequential)]
+   public struct RECT
+   {
+      public int Left;
+      public int Top;
+      public int Right;
+      public int Bottom;
+   }
+
    /// <summary>
    /// Per-vertex callback used by the STL readers; percent is the load progress from 0 to 100.
    /// </summary>

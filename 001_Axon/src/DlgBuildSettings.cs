@@ -82,19 +82,21 @@ namespace Axon
             }
         }
 
-        public int AllowedRaftDisplayType
+        public enum SupportRaftDisplayType { DISABLEDOFF = 0, DISABLEDON = 1, ENABLED = 2 }
+
+        public SupportRaftDisplayType AllowedRaftDisplayType
         {
             set
             {
-                allowedRaftDisplayType = value;
+                allowedRaftDisplayType = (int)value;
             }
         }
 
-        public int AllowedSupportsDisplayType
+        public SupportRaftDisplayType AllowedSupportsDisplayType
         {
             set
             {
-                allowedSupportsDisplayType = value;
+                allowedSupportsDisplayType = (int)value;
             }
         }
 

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Windows.Media.Media3D;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 
 namespace Axon
 {

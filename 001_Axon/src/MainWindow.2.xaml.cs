@@ -13,7 +13,7 @@ using BuildConfigData;
 using Petzold.Media3D;
 
 namespace Axon {
-	public partial class MainWindow : Microsoft.Windows.Controls.Ribbon.RibbonWindow {
+	public partial class MainWindow : System.Windows.Controls.Ribbon.RibbonWindow {
 		#region Open Gcode File CompleteDelegate
 		/// <summary>
 		/// Runs when the G-code load finishes. A null position list means the load failed: the

@@ -5,7 +5,6 @@ namespace Axon
     using System.Collections;
     using System.Collections.Generic;
     using System.Configuration;
-    using System.Configuration.Install;
     using System.Diagnostics;
     using System.Net.NetworkInformation;
     using System.Threading;
@@ -16,7 +15,7 @@ namespace Axon
     using System.Windows.Media;
     using System.Windows.Media.Media3D;
     using System.Windows.Threading;
-    using Microsoft.Windows.Controls.Ribbon;
+    using System.Windows.Controls.Ribbon;
     using Microsoft.Win32;
 
 

@@ -10,9 +10,8 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using Microsoft.Win32;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using System.Xml.Serialization;
-using HIDBootloader;
 using System.Text.RegularExpressions;
 
 namespace Axon

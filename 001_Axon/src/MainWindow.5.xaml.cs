@@ -5,12 +5,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using System.Windows.Forms;
 using System.Windows.Media.Animation;
 using System.Collections.Generic;
 using System.Windows.Media.Imaging;
-using HIDLibrary;
 using BuildConfigData;
 using System.ComponentModel;
 using System.Net;
@@ -616,7 +615,7 @@ namespace Axon
                 }
                 else
                 {
-                    var exportFileName = stlFilePath[stlFilePath.Count - 1].Remove(stlFilePath[stlFilePath.Count - 1].Length - 4) + ".bfb";
+                    var exportFileName = stlFilePath[stlFilePath.Count - 1].Remove(stlFilePath[stlFilePath.Count - 1].Length - 4) + ".build";
                     if (System.IO.File.Exists(exportFileName))
                     {
                         try
@@ -656,7 +655,7 @@ namespace Axon
         {
             try
             {
-                Tests.VerifyBfbGcode(gcodeFilePath);
+                Tests.VerifySolmelorGcode(gcodeFilePath);
             }
             catch (Exception exception)
             {

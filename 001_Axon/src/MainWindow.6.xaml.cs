@@ -4,8 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Controls.Primitives;
-using Microsoft.Windows.Controls;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 
 using System.Drawing;
 
@@ -14,11 +13,7 @@ using System.Windows.Controls;
 
 using Petzold.Media3D;
 
-using SolidObjectManager3d;
-using CubifyItGeometryManager3D;
-using RibbonControlLibrary;
 
-using UIHIDBootLoader;
 
 using System.Drawing.Printing;
 using BuildConfigData;

@@ -11,12 +11,9 @@ using System.Windows.Media.Media3D;
 using System.Runtime;
 
 using Cubify;
-using Kinetam.Windows.Hardware.Usb;
-using BootTool;
 using System.Windows.Forms;
 
-using Microsoft.Windows;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using System.ComponentModel.Design;
 using System.CodeDom.Compiler;
 

@@ -21,8 +21,8 @@ using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 using Point3D = System.Windows.Media.Media3D.Point3D;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
-using PowerManagement;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
+using BuildConfigData;
 
 
 namespace Axon
@@ -32,7 +32,7 @@ namespace Axon
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-	public partial class MainWindow : Microsoft.Windows.Controls.Ribbon.RibbonWindow, System.Windows.Markup.IComponentConnector {
+	public partial class MainWindow : System.Windows.Controls.Ribbon.RibbonWindow, System.Windows.Markup.IComponentConnector {
 		// ************************************************************************
 		// ************************************************************************
 		internal const string ProductName   = "CubeX";
@@ -67,7 +67,7 @@ namespace Axon
 		private static extern short GetAsyncKeyState(int vKey);
 
 
-        public static Window MainWindowInst { get; set; }
+        public static MainWindow MainWindowInst { get; set; }
         
         #region Check for HTTP updates
 
