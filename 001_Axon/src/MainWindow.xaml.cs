@@ -455,6 +455,21 @@ namespace Axon
             // The master material profile is created last, after the printer configuration and
             // profiles have been loaded.
             MaterialProfileCreator.CreateMasterProfile();
+
+			// Given an INI file on its command line, Axon builds it unattended and exits.
+			string[] commandLine = Environment.GetCommandLineArgs();
+			if (commandLine.Length > 1 && commandLine[1].EndsWith(".ini", StringComparison.OrdinalIgnoreCase))
+			{
+				try
+				{
+					AutomatedBuild(commandLine[1]);
+				}
+				catch (Exception err)
+				{
+					DiagsLog.WriteLine("Unattended build error", err);
+					Application.Current.Shutdown();
+				}
+			}
 		}
 
 
