@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Xml;
+using Cubify;
 using Microsoft.Win32;
 using System.Windows.Media.Effects;
 using Color = System.Windows.Media.Color;

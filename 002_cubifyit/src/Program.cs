@@ -16,7 +16,7 @@ namespace cubifyit
     {
         ArrayList ModelList = new ArrayList();
         ArrayList listDRMKeyValues = new ArrayList();
-        const string keyString = "ENCRYPTION_KEY_PLACEHOLDER"; // Should always be first private value declared.
+        internal const string keyString = "ENCRYPTION_KEY_PLACEHOLDER"; // Should always be first private value declared.
         private enum SUPPORTTYPE : int{ CURTAIN_SUPPORTS = 0, FINEPOINT_SUPPORTS = 1, UNDEF = 2 };
         private SUPPORTTYPE m_SupportPattern = SUPPORTTYPE.UNDEF;
  

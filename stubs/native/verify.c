@@ -1,7 +1,8 @@
 /* Stand-in for the native mesh checker verify.dll. verify checks that every edge of the STL
    (binary or ASCII) is shared by exactly two facets, counting vertices at the same position as
    one, and writes the report "<STL without extension>.vmf", whose last line ends "was GOOD" or
-   "was BAD". It returns 1 for a good mesh, 0 for a bad one and -1 when the STL cannot be read.
+   "was BAD", and the fixed model to its second argument: the STL as it is, as nothing is
+   repaired. It returns 1 for a good mesh, 0 for a bad one and -1 when the STL cannot be read.
    The progress and abort entries only record their values. */
 #include "stl.h"
 
@@ -92,6 +93,15 @@ int verify(int argc, char **argv)
                 facets, distinct_edges, bad_edges);
         fprintf(out, "Verification of %s was %s\n", argv[1], good ? "GOOD" : "BAD");
         fclose(out);
+    }
+    if (argc >= 3) {
+        FILE *in = fopen(argv[1], "rb"), *fixed = fopen(argv[2], "wb");
+        char buffer[4096];
+        size_t n;
+        while (in && fixed && (n = fread(buffer, 1, sizeof buffer, in)) > 0)
+            fwrite(buffer, 1, n, fixed);
+        if (in) fclose(in);
+        if (fixed) fclose(fixed);
     }
     free(points);
     free(ids);
