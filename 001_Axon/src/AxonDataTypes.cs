@@ -6,28 +6,9 @@ namespace Axon
     {
         /// <summary>
         /// Stock material names that DeleteMaterialProfile refuses to remove; the match is
-        /// case-sensitive.
+        /// case-sensitive. The list stands in BuildConfigData, whose creator writes them.
         /// </summary>
-        internal static readonly List<string> SolmeLorMaterialProfiles = new List<string>() 
-        {
-            "None", 
-            "ABS black", 
-            "ABS blue", 
-            "ABS green", 
-            "ABS red", 
-            "ABS white", 
-            "ABS yellow", 
-            "PLA black", 
-            "PLA blue", 
-            "PLA green", 
-            "PLA purple", 
-            "PLA white", 
-            "PLA yellow",
-            "PLA blue translucent", 
-            "PLA clear translucent", 
-            "PLA green translucent", 
-            "PLA red translucent", 
-        };
+        internal static readonly List<string> SolmeLorMaterialProfiles = BuildConfigData.MaterialProfileCreator.SolmeLorMaterialProfiles;
 
         public enum MaterialType
         {

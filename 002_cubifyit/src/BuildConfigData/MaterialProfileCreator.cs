@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 
 namespace BuildConfigData
@@ -12,28 +13,28 @@ namespace BuildConfigData
         private const string MasterProfileName = "Master";
 
         /// <summary>
-        /// The same names as Axon's AxonDataTypes.SolmeLorMaterialProfiles, which this assembly
-        /// cannot see. A material's code is its index here.
+        /// Stock material names: written by CreateMaterialProfiles, a material's code is its index
+        /// here. Axon's DeleteMaterialProfile refuses to remove them; the match is case-sensitive.
         /// </summary>
-        private static readonly string[] materialProfileNames =
+        public static readonly List<string> SolmeLorMaterialProfiles = new List<string>() 
         {
-            "None",
-            "ABS black",
-            "ABS blue",
-            "ABS green",
-            "ABS red",
-            "ABS white",
-            "ABS yellow",
-            "PLA black",
-            "PLA blue",
-            "PLA green",
-            "PLA purple",
-            "PLA white",
+            "None", 
+            "ABS black", 
+            "ABS blue", 
+            "ABS green", 
+            "ABS red", 
+            "ABS white", 
+            "ABS yellow", 
+            "PLA black", 
+            "PLA blue", 
+            "PLA green", 
+            "PLA purple", 
+            "PLA white", 
             "PLA yellow",
-            "PLA blue translucent",
-            "PLA clear translucent",
-            "PLA green translucent",
-            "PLA red translucent",
+            "PLA blue translucent", 
+            "PLA clear translucent", 
+            "PLA green translucent", 
+            "PLA red translucent", 
         };
 
         // The layer thicknesses of AxonDataTypes and the densities of the build settings dialog.
@@ -54,9 +55,9 @@ namespace BuildConfigData
         /// </summary>
         public static void CreateMaterialProfiles()
         {
-            for (int index = 0; index < materialProfileNames.Length; index++)
+            for (int index = 0; index < SolmeLorMaterialProfiles.Count; index++)
             {
-                CreateMaterialProfile(materialProfileNames[index], index).Save();
+                CreateMaterialProfile(SolmeLorMaterialProfiles[index], index).Save();
             }
         }
 
@@ -67,7 +68,7 @@ namespace BuildConfigData
         /// </summary>
         public static void CreateMasterProfile()
         {
-            CreateMaterialProfile(MasterProfileName, materialProfileNames.Length).Save(Path.Combine(PrinterConfig.ApplicationDataDirectory, MasterProfileName + ".axmp"));
+            CreateMaterialProfile(MasterProfileName, SolmeLorMaterialProfiles.Count).Save(Path.Combine(PrinterConfig.ApplicationDataDirectory, MasterProfileName + ".axmp"));
         }
 
         static MaterialProfile CreateMaterialProfile(string name, int materialCode)
