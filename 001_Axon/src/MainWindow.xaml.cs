@@ -15,14 +15,15 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Xml;
+using Cubify;
 using Microsoft.Win32;
 using System.Windows.Media.Effects;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 using Point3D = System.Windows.Media.Media3D.Point3D;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
-using PowerManagement;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
+using BuildConfigData;
 
 
 namespace Axon
@@ -32,7 +33,7 @@ namespace Axon
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-	public partial class MainWindow : Microsoft.Windows.Controls.Ribbon.RibbonWindow, System.Windows.Markup.IComponentConnector {
+	public partial class MainWindow : System.Windows.Controls.Ribbon.RibbonWindow, System.Windows.Markup.IComponentConnector {
 		// ************************************************************************
 		// ************************************************************************
 		internal const string ProductName   = "CubeX";
@@ -67,7 +68,7 @@ namespace Axon
 		private static extern short GetAsyncKeyState(int vKey);
 
 
-        public static Window MainWindowInst { get; set; }
+        public static MainWindow MainWindowInst { get; set; }
         
         #region Check for HTTP updates
 
@@ -455,6 +456,21 @@ namespace Axon
             // The master material profile is created last, after the printer configuration and
             // profiles have been loaded.
             MaterialProfileCreator.CreateMasterProfile();
+
+			// Given an INI file on its command line, Axon builds it unattended and exits.
+			string[] commandLine = Environment.GetCommandLineArgs();
+			if (commandLine.Length > 1 && commandLine[1].EndsWith(".ini", StringComparison.OrdinalIgnoreCase))
+			{
+				try
+				{
+					AutomatedBuild(commandLine[1]);
+				}
+				catch (Exception err)
+				{
+					DiagsLog.WriteLine("Unattended build error", err);
+					Application.Current.Shutdown();
+				}
+			}
 		}
 
 
