@@ -355,6 +355,8 @@ namespace Axon {
 		/// </summary>
 		void Grid_MouseMove(object sender, MouseEventArgs e) {
 			mouseDrag = true;
+			if (MouseToPaintbrush(e))
+				return;
 
 			if (leftMouseDown && !isMoveModel) {
 				//#################rotation########################
@@ -505,6 +507,8 @@ namespace Axon {
 		/// offset and the 3D press point as the drag origin.
 		/// </summary>
 		private void Grid_MouseDown(object sender, MouseButtonEventArgs e) {
+			if (MouseToPaintbrush(e))
+				return;
 			if (isMoveModel && e.LeftButton == MouseButtonState.Pressed) {	// isMoveModel is Translate mode
 				CurrentMousePoint = Mouse.GetPosition(myViewport);
 				leftMouseDown = true;

@@ -312,43 +312,83 @@ namespace Axon
 
 		// ************************************************************************
 		// Shell separation tab handlers.
+		private Paintbrush m_Paintbrush = new Paintbrush();
+
+		/// <summary>
+		/// Moves the paintbrush to a state in this window's viewport; the diagnostics button decides
+		/// whether the step draws its diagnostics. The tab sets no border filter.
+		/// </summary>
+		private void SetPaintbrushState(PAINTBRSTATE state) {
+			m_Paintbrush.SetState(state, myViewport, bedGeometryModel3D, false, BtnShellShowDiagn.IsChecked == true);
+		}
+
+		/// <summary>
+		/// While the tab draws or erases (Init waits for the click that picks the model), the mouse
+		/// goes to the paintbrush. Returns true when the left button is down, so the view does not
+		/// turn under the brush.
+		/// </summary>
+		private bool MouseToPaintbrush(MouseEventArgs e) {
+			if (m_Paintbrush.State < PAINTBRSTATE.Init || m_Paintbrush.State > PAINTBRSTATE.Erase)
+				return false;
+			m_Paintbrush.GetHitTestResult_Paintbr(bedGeometryModel3D, myViewport, e.GetPosition(myViewport), e.LeftButton);
+			return e.LeftButton == MouseButtonState.Pressed;
+		}
+
 		private void BtnShell_Save_Click(object sender, RoutedEventArgs e) {
+			SaveFileDialog dlg = new SaveFileDialog();
+			dlg.Filter = "STL files|*.stl";
+			if (dlg.ShowDialog() == true)
+				m_Paintbrush.SaveShells(dlg.FileName);
 		}
 
 		private void BtnShell_ShowModelOnly_Click(object sender, RoutedEventArgs e) {
+			m_Paintbrush.ShowModelOnly(myViewport, BtnShellShowModelOnly.IsChecked == true, BtnShellShowDiagn.IsChecked == true);
 		}
 
 		private void BtnShell_ShowSelectionOnly_Click(object sender, RoutedEventArgs e) {
+			m_Paintbrush.ShowSelectionOnly(myViewport, BtnShellShowSelectionOnly.IsChecked == true, BtnShellShowDiagn.IsChecked == true);
 		}
 
 		private void BtnShell_ShowDiagn_Click(object sender, RoutedEventArgs e) {
+			m_Paintbrush.ShowDiagn(myViewport, BtnShellShowDiagn.IsChecked == true, BtnShellShowSelectionOnly.IsChecked == true, BtnShellShowModelOnly.IsChecked == true);
 		}
 
 		private void BtnShell_HideBed_Click(object sender, RoutedEventArgs e) {
+			m_Paintbrush.ShowHide_Bed(myViewport, bedGeometryModel3D, BtnShellHideBed.IsChecked == true);
 		}
 
 		private void BtnShell_NewShell_Click(object sender, RoutedEventArgs e) {
+			// A new shell is started on the model picked by the first click after Draw.
+			if (m_Paintbrush.SelectedShell != null)
+				SetPaintbrushState(PAINTBRSTATE.Init);
 		}
 
 		private void BtnShell_Draw_Click(object sender, RoutedEventArgs e) {
+			SetPaintbrushState(PAINTBRSTATE.Draw);
 		}
 
 		private void BtnShell_Erase_Click(object sender, RoutedEventArgs e) {
+			SetPaintbrushState(PAINTBRSTATE.Erase);
 		}
 
 		private void BtnShell_Clear_Click(object sender, RoutedEventArgs e) {
+			m_Paintbrush.Clear(myViewport);
 		}
 
 		private void BtnShell_ExtractShellBorders_Click(object sender, RoutedEventArgs e) {
+			SetPaintbrushState(PAINTBRSTATE.ExtractBorder);
 		}
 
 		private void BtnShell_GetTriIntersctns_Click(object sender, RoutedEventArgs e) {
+			SetPaintbrushState(PAINTBRSTATE.FindTriIntersctns);
 		}
 
 		private void BtnShell_CutMesh_Click(object sender, RoutedEventArgs e) {
+			SetPaintbrushState(PAINTBRSTATE.CutMesh);
 		}
 
 		private void BtnShell_TessellateHoles_Click(object sender, RoutedEventArgs e) {
+			SetPaintbrushState(PAINTBRSTATE.TessellateHoles);
 		}
 
 
