@@ -618,10 +618,7 @@ namespace Axon
 
         public void SaveShells(string FileName)
         {
-           const string Dir   = @"c:\ShellTest\CubeX";
-           const string File  = Dir + @"\Shell";
-           
-           Save_Shells(File);
+           Save_Shells(FileName);
         }
 
         /// <summary>
