@@ -358,9 +358,7 @@ namespace Axon
 		}
 
 		private void BtnShell_NewShell_Click(object sender, RoutedEventArgs e) {
-			// A new shell is started on the model picked by the first click after Draw.
-			if (m_Paintbrush.SelectedShell != null)
-				SetPaintbrushState(PAINTBRSTATE.Init);
+			SetPaintbrushState(PAINTBRSTATE.Init);
 		}
 
 		private void BtnShell_Draw_Click(object sender, RoutedEventArgs e) {
