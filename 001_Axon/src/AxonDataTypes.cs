@@ -6,9 +6,28 @@ namespace Axon
     {
         /// <summary>
         /// Stock material names that DeleteMaterialProfile refuses to remove; the match is
-        /// case-sensitive. The list stands in BuildConfigData, whose creator writes them.
+        /// case-sensitive.
         /// </summary>
-        internal static readonly List<string> SolmeLorMaterialProfiles = BuildConfigData.MaterialProfileCreator.SolmeLorMaterialProfiles;
+        internal static readonly List<string> SolmeLorMaterialProfiles = new List<string>() 
+        {
+            "None", 
+            "ABS black", 
+            "ABS blue", 
+            "ABS green", 
+            "ABS red", 
+            "ABS white", 
+            "ABS yellow", 
+            "PLA black", 
+            "PLA blue", 
+            "PLA green", 
+            "PLA purple", 
+            "PLA white", 
+            "PLA yellow",
+            "PLA blue translucent", 
+            "PLA clear translucent", 
+            "PLA green translucent", 
+            "PLA red translucent", 
+        };
 
         public enum MaterialType
         {

@@ -74,6 +74,12 @@ namespace Axon
       PLAABS
    };
 
+   public enum MODEL_TYPE
+   {
+      STL = 0,        // stl placeholder
+      STL_SUPPORTS,   // stl with supports
+   };
+
    // for painting the surface for support placmenet
    enum PAINTBRSTATE
    {
@@ -85,5 +91,14 @@ namespace Axon
       FindTriIntersctns,
       CutMesh,
       TessellateHoles,
+   };
+
+   /// <summary>
+   /// Inch values are scaled by 25.4 to millimetres when archives are loaded.
+   /// </summary>
+   public enum Units
+   {
+      Inch,
+      MM
    };
 }
