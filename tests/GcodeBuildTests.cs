@@ -119,7 +119,7 @@ namespace AxonTests
             AwaitEnd();
 
             Assert.EndsWith("build error", result);
-            Assert.Contains("Build aborted", phases);
+            Assert.False(File.Exists(Path.Combine(folder, "part.build")));
         }
 
         [Fact]

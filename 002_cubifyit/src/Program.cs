@@ -1166,14 +1166,17 @@ namespace cubifyit
             // only if CubifyCleanUp is set.
             Thread.Sleep(2000);
             
-            if( m_Config.CubifyCleanUp) {
-                CleanUpPrint();
-            }
-            //Remove supports
-            for (int i = ModelList.Count-1; i >= 0; i--) {
-                Model modelInfo = (Model) ModelList[i];
-                if (modelInfo.ModelType == MODEL_TYPE.STL_SUPPORTS) {
-                    ModelList.RemoveAt(i);
+            // An abort cleans up too, on the caller's thread: one at a time over ModelList.
+            lock (ModelList) {
+                if( m_Config.CubifyCleanUp) {
+                    CleanUpPrint();
+                }
+                //Remove supports
+                for (int i = ModelList.Count-1; i >= 0; i--) {
+                    Model modelInfo = (Model) ModelList[i];
+                    if (modelInfo.ModelType == MODEL_TYPE.STL_SUPPORTS) {
+                        ModelList.RemoveAt(i);
+                    }
                 }
             }
 
@@ -1194,13 +1197,15 @@ namespace cubifyit
             Thread.Sleep(500);
             ConvergeAbort(  1  );
             Thread.Sleep(500);
-            CleanUpPrint();
-            //Remove supports
-            for (int i = ModelList.Count-1; i >= 0; i--) {
-                Model modelInfo = (Model)ModelList[i];
-                if (modelInfo.ModelType == MODEL_TYPE.STL_SUPPORTS) {
-                    ModelList.RemoveAt(i);
-                } 
+            lock (ModelList) {
+                CleanUpPrint();
+                //Remove supports
+                for (int i = ModelList.Count-1; i >= 0; i--) {
+                    Model modelInfo = (Model)ModelList[i];
+                    if (modelInfo.ModelType == MODEL_TYPE.STL_SUPPORTS) {
+                        ModelList.RemoveAt(i);
+                    } 
+                }
             }
         }
 
