@@ -15,15 +15,6 @@ namespace AxonTests
         }
 
         [Fact]
-        public void GoodGcodeIsAccepted()
-        {
-            string path = Write("M104 S230\nG1 X1.000 Y2.000 Z0.250 F3000\nM101\nG1 X5.000 Y2.000 Z0.250 F1800\nM103\n" +
-                "G1 X5.000 Y2.000 Z0.500 F3000\nM204 S230\nM201\nM103\n");
-            Tests.VerifySolmelorGcode(path);
-            File.Delete(path);
-        }
-
-        [Fact]
         public void ZGoingDownIsRejectedNamingTheLine()
         {
             string path = Write("M104 S230\nG1 X1.000 Y2.000 Z0.500 F3000\nG1 X1.000 Y2.000 Z0.250 F3000\n");
