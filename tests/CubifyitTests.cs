@@ -51,6 +51,19 @@ namespace AxonTests
             return vertices;
         }
 
+        /// <summary>
+        /// The 12 facets of a box from corner min to corner max.
+        /// </summary>
+        protected static float[] Box(float[] min, float[] max)
+        {
+            float[] vertices = Cube(1.0f);
+            for (int i = 0; i < vertices.Length; i++)
+            {
+                vertices[i] = min[i % 3] + vertices[i] * (max[i % 3] - min[i % 3]);
+            }
+            return vertices;
+        }
+
         protected static byte[] BinaryStl(float[] vertices)
         {
             MemoryStream stream = new MemoryStream();
@@ -137,6 +150,26 @@ namespace AxonTests
                 }
             }
             return contours;
+        }
+
+        /// <summary>
+        /// The moves of one component of a build file, each as X, Y, Z.
+        /// </summary>
+        protected static List<float[]> Moves(string buildFile, int component)
+        {
+            Regex move = new Regex(@"^G1\sX(.*)\sY(.*)\sZ(.*)\sF");
+            List<float[]> moves = new List<float[]>();
+            bool inside = false;
+            foreach (string line in File.ReadAllLines(buildFile))
+            {
+                inside = (line == "#Start component: " + component) || (inside && line != "#End component: " + component);
+                Match match = move.Match(line);
+                if (inside && match.Success)
+                {
+                    moves.Add(new[] { 1, 2, 3 }.Select(g => float.Parse(match.Groups[g].Value, CultureInfo.InvariantCulture)).ToArray());
+                }
+            }
+            return moves;
         }
 
         protected static float Width(List<float[]> contour, int axis)
@@ -293,14 +326,20 @@ namespace AxonTests
     public class CubifyitProfileTests : ProfileJobs
     {
 
-        [Fact]
-        public void DefaultBuildStyleWritesThePartsBuildFile()
+        static PrinterConfig ThreeExtruders()
         {
             PrinterConfig printerConfig = PrinterConfig.Load();
             printerConfig.NumExtruders = 3;
             printerConfig.Extruder1MaterialProfile = ProfileManager.LoadMaterialProfile("ABS white");
             printerConfig.Extruder2MaterialProfile = ProfileManager.LoadMaterialProfile("PLA blue");
             printerConfig.Extruder3MaterialProfile = ProfileManager.LoadMaterialProfile("PLA white");
+            return printerConfig;
+        }
+
+        [Fact]
+        public void DefaultBuildStyleWritesThePartsBuildFile()
+        {
+            PrinterConfig printerConfig = ThreeExtruders();
             BuildStyleProfile buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
             buildStyleProfile.LoadMaterials();
             string stl = WriteStl("part.stl", 10.0f, false);
@@ -314,6 +353,31 @@ namespace AxonTests
             List<List<float[]>> contours = Contours(build);
             Assert.Equal(buildStyleProfile.LayerThickness, contours[0][0][2]);
             Assert.Equal(10.0f, Width(contours[0], 0), 2);
+        }
+
+        /// <summary>
+        /// A block 10 wide and 20 high on the platform with an arm from its side, 10 long, from
+        /// height 10 to 15: the support stands under the arm, from the platform up to it.
+        /// </summary>
+        [Fact]
+        public void SupportsStandUnderTheOverhangOnly()
+        {
+            BuildStyleProfile buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
+            buildStyleProfile.SupportType = BuildStyleProfile.SupportType_.Lines;
+            buildStyleProfile.LoadMaterials();
+            string stl = Path.Combine(folder, "part.stl");
+            File.WriteAllBytes(stl, BinaryStl(Box(new[] { 0f, 0f, 0f }, new[] { 10f, 10f, 20f })
+                .Concat(Box(new[] { 10f, 0f, 10f }, new[] { 20f, 10f, 15f })).ToArray()));
+
+            Assert.Equal(0, new Program().NORLAVEXBuild(stl, ThreeExtruders(), buildStyleProfile, 0));
+
+            string build = Path.Combine(folder, "part.build");
+            Tests.VerifySolmelorGcode(build);
+            float minX = Moves(build, 3).Min(p => p[0]);
+            List<float[]> support = Moves(build, 2);
+            Assert.NotEmpty(support);
+            Assert.All(support, p => Assert.InRange(p[0], minX + 9.999f, minX + 20.001f));
+            Assert.Equal(10.0f, support.Max(p => p[2]), 2);
         }
     }
 }
