@@ -356,14 +356,13 @@ namespace AxonTests
         }
 
         /// <summary>
-        /// A block 10 wide and 20 high on the platform with an arm from its side, 10 long, from
-        /// height 10 to 15: the support stands under the arm, from the platform up to it.
+        /// Builds a block 10 wide and 20 high on the platform with an arm from its side, 10 long,
+        /// from height 10 to 15, with the Default build style under the given support type.
         /// </summary>
-        [Fact]
-        public void SupportsStandUnderTheOverhangOnly()
+        string BuildBlockWithArm(BuildStyleProfile.SupportType_ supportType)
         {
             BuildStyleProfile buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
-            buildStyleProfile.SupportType = BuildStyleProfile.SupportType_.Lines;
+            buildStyleProfile.SupportType = supportType;
             buildStyleProfile.LoadMaterials();
             string stl = Path.Combine(folder, "part.stl");
             File.WriteAllBytes(stl, BinaryStl(Box(new[] { 0f, 0f, 0f }, new[] { 10f, 10f, 20f })
@@ -373,11 +372,25 @@ namespace AxonTests
 
             string build = Path.Combine(folder, "part.build");
             Tests.VerifySolmelorGcode(build);
+            return build;
+        }
+
+        [Fact]
+        public void SupportsStandUnderTheOverhangOnly()
+        {
+            string build = BuildBlockWithArm(BuildStyleProfile.SupportType_.Lines);
+
             float minX = Moves(build, 3).Min(p => p[0]);
             List<float[]> support = Moves(build, 2);
             Assert.NotEmpty(support);
             Assert.All(support, p => Assert.InRange(p[0], minX + 9.999f, minX + 20.001f));
             Assert.Equal(10.0f, support.Max(p => p[2]), 2);
+        }
+
+        [Fact]
+        public void SupportTypeTouchingTheBuildplateGivesNoSupports()
+        {
+            Assert.Empty(Moves(BuildBlockWithArm(BuildStyleProfile.SupportType_.Touching_Buildplate), 2));
         }
     }
 }

@@ -6,9 +6,10 @@
    below horizontal (with 45, a facet tilted less than 45 degrees from horizontal), and whose
    lowest corner lies more than 0.01 above the platform, the part's lowest Z. A column is a closed
    prism from the facet straight down to the highest part facet under the facet's centre, or to
-   the platform. The support style file, grid, pattern and the other values are not used. Setters
-   and abort calls only record their values.
-   CTL and ODF files are text, one "key value" per line: stl, support_angle. */
+   the platform. With no support style file (a build style whose support type is neither Lines
+   nor Points) the support model has no facets; the file itself, the grid, the pattern and the
+   other values are not used. Setters and abort calls only record their values.
+   CTL and ODF files are text, one "key value" per line: stl, style, support_angle. */
 #include "stl.h"
 #include <math.h>
 
@@ -56,7 +57,7 @@ int ctl2odf(int argc, char **argv, int supportAngle, int gridSize, float beamCom
         FILE *ctl = fopen(argv[1], "w");
         if (!ctl)
             return 1;
-        fprintf(ctl, "stl %s\nsupport_angle %d\n", argv[4], supportAngle);
+        fprintf(ctl, "stl %s\nstyle %s\nsupport_angle %d\n", argv[4], argv[3], supportAngle);
         fclose(ctl);
     }
     char odf_path[4096], line[4200];
@@ -147,13 +148,14 @@ int GenerateDefaults(int argc, char **argv, int supportPattern, int machineType,
     if (argc < 2 || abort_gen_defaults)
         return 1;
     gen_defaults_progress = 0;
-    char stl[4096] = "", support[4096], line[4200];
+    char stl[4096] = "", style[4096] = "", support[4096], line[4200];
     int angle = 90;
     FILE *odf = fopen(argv[1], "r");
     if (!odf)
         return 1;
     while (fgets(line, sizeof line, odf)) {
         sscanf(line, "stl %4095[^\r\n]", stl);
+        sscanf(line, "style %4095[^\r\n]", style);
         sscanf(line, "support_angle %d", &angle);
     }
     fclose(odf);
@@ -176,7 +178,7 @@ int GenerateDefaults(int argc, char **argv, int supportPattern, int machineType,
     for (long f = 0; f < facets; f++) {
         const float *p = v + 9 * f;
         float n[3], low = fminf(p[2], fminf(p[5], p[8]));
-        if (!unit_normal(p, p + 3, p + 6, n) || -n[2] <= sin(angle * M_PI / 180)
+        if (!style[0] || !unit_normal(p, p + 3, p + 6, n) || -n[2] <= sin(angle * M_PI / 180)
             || low <= platform + MARGIN)
             continue;
         write_column(out, p, surface_below(v, facets, (p[0] + p[3] + p[6]) / 3,
