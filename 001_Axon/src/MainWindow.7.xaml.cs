@@ -21,8 +21,8 @@ namespace Axon
         private const double RaftMargin = 5;
 
         /// <summary>
-        /// The printable volume: the platform around the origin, from its top up to the build
-        /// height, in millimetres.
+        /// The printable volume: the platform around the point the parts are centred on (X =
+        /// platform_X_Offset, Y = 0), from its top up to the build height, in millimetres.
         /// </summary>
         private Rect3D bedExtents;
 
@@ -194,7 +194,8 @@ namespace Axon
         }
 
         /// <summary>
-        /// Builds the platform from the build extents of the build configuration (held in inches).
+        /// Builds the platform from the build extents of the build configuration (held in inches),
+        /// centred where the placement steps centre the parts.
         /// </summary>
         private void LoadBed()
         {
@@ -209,7 +210,7 @@ namespace Axon
             }
             double sizeX = config.BuildExtentX * MmToInch;
             double sizeY = config.BuildExtentY * MmToInch;
-            bedExtents = new Rect3D(-sizeX / 2, -sizeY / 2, 0, sizeX, sizeY, config.BuildExtentZ * MmToInch);
+            bedExtents = new Rect3D(platform_X_Offset - sizeX / 2, -sizeY / 2, 0, sizeX, sizeY, config.BuildExtentZ * MmToInch);
 
             if (bedGeometryModel3D != null)
                 myViewport.Children.Remove(bedGeometryModel3D);
