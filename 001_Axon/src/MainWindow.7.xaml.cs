@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using BuildConfigData;
 using Cubify;
+using Petzold.Media3D;
 
 namespace Axon
 {
@@ -25,6 +26,11 @@ namespace Axon
         /// platform_X_Offset, Y = 0), from its top up to the build height, in millimetres.
         /// </summary>
         private Rect3D bedExtents;
+
+        /// <summary>
+        /// The volumes of boundBoxCollideGeometry, in its order; the wire boxes show them.
+        /// </summary>
+        private List<Rect3D> boundBoxBounds = new List<Rect3D>();
 
         /// <summary>
         /// A user's open (interactive) loads in the background with progress, is checked by 3D verify
@@ -221,23 +227,25 @@ namespace Axon
         /// <summary>
         /// The volume each jet can print in, without and with a raft; every jet reaches the whole
         /// platform. They start at the platform's underside, so a shell resting on it is inside.
+        /// They are drawn as edges, so a click inside one reaches the part there.
         /// </summary>
         private void CreateBoundBoxes()
         {
             Rect3D noRaft = new Rect3D(bedExtents.X, bedExtents.Y, GcodeZOffset, bedExtents.SizeX, bedExtents.SizeY, bedExtents.SizeZ - GcodeZOffset);
             Rect3D withRaft = new Rect3D(noRaft.X + RaftMargin, noRaft.Y + RaftMargin, noRaft.Z, noRaft.SizeX - 2 * RaftMargin, noRaft.SizeY - 2 * RaftMargin, noRaft.SizeZ);
-            boundBoxE1NoRaftGeometryModel3D = CreateBox(noRaft, Colors.Red, 0.2);
-            boundBoxE1WithRaftGeometryModel3D = CreateBox(withRaft, Colors.Red, 0.2);
-            boundBoxE2NoRaftGeometryModel3D = CreateBox(noRaft, Colors.Red, 0.2);
-            boundBoxE2WithRaftGeometryModel3D = CreateBox(withRaft, Colors.Red, 0.2);
-            boundBoxE3NoRaftGeometryModel3D = CreateBox(noRaft, Colors.Red, 0.2);
-            boundBoxE3WithRaftGeometryModel3D = CreateBox(withRaft, Colors.Red, 0.2);
+            boundBoxE1NoRaftGeometryModel3D = CreateWireBox(noRaft, Colors.Red);
+            boundBoxE1WithRaftGeometryModel3D = CreateWireBox(withRaft, Colors.Red);
+            boundBoxE2NoRaftGeometryModel3D = CreateWireBox(noRaft, Colors.Red);
+            boundBoxE2WithRaftGeometryModel3D = CreateWireBox(withRaft, Colors.Red);
+            boundBoxE3NoRaftGeometryModel3D = CreateWireBox(noRaft, Colors.Red);
+            boundBoxE3WithRaftGeometryModel3D = CreateWireBox(withRaft, Colors.Red);
 
             // Indexed by (jet - 1) * 2, plus 1 with a raft.
             boundBoxCollideGeometry = new List<ModelVisual3D>() {
                 boundBoxE1NoRaftGeometryModel3D, boundBoxE1WithRaftGeometryModel3D,
                 boundBoxE2NoRaftGeometryModel3D, boundBoxE2WithRaftGeometryModel3D,
                 boundBoxE3NoRaftGeometryModel3D, boundBoxE3WithRaftGeometryModel3D };
+            boundBoxBounds = new List<Rect3D>() { noRaft, withRaft, noRaft, withRaft, noRaft, withRaft };
         }
 
         /// <summary>
@@ -267,7 +275,7 @@ namespace Axon
         /// </summary>
         private bool ShellsWithinExtruderBounds(PrinterConfig.Extruder extruder, bool raftAllowance)
         {
-            Rect3D bounds = ((GeometryModel3D)boundBoxCollideGeometry[((int)extruder - 1) * 2 + (raftAllowance ? 1 : 0)].Content).Bounds;
+            Rect3D bounds = boundBoxBounds[((int)extruder - 1) * 2 + (raftAllowance ? 1 : 0)];
             for (int shell = 0; shell < stlShellList.Count; shell++)
             {
                 if ((raftAllowance || shellExtruderList[shell] == (int)extruder - 1) && !bounds.Contains(((GeometryModel3D)stlShellList[shell].Content).Bounds))
@@ -280,13 +288,37 @@ namespace Axon
         {
             MeshGeometry3D mesh = new MeshGeometry3D();
             for (int corner = 0; corner < 8; corner++)
-                mesh.Positions.Add(new Point3D(box.X + (corner & 1) * box.SizeX, box.Y + (corner >> 1 & 1) * box.SizeY, box.Z + (corner >> 2 & 1) * box.SizeZ));
+                mesh.Positions.Add(Corner(box, corner));
             // Two facets on each side: bottom, top, front, back, left, right.
             foreach (int index in new int[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 })
                 mesh.TriangleIndices.Add(index);
 
             DiffuseMaterial material = new DiffuseMaterial(new SolidColorBrush(color) { Opacity = opacity });
             return new ModelVisual3D() { Content = new GeometryModel3D(mesh, material) { BackMaterial = material } };
+        }
+
+        /// <summary>
+        /// The twelve edges of the box: each corner joined to the corner one step along each axis.
+        /// </summary>
+        private static ModelVisual3D CreateWireBox(Rect3D box, Color color)
+        {
+            Point3DCollection lines = new Point3DCollection();
+            for (int corner = 0; corner < 8; corner++)
+                for (int axis = 1; axis < 8; axis <<= 1)
+                    if ((corner & axis) == 0)
+                    {
+                        lines.Add(Corner(box, corner));
+                        lines.Add(Corner(box, corner | axis));
+                    }
+            return new WireLines() { Lines = lines, Color = color };
+        }
+
+        /// <summary>
+        /// Corner 0 to 7 of the box: bit 0 picks its far X side, bit 1 far Y, bit 2 far Z.
+        /// </summary>
+        private static Point3D Corner(Rect3D box, int corner)
+        {
+            return new Point3D(box.X + (corner & 1) * box.SizeX, box.Y + (corner >> 1 & 1) * box.SizeY, box.Z + (corner >> 2 & 1) * box.SizeZ);
         }
 
         /// <summary>
