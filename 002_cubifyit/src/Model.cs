@@ -274,7 +274,7 @@ public class Model
     /// Writes the slicer's parameter file (work name with .crg; one "key value" per line, numbers
     /// with a '.' decimal point) and sets crgFileName, sliFileName (.sli, the slices the slicer
     /// writes) and sliMessageFileName (.msg, the slicer's messages). The layer thickness is the
-    /// profile's when one is given, else the model's.
+    /// profile's when one is given, else the model's; raft is 1 when the model is built on a raft.
     /// </summary>
     public void CreateSliceParamsFile(string workName, MODEL_TYPE modelType, MaterialLayerThicknessDensityProfile profile)
     {
@@ -289,6 +289,7 @@ public class Model
             writer.WriteLine("message " + sliMessageFileName);
             writer.WriteLine("type " + modelType);
             writer.WriteLine("layer_thickness " + layerThickness.ToString("0.0####", CultureInfo.InvariantCulture));
+            writer.WriteLine("raft " + (CreateRaft ? 1 : 0));
         }
     }
 

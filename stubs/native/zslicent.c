@@ -5,11 +5,13 @@
    thickness. No fill, offsets or compensation are computed.
 
    Parameter file (.crg), one "key value" per line: stl <work STL>, sli <sli file>,
-   message <message file>, type <STL|STL_SUPPORTS>, layer_thickness <mm>.
+   message <message file>, type <STL|STL_SUPPORTS>, layer_thickness <mm>, raft <0|1>; the raft
+   flag is handed on to the slice file for the build writer.
    Slice file (.sli), text with '.' decimals:
        sli 1
        type <STL|STL_SUPPORTS>
        layer_thickness <t>
+       raft <0|1>
        layers <n>
    then for each layer "layer <i> <z> <contours>", and for each contour "contour <points>"
    followed by one "x y" line per point (a closed contour ends on its first point). */
@@ -98,6 +100,7 @@ static int slice(FILE *message)
 {
     char stl[4096] = "", sli_path[4096] = "", type[64] = "STL", line[4200], key[64], value[4096];
     float thickness = 0;
+    int raft = 0;
     FILE *crg = fopen(crg_path, "r");
     if (!crg) {
         fprintf(message, "Cannot open parameter file %s\n", crg_path);
@@ -110,6 +113,7 @@ static int slice(FILE *message)
         else if (strcmp(key, "sli") == 0) strcpy(sli_path, value);
         else if (strcmp(key, "type") == 0) sscanf(value, "%63s", type);
         else if (strcmp(key, "layer_thickness") == 0) thickness = strtof(value, NULL);
+        else if (strcmp(key, "raft") == 0) raft = atoi(value);
     }
     fclose(crg);
     if (thickness <= 0) {
@@ -133,7 +137,7 @@ static int slice(FILE *message)
         free(v);
         return 1;
     }
-    fprintf(sli, "sli 1\ntype %s\nlayer_thickness %.5f\nlayers %d\n", type, thickness, layers);
+    fprintf(sli, "sli 1\ntype %s\nlayer_thickness %.5f\nraft %d\nlayers %d\n", type, thickness, raft, layers);
     set_progress(1, layers);
     segment *segments = malloc(sizeof(segment) * (facets + 1));
     float *xs = malloc(sizeof(float) * (facets + 2)), *ys = malloc(sizeof(float) * (facets + 2));
