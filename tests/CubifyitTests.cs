@@ -130,10 +130,18 @@ namespace AxonTests
         }
 
         /// <summary>
-        /// The contours of a build file: the moves from each travel move to the next extruder off,
-        /// each move as X, Y, Z.
+        /// The contours of a build file, its closed outlines.
         /// </summary>
         protected static List<List<float[]>> Contours(string buildFile)
+        {
+            return Paths(buildFile).Where(c => c.Count > 2).ToList();
+        }
+
+        /// <summary>
+        /// The paths of a build file: the moves from each travel move to the next extruder off,
+        /// each move as X, Y, Z; a fill or raft line has two moves.
+        /// </summary>
+        protected static List<List<float[]>> Paths(string buildFile)
         {
             Regex move = new Regex(@"^G1\sX(.*)\sY(.*)\sZ(.*)\sF(.*)");
             List<List<float[]>> contours = new List<List<float[]>>();
@@ -204,7 +212,10 @@ namespace AxonTests
             Assert.Equal((float)Math.Round(builtSide / 0.25f) * 0.25f, layers[layers.Length - 1]);
             Assert.Equal(layers.Length, contours.Count);
             Assert.All(layers, z => Assert.Equal(0.0, z % 0.25f, 3));
+            // The cube stays where its file had it.
             float minX = contours[0].Min(p => p[0]), minY = contours[0].Min(p => p[1]);
+            Assert.Equal(0.0f, minX, 3);
+            Assert.Equal(0.0f, minY, 3);
             Assert.All(contours.SelectMany(c => c), p => Assert.InRange(p[0], minX, minX + builtSide + 0.001f));
             Assert.All(contours.SelectMany(c => c), p => Assert.InRange(p[1], minY, minY + builtSide + 0.001f));
             Assert.All(contours, c => Assert.Equal(builtSide, Width(c, 0), 2));
@@ -325,72 +336,110 @@ namespace AxonTests
 
     public class CubifyitProfileTests : ProfileJobs
     {
+        readonly PrinterConfig printerConfig;
+        readonly BuildStyleProfile buildStyleProfile;
 
-        static PrinterConfig ThreeExtruders()
+        public CubifyitProfileTests()
         {
-            PrinterConfig printerConfig = PrinterConfig.Load();
+            printerConfig = PrinterConfig.Load();
             printerConfig.NumExtruders = 3;
             printerConfig.Extruder1MaterialProfile = ProfileManager.LoadMaterialProfile("ABS white");
             printerConfig.Extruder2MaterialProfile = ProfileManager.LoadMaterialProfile("PLA blue");
             printerConfig.Extruder3MaterialProfile = ProfileManager.LoadMaterialProfile("PLA white");
-            return printerConfig;
+            buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
         }
 
-        [Fact]
-        public void DefaultBuildStyleWritesThePartsBuildFile()
+        /// <summary>
+        /// Builds the model, written as name.stl, with the build style as Axon does; gives back
+        /// the build file.
+        /// </summary>
+        string Build(string name, float[] vertices)
         {
-            PrinterConfig printerConfig = ThreeExtruders();
-            BuildStyleProfile buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
             buildStyleProfile.LoadMaterials();
-            string stl = WriteStl("part.stl", 10.0f, false);
+            string stl = Path.Combine(folder, name + ".stl");
+            File.WriteAllBytes(stl, BinaryStl(vertices));
 
             Assert.Equal(0, new Program().NORLAVEXBuild(stl, printerConfig, buildStyleProfile, 0));
 
-            string build = Path.Combine(folder, "part.build");
+            string build = Path.Combine(folder, name + ".build");
             Tests.VerifySolmelorGcode(build);
-            int extruder = (int)printerConfig.GetExtruderFromMaterial(buildStyleProfile.PartMaterialProfile(0));
-            Assert.Contains("M" + extruder + "04 S" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile(0).Part_Temperature, File.ReadAllLines(build));
+            return build;
+        }
+
+        /// <summary>
+        /// The number of fill lines at height z.
+        /// </summary>
+        static int FillLines(string buildFile, float z)
+        {
+            return Paths(buildFile).Count(c => c.Count == 2 && c[0][2] == z);
+        }
+
+        [Fact]
+        public void DefaultBuildStyleLaysTheRaftUnderThePart()
+        {
+            buildStyleProfile.RaftMaterialProfileName = "PLA blue";
+            string build = Build("part", Cube(10.0f));
+
+            string[] lines = File.ReadAllLines(build);
+            Assert.Contains("M104 S" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile(0).Part_Temperature, lines);
+            Assert.Contains("M204 S" + buildStyleProfile.RaftMaterialLayerThicknessDensityProfile.Raft_Temperature, lines);
+            // Three raft layers with extruder 2 under the part's outline, the part's first layer
+            // above them
+            float layer = buildStyleProfile.LayerThickness;
+            List<float[]> raft = Moves(build, 1);
+            Assert.Equal(new[] { layer, 2 * layer, 3 * layer }, raft.Select(p => p[2]).Distinct());
+            Assert.All(raft, p => Assert.InRange(p[0], -0.001f, 10.001f));
+            Assert.All(raft, p => Assert.InRange(p[1], -0.001f, 10.001f));
+            Assert.Contains("M201", lines.SkipWhile(l => l != "#Start component: 1").TakeWhile(l => l != "#End component: 1"));
             List<List<float[]>> contours = Contours(build);
-            Assert.Equal(buildStyleProfile.LayerThickness, contours[0][0][2]);
+            Assert.Equal(4 * layer, contours[0][0][2]);
             Assert.Equal(10.0f, Width(contours[0], 0), 2);
         }
 
         /// <summary>
-        /// Builds a block 10 wide and 20 high on the platform with an arm from its side, 10 long,
-        /// from height 10 to 15, with the Default build style under the given support type.
+        /// A layer inside the part is filled at the hatch spacing of the build style's density; the
+        /// part's first layer is filled solid.
         /// </summary>
-        string BuildBlockWithArm(BuildStyleProfile.SupportType_ supportType)
+        [Fact]
+        public void DenserBuildStyleFillsALayerWithMoreLines()
         {
-            BuildStyleProfile buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
-            buildStyleProfile.SupportType = supportType;
-            buildStyleProfile.LoadMaterials();
-            string stl = Path.Combine(folder, "part.stl");
-            File.WriteAllBytes(stl, BinaryStl(Box(new[] { 0f, 0f, 0f }, new[] { 10f, 10f, 20f })
-                .Concat(Box(new[] { 10f, 0f, 10f }, new[] { 20f, 10f, 15f })).ToArray()));
+            buildStyleProfile.PartDensityMode = BuildStyleProfile.DensityMode.THIN;
+            string thin = Build("thin", Cube(10.0f));
+            buildStyleProfile.PartDensityMode = BuildStyleProfile.DensityMode.THICK;
+            string thick = Build("thick", Cube(10.0f));
 
-            Assert.Equal(0, new Program().NORLAVEXBuild(stl, ThreeExtruders(), buildStyleProfile, 0));
+            Assert.InRange(FillLines(thin, 5.0f), 1, FillLines(thick, 5.0f) - 1);
+            Assert.InRange(FillLines(thin, 5.0f), 1, FillLines(thin, 4 * buildStyleProfile.LayerThickness) - 1);
+        }
 
-            string build = Path.Combine(folder, "part.build");
-            Tests.VerifySolmelorGcode(build);
-            return build;
+        /// <summary>
+        /// A block 10 wide and 20 high on the platform with an arm from its side, 10 long, from
+        /// height 10 to 15.
+        /// </summary>
+        static float[] BlockWithArm()
+        {
+            return Box(new[] { 0f, 0f, 0f }, new[] { 10f, 10f, 20f }).Concat(Box(new[] { 10f, 0f, 10f }, new[] { 20f, 10f, 15f })).ToArray();
         }
 
         [Fact]
         public void SupportsStandUnderTheOverhangOnly()
         {
-            string build = BuildBlockWithArm(BuildStyleProfile.SupportType_.Lines);
+            buildStyleProfile.SupportType = BuildStyleProfile.SupportType_.Lines;
+            string build = Build("part", BlockWithArm());
 
             float minX = Moves(build, 3).Min(p => p[0]);
+            float platform = Moves(build, 3).Min(p => p[2]) - buildStyleProfile.LayerThickness;
             List<float[]> support = Moves(build, 2);
             Assert.NotEmpty(support);
             Assert.All(support, p => Assert.InRange(p[0], minX + 9.999f, minX + 20.001f));
-            Assert.Equal(10.0f, support.Max(p => p[2]), 2);
+            Assert.Equal(platform + 10.0f, support.Max(p => p[2]), 2);
         }
 
         [Fact]
         public void SupportTypeTouchingTheBuildplateGivesNoSupports()
         {
-            Assert.Empty(Moves(BuildBlockWithArm(BuildStyleProfile.SupportType_.Touching_Buildplate), 2));
+            buildStyleProfile.SupportType = BuildStyleProfile.SupportType_.Touching_Buildplate;
+            Assert.Empty(Moves(Build("part", BlockWithArm()), 2));
         }
     }
 }

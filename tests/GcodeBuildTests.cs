@@ -71,11 +71,11 @@ namespace AxonTests
         }
 
         /// <summary>
-        /// A cube of side 2 standing at height z.
+        /// A cube of side 2 standing at height z, x along X.
         /// </summary>
-        static float[] CubeAt(float z)
+        static float[] CubeAt(float z, float x = 0)
         {
-            return Cube(2.0f).Select((v, i) => i % 3 == 2 ? v + z : v).ToArray();
+            return Cube(2.0f).Select((v, i) => i % 3 == 2 ? v + z : i % 3 == 0 ? v + x : v).ToArray();
         }
 
         string WriteStl(string name, float[] vertices)
@@ -94,8 +94,8 @@ namespace AxonTests
             Assert.Equal("Build ended", result);
             Assert.Contains("Slicing layers", phases);
             Assert.Contains("Build complete", phases);
-            // 8 layers of one 8 mm outline
-            Assert.Equal(64.0, statistics.Extruder1LengthMm, 3);
+            // 8 layers of one 8 mm outline, with their fill, on the raft
+            Assert.True(statistics.Extruder1LengthMm > 64.0);
             Assert.Equal(0, statistics.Extruder2LengthMm);
             Assert.NotEqual("0:00:00", statistics.BuildTime);
             SortedSet<double> layers = new SortedSet<double>();
@@ -106,7 +106,7 @@ namespace AxonTests
                     layers.Add(z);
                 }
             });
-            Assert.Equal(Enumerable.Range(1, 8).Select(i => i * 0.25), layers);
+            Assert.Equal(Enumerable.Range(1, 3 + 8).Select(i => i * 0.25), layers);
         }
 
         [Fact]
@@ -125,9 +125,9 @@ namespace AxonTests
         [Fact]
         public void MultiMaterialBuildMergesBothMaterialsUpwards()
         {
-            // Material B stands on material A; the combined part is both.
-            string[] stls = { WriteStl("combined.stl", CubeAt(0).Concat(CubeAt(2.0f)).ToArray()),
-                              WriteStl("a.stl", CubeAt(0)), WriteStl("b.stl", CubeAt(2.0f)), "" };
+            // Material B stands on material A, 1 along X; the combined part is both.
+            string[] stls = { WriteStl("combined.stl", CubeAt(0).Concat(CubeAt(2.0f, 1.0f)).ToArray()),
+                              WriteStl("a.stl", CubeAt(0)), WriteStl("b.stl", CubeAt(2.0f, 1.0f)), "" };
             string merged = null;
 
             new NORLAVEXMultiMaterialBuild().MultiMaterialBuild(printerConfig, buildStyleProfile, stls, new double[] { 0, 0, 2.0, 0 }, Progress,
@@ -148,8 +148,13 @@ namespace AxonTests
             Assert.Contains("^Material2:" + printerConfig.Extruder2MaterialProfile.MaterialCode, lines);
             Regex move = new Regex(@"^G1 .*Z(\S+)");
             double[] zs = lines.Select(l => move.Match(l)).Where(m => m.Success).Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
-            Assert.Equal(4.0, zs.Last());
+            Assert.Equal(4.0 + 3 * 0.25, zs.Last());
             Assert.All(zs.Skip(1).Zip(zs), pair => Assert.True(pair.First >= pair.Second));
+            // Each material where Axon had it
+            double[] minX = { double.MaxValue, double.MaxValue, double.MaxValue, double.MaxValue };
+            GcodeFile.ReadFile(merged, (x, y, z, extruder, percent) => minX[extruder] = Math.Min(minX[extruder], x));
+            Assert.Equal(0.0, minX[1], 3);
+            Assert.Equal(1.0, minX[2], 3);
         }
 
         [Fact]
