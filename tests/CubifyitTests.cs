@@ -320,11 +320,23 @@ namespace AxonTests
     {
         readonly string savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
+        protected readonly PrinterConfig printerConfig;
+        protected readonly BuildStyleProfile buildStyleProfile;
+
+        /// <summary>
+        /// Three extruders with ABS white, PLA blue and PLA white; the Default build style.
+        /// </summary>
         protected ProfileJobs()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
             PrinterConfig.ProductName = "CubeX";
             ProfileManager.InitialiseProfiles();
+            printerConfig = PrinterConfig.Load();
+            printerConfig.NumExtruders = 3;
+            printerConfig.Extruder1MaterialProfile = ProfileManager.LoadMaterialProfile("ABS white");
+            printerConfig.Extruder2MaterialProfile = ProfileManager.LoadMaterialProfile("PLA blue");
+            printerConfig.Extruder3MaterialProfile = ProfileManager.LoadMaterialProfile("PLA white");
+            buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
         }
 
         public override void Dispose()
@@ -336,19 +348,6 @@ namespace AxonTests
 
     public class CubifyitProfileTests : ProfileJobs
     {
-        readonly PrinterConfig printerConfig;
-        readonly BuildStyleProfile buildStyleProfile;
-
-        public CubifyitProfileTests()
-        {
-            printerConfig = PrinterConfig.Load();
-            printerConfig.NumExtruders = 3;
-            printerConfig.Extruder1MaterialProfile = ProfileManager.LoadMaterialProfile("ABS white");
-            printerConfig.Extruder2MaterialProfile = ProfileManager.LoadMaterialProfile("PLA blue");
-            printerConfig.Extruder3MaterialProfile = ProfileManager.LoadMaterialProfile("PLA white");
-            buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
-        }
-
         /// <summary>
         /// Builds the model, written as name.stl, with the build style as Axon does; gives back
         /// the build file.

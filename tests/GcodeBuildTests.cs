@@ -17,8 +17,6 @@ namespace AxonTests
     /// </summary>
     public class GcodeBuildTests : ProfileJobs
     {
-        readonly PrinterConfig printerConfig;
-        readonly BuildStyleProfile buildStyleProfile;
         readonly List<string> phases = new List<string>();
         readonly ManualResetEventSlim ended = new ManualResetEventSlim();
         string result;
@@ -26,12 +24,7 @@ namespace AxonTests
 
         public GcodeBuildTests()
         {
-            printerConfig = PrinterConfig.Load();
             printerConfig.NumExtruders = 2;
-            printerConfig.Extruder1MaterialProfile = ProfileManager.LoadMaterialProfile("ABS white");
-            printerConfig.Extruder2MaterialProfile = ProfileManager.LoadMaterialProfile("PLA blue");
-            printerConfig.Extruder3MaterialProfile = ProfileManager.LoadMaterialProfile("PLA white");
-            buildStyleProfile = ProfileManager.LoadBuildStyleProfile("Default");
             buildStyleProfile.PartMaterialProfileName[1] = "PLA blue";
             buildStyleProfile.LoadMaterials();
         }
