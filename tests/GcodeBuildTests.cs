@@ -121,15 +121,45 @@ namespace AxonTests
             // Material B stands on material A, 1 along X; the combined part is both.
             string[] stls = { WriteStl("combined.stl", CubeAt(0).Concat(CubeAt(2.0f, 1.0f)).ToArray()),
                               WriteStl("a.stl", CubeAt(0)), WriteStl("b.stl", CubeAt(2.0f, 1.0f)), "" };
-            string merged = null;
+            List<string> lines = MergedLines(stls, new double[] { 0, 0, 2.0, 0 });
 
-            new NORLAVEXMultiMaterialBuild().MultiMaterialBuild(printerConfig, buildStyleProfile, stls, new double[] { 0, 0, 2.0, 0 }, Progress,
+            Assert.True(statistics.Extruder1LengthMm > 0);
+            Assert.True(statistics.Extruder2LengthMm > 0);
+            Assert.Contains("^Material2:" + printerConfig.Extruder2MaterialProfile.MaterialCode, lines);
+            Regex move = new Regex(@"^G1 .*Z(\S+)");
+            double[] zs = lines.Select(l => move.Match(l)).Where(m => m.Success).Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(4.0 + 3 * 0.25, zs.Last());
+            Assert.All(zs.Skip(1).Zip(zs), pair => Assert.True(pair.First >= pair.Second));
+            // Each material where Axon had it
+            double[] minX = { double.MaxValue, double.MaxValue, double.MaxValue, double.MaxValue };
+            GcodeFile.ReadFile(Path.Combine(folder, "combined_mrg.build"), (x, y, z, extruder, percent) => minX[extruder] = Math.Min(minX[extruder], x));
+            Assert.Equal(0.0, minX[1], 3);
+            Assert.Equal(1.0, minX[2], 3);
+        }
+
+        [Fact]
+        public void MergedBuildSwitchesTheFanOnAtItsLayer()
+        {
+            buildStyleProfile.PartMaterialProfile(0).PartFanOn = true;
+            buildStyleProfile.PartMaterialLayerThicknessDensityProfile(0).Part_FanOnLayer = 5;
+            buildStyleProfile.PartMaterialLayerThicknessDensityProfile(0).Part_FanOnPercent = 50;
+            string[] stls = { WriteStl("combined.stl", CubeAt(0)), WriteStl("a.stl", CubeAt(0)), "", "" };
+
+            Assert.Contains("M106 P50", MergedLines(stls, new double[4]));
+        }
+
+        /// <summary>
+        /// Builds the materials' STL files (the combined one first) as the main window does and
+        /// gives the lines of the merged build file.
+        /// </summary>
+        List<string> MergedLines(string[] stls, double[] minZ)
+        {
+            string merged = null;
+            new NORLAVEXMultiMaterialBuild().MultiMaterialBuild(printerConfig, buildStyleProfile, stls, minZ, Progress,
                 (mergedFilePath, gcodeStatistics) => { merged = mergedFilePath; Completed("", gcodeStatistics); });
             AwaitEnd();
 
             Assert.Equal(Path.Combine(folder, "combined_mrg.build"), merged);
-            Assert.True(statistics.Extruder1LengthMm > 0);
-            Assert.True(statistics.Extruder2LengthMm > 0);
             List<string> lines = new List<string>();
             using (StreamReader reader = GcodeFile.OpenRead(merged))
             {
@@ -138,16 +168,7 @@ namespace AxonTests
                     lines.Add(line);
                 }
             }
-            Assert.Contains("^Material2:" + printerConfig.Extruder2MaterialProfile.MaterialCode, lines);
-            Regex move = new Regex(@"^G1 .*Z(\S+)");
-            double[] zs = lines.Select(l => move.Match(l)).Where(m => m.Success).Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
-            Assert.Equal(4.0 + 3 * 0.25, zs.Last());
-            Assert.All(zs.Skip(1).Zip(zs), pair => Assert.True(pair.First >= pair.Second));
-            // Each material where Axon had it
-            double[] minX = { double.MaxValue, double.MaxValue, double.MaxValue, double.MaxValue };
-            GcodeFile.ReadFile(merged, (x, y, z, extruder, percent) => minX[extruder] = Math.Min(minX[extruder], x));
-            Assert.Equal(0.0, minX[1], 3);
-            Assert.Equal(1.0, minX[2], 3);
+            return lines;
         }
 
         [Fact]

@@ -29,9 +29,9 @@ namespace Axon
             public Model modelFromCreation;
 
             /// <summary>
-            /// Each pass replaces the result, so only the last shell's positions are returned; with
-            /// no shells the collection is empty. Every shell must carry a GeometryModel3D with a
-            /// MeshGeometry3D or the dereference throws.
+            /// The positions of all the model's shells; with no shells the collection is empty.
+            /// Every shell must carry a GeometryModel3D with a MeshGeometry3D or the dereference
+            /// throws.
             /// </summary>
             public Point3DCollection PointCollectionBounds()
             {
@@ -44,7 +44,8 @@ namespace Axon
                     geometry = shell.Content as GeometryModel3D;
                     meshGeometry = new MeshGeometry3D();
                     meshGeometry = geometry.Geometry as MeshGeometry3D;
-                    bounds = new Point3DCollection(meshGeometry.Positions);
+                    foreach (Point3D position in meshGeometry.Positions)
+                        bounds.Add(position);
                 }
                 return bounds;
                 

@@ -372,9 +372,9 @@ namespace Axon {
 				// or 3π/2 cases.
 				if (dt_x != 0 && dt_y != 0) {
 					radians = Math.Asin(Math.Abs(dt_y) / Math.Sqrt(Math.Pow(dt_x, 2) + Math.Pow(dt_y, 2)));
-					if (dt_x < 0 && dt_y > 0) radians += Math.PI / 2;
+					if (dt_x < 0 && dt_y > 0) radians = Math.PI - radians;
 					else if (dt_x < 0 && dt_y < 0) radians += Math.PI;
-					else if (dt_x > 0 && dt_y < 0) radians += Math.PI * 3 / 2;
+					else if (dt_x > 0 && dt_y < 0) radians = Math.PI * 2 - radians;
 				}
 				else if (dt_x == 0 && dt_y != 0)
 					radians = Math.Sign(dt_y) > 0 ? Math.PI / 2 : Math.PI * 3 / 2;

@@ -71,8 +71,8 @@ namespace Axon
         private bool CheckForSameMaterial(int CurrentExtruder)
         {
 
-            // Substring(0, 3) throws if the material name is shorter than three characters,
-            // including the empty name returned for an extruder with no profile.
+            // A name shorter than three characters (the empty name of an extruder with no
+            // profile too) is compared whole.
             String Material = GetMaterialFromConfig(CurrentExtruder);
             foreach (int extruder in shellExtruderList)
             {
@@ -80,7 +80,7 @@ namespace Axon
                 // Materials match when the first three characters of each profile name are the
                 // same. shellExtruderList holds 0-based extruder numbers, while this lookup is
                 // 1-based, hence the +1.
-                if (!GetMaterialFromConfig(extruder + 1).StartsWith(Material.Substring(0, 3)))
+                if (!GetMaterialFromConfig(extruder + 1).StartsWith(Material.Substring(0, Math.Min(3, Material.Length))))
                 {
                     
 
@@ -216,14 +216,14 @@ namespace Axon
                         // The inch question is only asked when a fixed file was made and then
                         // thrown away. A "Good" result with no fixed file skips it.
                         ConvertToMMOption();
+                    }
 
-                        if(openGroupState)
-                        {
-                            // In group-open mode the loader thread is blocked until verify
-                            // finishes, so every path that ends the verify step must set this
-                            // event.
-                            _autoLoadResetEvent.Set();
-                        }
+                    if(openGroupState)
+                    {
+                        // In group-open mode the loader thread is blocked until verify
+                        // finishes, so every path that ends the verify step must set this
+                        // event.
+                        _autoLoadResetEvent.Set();
                     }
                     break;
                 case TDVerify.TDVerifyResult.Bad:
@@ -240,8 +240,7 @@ namespace Axon
                             list = this.modelsInfoList;
                         }
 
-                        // Bad models are looked up in the group list in group mode, but are always
-                        // removed from modelsInfoList.
+                        // Bad models are looked up and removed in the group list in group mode.
                         foreach (ModelsInfo modelInfo in list)
                         {
                             // Don't have to convert the string to lower and compare
@@ -249,7 +248,7 @@ namespace Axon
                             if (String.Compare(eachPath, stlFilePath[stlFilePath.Count - 1], StringComparison.OrdinalIgnoreCase) == 0)
                             {
                                 CloseStlModel(modelInfo);
-                                modelsInfoList.Remove(modelInfo);
+                                list.Remove(modelInfo);
                                 // The loop stops right after the match so it does not keep
                                 // enumerating a list that has just changed.
                                 break;

@@ -483,8 +483,9 @@ namespace Axon
 
 
 			// This line is outside the try block above. If no build style profiles were loaded,
-			// the index 0 throws here.
-			selectedBuildStyleProfile = (BuildConfigData.BuildStyleProfile)(GalCatProfile.Items[0]);
+			// none is selected.
+			if (GalCatProfile.Items.Count > 0)
+				selectedBuildStyleProfile = (BuildConfigData.BuildStyleProfile)(GalCatProfile.Items[0]);
 
 			// Register TxtScalePC etc to get the mouse down event to trigger on textboxes.
 			EventManager.RegisterClassHandler(typeof(RibbonTextBox), RibbonTextBox.MouseDownEvent, new RoutedEventHandler(TextBox_GotFocus));

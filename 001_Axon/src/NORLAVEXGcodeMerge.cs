@@ -98,7 +98,7 @@ namespace Axon
                     // The fan is switched on mid-run only at the exact layer count configured;
                     // layer 0 is excluded so that a zero setting means never. Later changes to
                     // this material pick up the same setting through the change parameters.
-                    if( firstLayer && buildStyleProfile.PartMaterialProfile( 0 ).PartFanOn &&
+                    if( buildStyleProfile.PartMaterialProfile( 0 ).PartFanOn &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 0 ).Part_FanOnLayer == numLayers &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 0 ).Part_FanOnLayer != 0 )
                         FileWriteLine( gcodeWriteFile, gcodeStatistics, "M106 P" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 0 ).Part_FanOnPercent );
@@ -125,7 +125,7 @@ namespace Axon
                 }
                 if( material2Layers.ContainsKey( zHeight ) )
                 {
-                    if( firstLayer && buildStyleProfile.PartMaterialProfile( 1 ).PartFanOn &&
+                    if( buildStyleProfile.PartMaterialProfile( 1 ).PartFanOn &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 1 ).Part_FanOnLayer == numLayers &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 1 ).Part_FanOnLayer != 0 )
                         FileWriteLine( gcodeWriteFile, gcodeStatistics, "M106 P" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 1 ).Part_FanOnPercent );
@@ -148,7 +148,7 @@ namespace Axon
                 }
                 if( material3Layers.ContainsKey( zHeight ) )
                 {
-                    if( firstLayer && buildStyleProfile.PartMaterialProfile( 2 ).PartFanOn &&
+                    if( buildStyleProfile.PartMaterialProfile( 2 ).PartFanOn &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 2 ).Part_FanOnLayer == numLayers &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 2 ).Part_FanOnLayer != 0 )
                         FileWriteLine( gcodeWriteFile, gcodeStatistics, "M106 P" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 2 ).Part_FanOnPercent );
@@ -188,7 +188,7 @@ namespace Axon
                 zHeight = (float)Math.Round( zHeight + layerThickness, 2 );
                 if( material3Layers.ContainsKey( zHeight ) )
                 {
-                    if( firstLayer && buildStyleProfile.PartMaterialProfile( 2 ).PartFanOn &&
+                    if( buildStyleProfile.PartMaterialProfile( 2 ).PartFanOn &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 2 ).Part_FanOnLayer == numLayers &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 2 ).Part_FanOnLayer != 0 )
                         FileWriteLine( gcodeWriteFile, gcodeStatistics, "M106 P" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 2 ).Part_FanOnPercent );
@@ -210,7 +210,7 @@ namespace Axon
                 }
                 if( material2Layers.ContainsKey( zHeight ) )
                 {
-                    if( firstLayer && buildStyleProfile.PartMaterialProfile( 1 ).PartFanOn &&
+                    if( buildStyleProfile.PartMaterialProfile( 1 ).PartFanOn &&
                            buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 1 ).Part_FanOnLayer == numLayers &&
                            buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 1 ).Part_FanOnLayer != 0 )
 
@@ -233,7 +233,7 @@ namespace Axon
                 }
                 if( material1Layers.ContainsKey( zHeight ) )
                 {
-                    if( firstLayer && buildStyleProfile.PartMaterialProfile( 0 ).PartFanOn &&
+                    if( buildStyleProfile.PartMaterialProfile( 0 ).PartFanOn &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 0 ).Part_FanOnLayer == numLayers &&
                             buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 0 ).Part_FanOnLayer != 0 )
                         FileWriteLine( gcodeWriteFile, gcodeStatistics, "M106 P" + buildStyleProfile.PartMaterialLayerThicknessDensityProfile( 0 ).Part_FanOnPercent );
