@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Axon;
 using BuildConfigData;
 using Xunit;
@@ -88,6 +89,16 @@ namespace AxonTests
             Assert.Equal(ProfileManager.ProfileNameValidationStatus.IllegalCharacter, ProfileManager.ValidateNewBuildStyleProfileName("a/b"));
             Assert.Equal(ProfileManager.ProfileNameValidationStatus.AlreadyExists, ProfileManager.ValidateNewBuildStyleProfileName("fINE"));
             Assert.Equal(ProfileManager.ProfileNameValidationStatus.Valid, ProfileManager.ValidateNewBuildStyleProfileName("Coarse"));
+        }
+
+        [Fact]
+        public void DefaultBuildStyleLeadsTheGalleryBesideOneNamedLikeIt()
+        {
+            ProfileManager.CreateNewBuildStyleProfile(ProfileManager.LoadBuildStyleProfile("Default"), "MyDefault");
+
+            List<string> names = ProfileManager.LoadBuildStyleProfiles().Select(profile => profile.Name).ToList();
+            Assert.Equal("Default", names[0]);
+            Assert.Contains("MyDefault", names);
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace Axon
             foreach (string buildStyleProfilePath in buildStyleProfilePaths)
             {
                 // If the default profile is present then load it first
-                if (buildStyleProfilePath.EndsWith(DefaultBuildStyleProfileName + ".axbs"))
+                if (Path.GetFileName(buildStyleProfilePath) == DefaultBuildStyleProfileName + ".axbs")
                 {
                     buildStyleProfiles.Add(BuildStyleProfile.Load(buildStyleProfilePath));
                     // Stop after the first match so the default is added only once.
@@ -44,7 +44,7 @@ namespace Axon
             foreach (string buildStyleProfilePath in buildStyleProfilePaths)
             {
                 // Only load non-default profiles
-                if (!buildStyleProfilePath.EndsWith(DefaultBuildStyleProfileName + ".axbs"))
+                if (Path.GetFileName(buildStyleProfilePath) != DefaultBuildStyleProfileName + ".axbs")
                 {
                     buildStyleProfiles.Add(BuildStyleProfile.Load(buildStyleProfilePath));
                 }
