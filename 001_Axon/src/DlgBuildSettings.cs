@@ -159,7 +159,9 @@ namespace Axon
         {
             RdoZ025.IsChecked = true;
             RdoDensityMedium.IsChecked = true;
+            RdoZ006.IsEnabled = false;
             RdoZ01.IsEnabled = false;
+            RdoZ0125.IsEnabled = false;
             RdoZ025.IsEnabled = false;
             RdoZ05.IsEnabled = false;
             RdoDensityHollow.IsEnabled = false;
@@ -176,7 +178,9 @@ namespace Axon
         /// </summary>
         private void ChkSpeedMode_Unchecked(object sender, RoutedEventArgs e)
         {
+            RdoZ006.IsEnabled = true;
             RdoZ01.IsEnabled = true;
+            RdoZ0125.IsEnabled = true;
             RdoZ025.IsEnabled = true;
             RdoZ05.IsEnabled = true;
             RdoDensityHollow.IsEnabled = true;
@@ -283,8 +287,10 @@ namespace Axon
 
                     // The mode is set before the radios so the lists are built for the right mode.
                     // Checking a radio still fires RdoDensity_Checked, which may recompute the
-                    // mode from the radios. For SPEED, the medium radio is checked first and the
-                    // speed checkbox second, so the checkbox handler sets SPEED last.
+                    // mode from the radios. Speed mode is left first, unlocking the radios; for
+                    // SPEED, the medium radio is checked first and the speed checkbox second, so
+                    // the checkbox handler sets SPEED last.
+                    this.chkSpeedMode.IsChecked = false;
                     selectedPartDensityMode = buildStyleProfile.PartDensityMode;
 
                     switch (buildStyleProfile.PartDensityMode)
@@ -433,7 +439,7 @@ namespace Axon
 
         /// <summary>
         /// Rebuilds the raft and support lists from MaterialProfiles. A "None" entry is loaded
-        /// first so it heads both lists. A material is offered only if it is loaded in one of the
+        /// first so it heads each list that offers it. A material is offered only if it is loaded in one of the
         /// three jets and has a thickness/density profile that matches exactly (float equality on
         /// thickness). The display types act as follows: 0 offers only None entries, 1 offers only
         /// real materials, and any other value offers both.
@@ -444,8 +450,15 @@ namespace Axon
             List<BuildConfigData.MaterialProfile> raftMaterialSettings = new List<BuildConfigData.MaterialProfile>(MaterialProfiles.Count);
             List<BuildConfigData.MaterialProfile> supportsMaterialSettings = new List<BuildConfigData.MaterialProfile>(MaterialProfiles.Count);
 
-            raftMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
-            supportsMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
+            if (this.allowedRaftDisplayType != 1)
+            {
+                raftMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
+            }
+
+            if (this.allowedSupportsDisplayType != 1)
+            {
+                supportsMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
+            }
 
             BuildConfigData.MaterialProfile noneMaterialProfile = null;
 
@@ -491,17 +504,6 @@ namespace Axon
                     noneMaterialProfile = material;
 
                     materialSettings.Add(material);
-
-                    // allowedRaftAndSupportsDisplaType == 2 means show materials in both drop downs
-                    if (this.allowedRaftDisplayType != 1)
-                    {
-                        raftMaterialSettings.Add(material);
-                    }
-
-                    if (this.allowedSupportsDisplayType != 1)
-                    {
-                        supportsMaterialSettings.Add(material);
-                    }
                 }
             }
             

@@ -713,7 +713,8 @@ namespace Axon
 
                     // A merged model under 6 units in every axis is taken as possibly in inches,
                     // and the user is asked. Answering No scales it by 25.4, so a 2 x 3 x 1 box
-                    // becomes 50.8 x 76.2 x 25.4 mm, and then centres it on the platform.
+                    // becomes 50.8 x 76.2 x 25.4 mm; either way it is then centred on the platform
+                    // and set down on Z = 0.
                     if (mi.extents[3] - mi.extents[0] < 6 && mi.extents[4] - mi.extents[1] < 6 && mi.extents[5] - mi.extents[2] < 6 && openGroupState == false)
                     {
                         string labelModelUnit = "Is this assembly model in mm?";
@@ -721,8 +722,8 @@ namespace Axon
                         if (modelOut == false)
                         {
                             ScaleSTLobject(mi, 25.4, 25.4, 25.4);
-                            ModelTranslate(mi, (mi.extents[3] - mi.extents[0]) / -2 - mi.extents[0] + platform_X_Offset, (mi.extents[4] - mi.extents[1]) / -2 - mi.extents[1], 0);
                         }
+                        ModelTranslate(mi, (mi.extents[3] - mi.extents[0]) / -2 - mi.extents[0] + platform_X_Offset, (mi.extents[4] - mi.extents[1]) / -2 - mi.extents[1], -mi.extents[2]);
                     }
                     else
                     {                   

@@ -71,13 +71,15 @@ namespace Axon
                         File.Copy(exportedBfbFilePath, fileDlg.FileName, true);
                     }
                     
-                    // The unsaved-build warning is cleared even when no file was copied. Copy
-                    // errors are swallowed, and in that case the flag stays set.
+                    // The unsaved-build warning is cleared even when no file was copied. A copy
+                    // error is reported, and in that case the flag stays set.
                     warnSaveBuildFile = false;
                 }
-                catch
+                catch (Exception exception)
                 {
-                    // Fail quietly
+                    var message = "Error saving build file";
+                    new DlgMessage(this, message, false).ShowDialog();
+                    DiagsLog.WriteLine(message, exception);
                 }
             }
         }

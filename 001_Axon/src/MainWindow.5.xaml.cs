@@ -474,7 +474,7 @@ namespace Axon
                 SetPartMinZ();
                 // Assumes that only build is from save process and no extruder is set to zero.
                 NORLAVEXMultiMaterialBuild multiMaterialBuild = new NORLAVEXMultiMaterialBuild();
-                multiMaterialBuild.MultiMaterialBuild(printerConfig, selectedBuildStyleProfile, shellFilePaths, extruderMinZ, MultiMaterialBuildProgressEventHandler, MultiMaterialBuildCompleted);
+                multiMaterialBuild.MultiMaterialBuild(printerConfig, selectedBuildStyleProfile, shellFilePaths, extruderMinZ, MultiMaterialBuildProgressEventHandler, MultiMaterialBuildCompletedEventHandler);
 
                 // Don't show the progress bar for automated builds
                 if (this.automatedBuildFilePath == null)
@@ -762,7 +762,7 @@ namespace Axon
                 // Downloaded firmware will have same name as app version
                 WebClient firmware = new WebClient();
                 var firmwareFileName = "cubex_v" + FirmwareVersion + ".hex";
-                var uri = "http://firmware.example/public/cube/" + firmwareFileName;
+                var uri = "https://firmware.example/public/cube/" + firmwareFileName;
                 string appDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\CubeX\\" + firmwareFileName;
                  
                 try 

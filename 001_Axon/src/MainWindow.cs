@@ -781,9 +781,9 @@ namespace Axon
 
         private void OpenGcodeFile(string filePath)
         {
-            // A still-unsaved print file may stay open here if the user declines, yet a new
-            // gcodeLayers list is created anyway.
-            CloseGcodeModel();
+            // A still-unsaved print file stays open, and nothing is opened, if the user declines.
+            if (CloseGcodeModel())
+                return;
 
             // Size of Z layer
             SldZlayerHeight.Value = 0;
