@@ -157,12 +157,16 @@ namespace Axon
             else
             {
              
-                isMoveModel = false;
                 // Leaving move mode restores the saved camera, and the light gets the same
-                // transform so it stays in step with the camera.
-                camera.Position = dragOriginalCameraPosition;
-                camera.Transform = dragOriginalCameraTransform;
-                myPointLight.Transform = dragOriginalCameraTransform;
+                // transform so it stays in step with the camera. With no model loaded move mode
+                // was never entered and no backup taken, so the current view is kept.
+                if (isMoveModel)
+                {
+                    camera.Position = dragOriginalCameraPosition;
+                    camera.Transform = dragOriginalCameraTransform;
+                    myPointLight.Transform = dragOriginalCameraTransform;
+                }
+                isMoveModel = false;
 
             }
             // Runs after both branches, so the ribbon lock always follows the toggle's checked
