@@ -64,8 +64,13 @@ namespace Axon
         {
             TDVerifyResult tdVerifyResult = TDVerifyResult.Undefined;
             // A native return of 1 counts as good without reading the report; any other value
-            // falls back to the report file.
-            if (verifyStatus == 1)
+            // falls back to the report file. When the native call itself failed the result stays
+            // Undefined, as a report left from an earlier check is not this one's verdict.
+            if (e.Error != null)
+            {
+                tdVerifyResult = TDVerifyResult.Undefined;
+            }
+            else if (verifyStatus == 1)
             {
                 tdVerifyResult = TDVerifyResult.Good;
             }
