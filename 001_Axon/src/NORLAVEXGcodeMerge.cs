@@ -796,12 +796,12 @@ namespace Axon
             // The command number is formed by appending the extruder number to 55, so extruder 2
             // gives M552. The speed is written as RPM times ten as a float, so 2.5 RPM becomes
             // S25.
-            FileWriteLine( gcodeWriteFile, gcodeStatistics, "M55" + extruderNum + " P" + (int)( primeRevs * StepsPerExtruderRev ) + " S" + primeRPM * 10 );
+            FileWriteLine( gcodeWriteFile, gcodeStatistics, "M55" + extruderNum + " P" + (int)( primeRevs * StepsPerExtruderRev ) + " S" + ( primeRPM * 10 ).ToString( cultureInfo ) );
         }
 
         void WriteReverseExturder( GcodeFile gcodeWriteFile, GcodeStatistics gcodeStatistics, int extruderNum, float reverseRevs, float reverseRPM )
         {
-            FileWriteLine( gcodeWriteFile, gcodeStatistics, "M56" + extruderNum + " P" + (int)( reverseRevs * StepsPerExtruderRev ) + " S" + reverseRPM * 10 );
+            FileWriteLine( gcodeWriteFile, gcodeStatistics, "M56" + extruderNum + " P" + (int)( reverseRevs * StepsPerExtruderRev ) + " S" + ( reverseRPM * 10 ).ToString( cultureInfo ) );
         }
 
 
