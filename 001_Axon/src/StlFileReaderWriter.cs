@@ -209,12 +209,12 @@ namespace Axon
                     
                     // Header
                     byte[] abc = new byte[80];
-                    stream.Read(abc, 0, 80);
+                    stream.ReadExactly(abc, 0, 80);
                     // Number of triangles
                     uint triangles;
-                    // Stream.Read may return fewer bytes than asked and its count is ignored here,
-                    // so a short stream reuses stale bytes in temp instead of failing.
-                    stream.Read(temp, 0, 4);
+                    // ReadExactly throws at the end of a short stream, so a truncated model or a
+                    // corrupt triangle count fails instead of reusing stale bytes in temp.
+                    stream.ReadExactly(temp, 0, 4);
                     
                     // Read as signed then cast, so counts above int.MaxValue wrap to the same
                     // unsigned value.
@@ -223,28 +223,28 @@ namespace Axon
                     for (iTriangle = 0; iTriangle < triangles; iTriangle++)
                     {
                         // Normal vector  
-                        stream.Read(temp, 0, 4);
+                        stream.ReadExactly(temp, 0, 4);
                         N[0] = BitConverter.ToSingle(temp, 0);
-                        stream.Read(temp, 0, 4);
+                        stream.ReadExactly(temp, 0, 4);
                         N[1] = BitConverter.ToSingle(temp, 0);
-                        stream.Read(temp, 0, 4);
+                        stream.ReadExactly(temp, 0, 4);
                         N[2] = BitConverter.ToSingle(temp, 0);
 
                         for (int i = 0; i < 3; i++)
                         {
                             // Vertex
-                            stream.Read(temp, 0, 4);
+                            stream.ReadExactly(temp, 0, 4);
                             vertexs[0] = BitConverter.ToSingle(temp, 0)*scale;//added scale for viewport scaling
-                            stream.Read(temp, 0, 4);
+                            stream.ReadExactly(temp, 0, 4);
                             vertexs[1] = BitConverter.ToSingle(temp, 0)*scale;
-                            stream.Read(temp, 0, 4);
+                            stream.ReadExactly(temp, 0, 4);
                             vertexs[2] = BitConverter.ToSingle(temp, 0)*scale;
 
                             addVertexPointsDelegate(vertexs[0], vertexs[1], vertexs[2], (byte)((100 * stream.Position) / stream.Length));
                         }
 
                         // Attribute length. (can be ignored)
-                        stream.Read(temp, 0, 2);
+                        stream.ReadExactly(temp, 0, 2);
                         short attributeByteCount = BitConverter.ToInt16(temp, 0);
                     }
 
