@@ -104,14 +104,17 @@ namespace Axon
 
         #region Constructors
 
+        // This registers a class handler for every TextBox in the application, not only those in
+        // this dialog. A mouse press on any TextBox therefore reaches TextBox_GotFocus, despite the
+        // handler's name. It is registered once, with static handlers, so no dialog is kept alive.
+        static DlgBuildSettings()
+        {
+            EventManager.RegisterClassHandler(typeof(TextBox), MouseDownEvent, new RoutedEventHandler(TextBox_GotFocus));
+        }
+
         internal DlgBuildSettings(BuildConfigData.PrinterConfig printerConfig, byte numberMaterials, ShellsWithinExtruderBounds shellsWithinExtruderBounds)
         {
             this.InitializeComponent();
-
-            // This registers a class handler for every TextBox in the application, not only those
-            // in this dialog. A mouse press on any TextBox therefore reaches TextBox_GotFocus,
-            // despite the handler's name.
-            EventManager.RegisterClassHandler(typeof(TextBox), MouseDownEvent, new RoutedEventHandler(TextBox_GotFocus));
 
             this.PrinterConfig = printerConfig;
             this.numberMaterials = numberMaterials;
@@ -137,14 +140,14 @@ namespace Axon
         /// dispatcher so it runs after the mouse-down has placed the caret; otherwise the click
         /// would immediately clear the selection.
         /// </summary>
-        private void TextBox_GotFocus(Object sender, RoutedEventArgs e)
+        private static void TextBox_GotFocus(Object sender, RoutedEventArgs e)
         {
             if (!((TextBox)sender).IsFocused)
-                Dispatcher.BeginInvoke(new Action<object>(SelectAll), sender);
+                ((TextBox)sender).Dispatcher.BeginInvoke(new Action<object>(SelectAll), sender);
         }
 
         // Select the text in a TextBox.
-        private void SelectAll(Object sender)
+        private static void SelectAll(Object sender)
         {
             (sender as TextBox).SelectAll();
         }
@@ -722,7 +725,7 @@ namespace Axon
             bool success = true;
             try
             {
-                float value = float.Parse(textBox.Text);
+                int value = int.Parse(textBox.Text);
                 if (value >= minVal && value <= maxVal) success = false;
             }
             catch { }
