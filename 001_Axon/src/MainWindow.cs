@@ -652,15 +652,15 @@ namespace Axon
                     // Calculate the object size, using the translated points.
                     if (translatedMesh.Positions[i].Z < translatedMeshLimits.MinZ)
                         translatedMeshLimits.MinZ = translatedMesh.Positions[i].Z;
-                    else if (translatedMesh.Positions[i].Z > translatedMeshLimits.MaxZ) translatedMeshLimits.MaxZ = translatedMesh.Positions[i].Z;
+                    if (translatedMesh.Positions[i].Z > translatedMeshLimits.MaxZ) translatedMeshLimits.MaxZ = translatedMesh.Positions[i].Z;
 
                     if (translatedMesh.Positions[i].X < translatedMeshLimits.MinX)
                         translatedMeshLimits.MinX = translatedMesh.Positions[i].X;
-                    else if (translatedMesh.Positions[i].X > translatedMeshLimits.MaxX) translatedMeshLimits.MaxX = translatedMesh.Positions[i].X;
+                    if (translatedMesh.Positions[i].X > translatedMeshLimits.MaxX) translatedMeshLimits.MaxX = translatedMesh.Positions[i].X;
 
                     if (translatedMesh.Positions[i].Y < translatedMeshLimits.MinY)
                         translatedMeshLimits.MinY = translatedMesh.Positions[i].Y;
-                    else if (translatedMesh.Positions[i].Y > translatedMeshLimits.MaxY) translatedMeshLimits.MaxY = translatedMesh.Positions[i].Y;
+                    if (translatedMesh.Positions[i].Y > translatedMeshLimits.MaxY) translatedMeshLimits.MaxY = translatedMesh.Positions[i].Y;
                 }
                 LblSizeX.Content = "" + (translatedMeshLimits.MaxX - translatedMeshLimits.MinX).ToString("F2") + "mm";
                 LblSizeY.Content = "" + (translatedMeshLimits.MaxY - translatedMeshLimits.MinY).ToString("F2") + "mm";
