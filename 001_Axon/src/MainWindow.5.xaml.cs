@@ -209,8 +209,8 @@ namespace Axon
             DlgFirmwareUpdate dlgFirmware = new DlgFirmwareUpdate();
 
             dlgFirmware.Owner = this;
-            dlgFirmware.ShowDialog();
             dlgFirmware.ShowInTaskbar = false;
+            dlgFirmware.ShowDialog();
         }
 
         /// <summary>
@@ -389,8 +389,6 @@ namespace Axon
         /// </summary>
         private void CreateShellFiles()
         {
-            ResetMinZ();
-
             for (int extruder = 0; extruder < NumExtruders(); extruder++)
             {
                 extruderTranslatedPoints.Clear();
@@ -461,6 +459,7 @@ namespace Axon
         {
             try
             {                
+                ResetMinZ();
                 // Save combined STL to have an overall view of build
                 CreateCombinedFile(true, "");
                 // Save one STL per extruder
@@ -626,8 +625,9 @@ namespace Axon
                             }
                             System.IO.File.Move(exportFileName, this.automatedBuildFilePath);
                         }
-                        catch
+                        catch (Exception exception)
                         {
+                            DiagsLog.WriteLine("Unattended build file save error", exception);
                         }
                     }
 
@@ -698,8 +698,9 @@ namespace Axon
                         }
                         System.IO.File.Move(mergedFilePath, this.automatedBuildFilePath);
                     }
-                    catch
+                    catch (Exception exception)
                     {
+                        DiagsLog.WriteLine("Unattended build file save error", exception);
                     }
                 }
 
@@ -760,7 +761,7 @@ namespace Axon
             try
             {
                 // Downloaded firmware will have same name as app version
-                WebClient firmware = new WebClient();
+                using WebClient firmware = new WebClient();
                 var firmwareFileName = "cubex_v" + FirmwareVersion + ".hex";
                 var uri = "http://firmware.example/public/cube/" + firmwareFileName;
                 string appDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\CubeX\\" + firmwareFileName;
@@ -819,7 +820,10 @@ namespace Axon
             catch (Exception excp)
             {
                 dlgFirmwareProgress.Close();
-                string message = excp.Message;
+                string message = "Firmware updated error:\r" + excp.Message;
+                var dlgMessage = new DlgMessage(this, message, false);
+                dlgMessage.ShowDialog();
+                DiagsLog.WriteLine(message, excp);
             }
         }
         private BitmapImage SetExtruderBackGround(PrinterConfig.Extruder Extruder)
