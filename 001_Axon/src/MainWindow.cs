@@ -281,6 +281,10 @@ namespace Axon
                     }
                     break;
                 case TDVerify.TDVerifyResult.Undefined:
+                    if (openGroupState)
+                    {
+                        _autoLoadResetEvent.Set();
+                    }
                     break;
             }
 
