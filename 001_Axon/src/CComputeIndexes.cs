@@ -248,8 +248,11 @@ namespace Axon
             for (int i = 0; i < 3; i++)
             {
                // Widens each side by one cell, e.g. a 0..100 range becomes -1..101 with cells of
-               // 1.02, keeping edge points inside the array.
+               // 1.02, keeping edge points inside the array. A flat axis (a plate, a single facet)
+               // is widened by 1 each side, so its cells have a size and hold the rounded points.
                double d = (m_Pt1[i] - m_Pt0[i]) / GridSize;
+               if (d == 0.0)
+                  d = 1.0;
                m_Pt0[i] -= d;
                m_Pt1[i] += d;
                m_Delta[i] = (m_Pt1[i] - m_Pt0[i]) / GridSize;
@@ -261,8 +264,7 @@ namespace Axon
         }
         public int Get(ref CPoint3D pt, out int ix, out int iy, out int iz)
         {
-            // A point outside the box gives an index outside 0..99 and the array access throws; a
-            // flat axis gives a zero delta.
+            // A point outside the box gives an index outside 0..99 and the array access throws.
             ix = (int)((pt[0] - m_Pt0[0]) / m_Delta[0]);
             iy = (int)((pt[1] - m_Pt0[1]) / m_Delta[1]);
             iz = (int)((pt[2] - m_Pt0[2]) / m_Delta[2]);
