@@ -163,6 +163,11 @@ namespace Axon
             double line4X;
             double line4Y;
 
+            // A segment without length (a Z-only, retract or prime move) has no direction and
+            // draws nothing.
+            if ((x2 == x1) && (y2 == y1))
+                return;
+
             //add triangle indices for "front" and "back" faces
             extruderAngle = Math.Atan((y2 - y1) / (x2 - x1));
             // The offsets below are perpendicular to the segment, LineWidth on each side. Example:
