@@ -59,13 +59,14 @@ namespace Axon
         }
 
         /// <summary>
-        /// Synchronous path: loadThreadBgWorker is not created here, but a previous async load
-        /// leaves it set, so progress may still be reported through it.
+        /// Synchronous path: the worker of a previous async load is dropped, so no progress is
+        /// reported through it.
         /// </summary>
         internal void LoadStlFile(
             string filePath,
             LoadStlFileCompletedEventHandler loadStlFileCompletedEventHandler)
         {
+            this.loadThreadBgWorker = null;
             LoadStlFile(filePath);
             LoadStlFileCompleted(loadStlFileCompletedEventHandler);
         }
