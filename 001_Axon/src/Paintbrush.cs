@@ -168,6 +168,10 @@ namespace Axon
                 case PAINTBRSTATE.Init:
                 {
                     m_State = PAINTBRSTATE.Init;
+                    // With no model selected yet, Init stays armed, as after a Draw request from
+                    // Idle, until a click on the part runs Init through the hit test.
+                    if (m_SelectedModel == null)
+                        break;
                     NewShell(myViewport);
                     // Moves to the enum member that follows Init. The hit-test code relies on this
                     // to tell "waiting for first click" apart from painting.
