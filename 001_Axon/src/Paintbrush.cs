@@ -355,6 +355,8 @@ namespace Axon
            if ((m_SelectedModel == null) || (m_SelectedModel != SelectedShell))
            {
               InitSelectedShell(SelectedShell, myViewport);
+              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
+              InitShell();
 
               RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
               if (result2 != null)
