@@ -66,9 +66,9 @@ namespace Axon
         private ArrayList m_ShellList = new ArrayList();
 
         /// <summary>
-        /// Set once the native triangle list has been built for the selected model. NewShell
-        /// rebuilds it only while this flag is false, and ExtractShellBorder clears it so the next
-        /// shell rebuilds from the cut mesh.
+        /// Set once the native triangle list has been built for the selected model. NewShell and
+        /// Init on the same model rebuild it only while this flag is false, and ExtractShellBorder
+        /// clears it so the next shell rebuilds from the cut mesh.
         /// </summary>
         private bool m_CTL_SegmTriArrayCreated = false;
 
@@ -347,8 +347,8 @@ namespace Axon
 
         /// <summary>
         /// Handles the first click on the part. A different model rebuilds everything. The same
-        /// model only resets the native shell and the painted triangles. Both paths show the brush
-        /// dot at the hit and advance the state.
+        /// model resets the native shell and the painted triangles and gets fresh selection and
+        /// brush-dot visuals. Both paths show the brush dot at the hit and advance the state.
         /// </summary>
         private void Init(HitTestResult result, ModelVisual3D SelectedShell, Viewport3D myViewport)
         {
@@ -364,9 +364,16 @@ namespace Axon
            }
            else
            {
+              // After a cut the model has new positions and the selection holds the finished
+              // shell's own, so fresh visuals are built on the model's, leaving the shell shown.
+              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
               InitShell();
               ClearTriangles();
               Reset(myViewport);
+              // The cut mesh is sent to the native side again, as NewShell does, so triangle
+              // numbers match.
+              if (m_CTL_SegmTriArrayCreated == false)
+                 CreateSegmTriangleArray(SelectedShell);
 
               RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
               if (result2 != null)
@@ -818,9 +825,9 @@ namespace Axon
             Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).Positions;
 
 
-            // One slot per position is three times the triangle count, so every triangle fits even
-            // if the brush covers the whole mesh.
-            BrushDotTri = new int[ModelVtx_Copy.Count];
+            // One slot per native triangle, so every triangle fits even if the brush covers the
+            // whole mesh.
+            BrushDotTri = new int[GetCTL_NoOfTriangles()];
             int TriangleIndx = SelectedTri_Vtx1 / 3;
             GetBrushDotTri(BrushDotTri,ref NoOfBrushDotTriAdded, TriangleIndx);
 
@@ -864,8 +871,8 @@ namespace Axon
             Int32Collection TriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
             Point3DCollection Vtx         = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions;
 
-            // Sized like the dot buffer: one slot per position always covers every triangle.
-            AddedBrushTri = new int[Vtx.Count];
+            // Sized like the dot buffer: one slot per native triangle always covers every triangle.
+            AddedBrushTri = new int[GetCTL_NoOfTriangles()];
             int TriangleIndx = SelectedTri_Vtx1 / 3;
             AddBrushRegion(AddedBrushTri,ref NoOfBrushTriAdded, TriangleIndx);
 
@@ -903,7 +910,7 @@ namespace Axon
             Int32Collection ModelTriIndices_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
             Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions;
 
-            ErasedBrushTri = new int[ModelVtx_Copy.Count];
+            ErasedBrushTri = new int[GetCTL_NoOfTriangles()];
             int TriangleIndx = SelectedTri_Vtx1 / 3;
             EraseBrushRegion(ErasedBrushTri,ref NoOfBrushTriErased, TriangleIndx);
 
