@@ -233,6 +233,25 @@ namespace AxonTests
         }
 
         /// <summary>
+        /// A folder where the work file or the build file goes: the file cannot be written.
+        /// </summary>
+        [Theory]
+        [InlineData("part_build.stl")]
+        [InlineData("part.cube")]
+        public void FileThatCannotBeWrittenExitsOne(string blocked)
+        {
+            string stl = WriteStl("part.stl", 10.0f, false);
+            Directory.CreateDirectory(Path.Combine(folder, blocked));
+
+            string log = RunMainLogged(out int exitCode, stl);
+
+            Assert.Equal(1, exitCode);
+            Assert.DoesNotContain("Process completed successfully", log);
+            // No slicing without the work file
+            Assert.Equal(blocked == "part.cube", log.Contains("Preparing:"));
+        }
+
+        /// <summary>
         /// Two models of widths 10 and width: the first layer has one contour of each, apart.
         /// </summary>
         static void AssertTwoModelsPlacedApart(string buildFile, float width)
@@ -258,6 +277,21 @@ namespace AxonTests
             Assert.Equal(0, RunMain(job));
 
             AssertTwoModelsPlacedApart(Path.Combine(folder, "a.cube"), 12.7f);
+        }
+
+        [Fact]
+        public void XmlJobWhoseFirstModelFailsToSliceExitsOne()
+        {
+            string a = WriteStl("a.stl", 10.0f, false);
+            string b = WriteStl("b.stl", 10.0f, false);
+            // The slicer takes no layer thickness of 0.
+            string job = Path.Combine(folder, "job.xml");
+            File.WriteAllText(job, "<?xml version=\"1.0\"?>\n<job>\n" +
+                "<Model>\n<name>" + a + "</name>\n<layer_thickness>0</layer_thickness>\n</Model>\n" +
+                "<Model>\n<name>" + b + "</name>\n<layer_thickness>0.25</layer_thickness>\n</Model>\n</job>\n");
+
+            Assert.Equal(1, RunMain(job));
+            Assert.False(File.Exists(Path.Combine(folder, "a.cube")));
         }
 
         /// <summary>

@@ -1007,15 +1007,15 @@ namespace cubifyit
                     }
                     // The slicer runs asynchronously. The code waits 2 s, then polls until the
                     // first layer is reported, because the total layer count is read only after
-                    // that.
+                    // that; a failure the slicer reports, or an abort, ends the wait too.
                     zsliceAPI( argument);
                     Thread.Sleep(2000);
-                    while( getCurrentLayerAPI() < 1) Thread.Sleep(1000);
+                    while( getCurrentLayerAPI() < 1 && getSliceStatusAPI() <= 0 && !abortPrint) Thread.Sleep(1000);
                     int totalLayers = getTotalLayersAPI();
                     float percent = 0.0F;
                     // Polling stops one layer short of the total, and waitForSliceToComplete waits
                     // for the rest. Progress example: layer 50 of 200 gives 25.
-                    while( getCurrentLayerAPI() < (totalLayers - 1) && !abortPrint) {
+                    while( getCurrentLayerAPI() < (totalLayers - 1) && getSliceStatusAPI() <= 0 && !abortPrint) {
                         percent = ((float)getCurrentLayerAPI()/(float)totalLayers)*100;
                         if( OnProgressUpdate != null)
                         {
@@ -1030,10 +1030,10 @@ namespace cubifyit
                     }
 
                     waitForSliceToComplete( 0);
-                    // The slicer status replaces ret. A nonzero value skips AddSliceModel for this
-                    // model, and the loop goes on to the next model.
+                    // The slicer status replaces ret. A nonzero value ends the loop, and no output
+                    // file is written.
                     ret = getSliceStatusAPI();
-                    if( abortPrint) break;
+                    if( abortPrint || ret != 0) break;
                     if (ret == 0) {
                         if (buildStyleProfile == null)
                         {
@@ -1147,6 +1147,7 @@ namespace cubifyit
                     createStatus = buildApp.CreateCubeFile3( CubeFileName, m_Config.BuildExtentX, m_Config.BuildExtentY,
                         (int)modelInfo.ModelUnits, licensKeyEnable, printerConfig, buildStyleProfile, partIndex);
                 }
+                ret = createStatus;
 
                 if (createStatus == 0)
                 {
@@ -1154,7 +1155,7 @@ namespace cubifyit
                 }
 
                 //If we were not told to abort the build, and it wasn't aborted while preparing and constructing the model then set the progress to 100
-                if (!abortPrint && OnProgressUpdate != null)
+                if (!abortPrint && ret == 0 && OnProgressUpdate != null)
                 {
                     // "Build complete" is reported with a percent of 0. Listeners should key off
                     // the phase text, not the number.
@@ -2130,7 +2131,12 @@ namespace cubifyit
                 if( ModelList.Count > 0) {
                     foreach (Model model in ModelList) {
                         if (model.ModelType == MODEL_TYPE.STL) {
-                            WriteSTL(model);
+                            string temp8 = WriteSTL(model);
+                            if (temp8 != "OK") {
+                                errorMessage = temp8;
+                                LogMessage("Error: " + errorMessage, LogFilePath);
+                                return 1;
+                            }
                         }
                     }
                     Model firstModel = (Model)ModelList[0];
