@@ -336,6 +336,43 @@ namespace AxonTests
             Assert.Contains("^DRM:K1", File.ReadAllLines(cube));
         }
 
+        /// <summary>
+        /// Builds a creation file of one cube 10 mm wide with the tags given; gives back the
+        /// width built.
+        /// </summary>
+        float CreationCubeWidth(string defaultUnits, string modelTags)
+        {
+            string xml = "<?xml version=\"1.0\"?>\n<creation>\n<default_units>" + defaultUnits + "</default_units>\n" +
+                "<Model>\n<name>a.stl</name>\n<units>MM</units>\n" + modelTags + "</Model>\n</creation>\n";
+            string creation = WriteCreation(Encoding.UTF8.GetByteCount(xml), xml, BinaryStl(Cube(10.0f)));
+
+            Assert.Equal(0, RunMain(creation));
+
+            return Width(Contours(Path.Combine(folder, "a.cube"))[0], 0);
+        }
+
+        [Fact]
+        public void CreationFileModelInThePlatformUnitsKeepsItsSize()
+        {
+            // The file's default units are inches, the model's are the platform's (MM).
+            Assert.Equal(10.0f, CreationCubeWidth("Inch", ""), 2);
+        }
+
+        [Fact]
+        public void CreationFileReadsItsDecimalPointsWhateverTheLocale()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(5.0f, CreationCubeWidth("MM", "<scale>0.5</scale>\n"), 2);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public void CreationFileWhoseHeaderRunsPastTheEndExitsOne()
         {

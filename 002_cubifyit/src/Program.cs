@@ -1578,6 +1578,9 @@ namespace cubifyit
                 float fileRotateZ = 0.0F;
                 Units ModelUnitFromFile = Units.MM;
                 int fileNumberOfSkins = 2;
+                // en-GB is used so that decimal values in the creation file always parse with '.'
+                // as the separator, whatever the machine's locale.
+                CultureInfo ModelCulture = new CultureInfo("en-GB", false);
 
                 using (XmlReader xmlReader = XmlReader.Create(xmlMemStream)) {
                 while (xmlReader.Read()) {
@@ -1624,10 +1627,7 @@ namespace cubifyit
                     if (xmlReader.IsStartElement() || xmlReader.MoveToContent() == XmlNodeType.Element) {
                         if (xmlReader.Name == "default_support_angle") {
                             val = xmlReader.ReadString();
-                            // Unlike readXmlFile, the numeric tags in a creation file are parsed
-                            // with the current culture, so the decimal separator follows the
-                            // machine's locale.
-                            m_Config.SupportAngleDeg = (int)Convert.ToSingle( val);
+                            m_Config.SupportAngleDeg = (int)Convert.ToSingle( val, ModelCulture);
                         }
                     }
 
@@ -1689,7 +1689,7 @@ namespace cubifyit
                         if (xmlReader.Name == "layer_thickness") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileDefaultCUBE_LAYER_THICKNESS = Convert.ToSingle( val);
+                                fileDefaultCUBE_LAYER_THICKNESS = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1705,7 +1705,7 @@ namespace cubifyit
                         if (xmlReader.Name == "support_angle") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileSupportAngle = Convert.ToSingle( val);
+                                fileSupportAngle = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1737,7 +1737,7 @@ namespace cubifyit
                         if (xmlReader.Name == "compensation") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileLineCompensation = Convert.ToSingle( val);
+                                fileLineCompensation = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1745,7 +1745,7 @@ namespace cubifyit
                         if (xmlReader.Name == "boundaries") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileCUBE_BOUNDARY= Convert.ToInt32(val);
+                                fileCUBE_BOUNDARY= Convert.ToInt32(val, ModelCulture);
                             }
                         }
                     }
@@ -1753,7 +1753,7 @@ namespace cubifyit
                         if (xmlReader.Name == "numberOfSkins") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileNumberOfSkins = Convert.ToInt32(val);
+                                fileNumberOfSkins = Convert.ToInt32(val, ModelCulture);
                             }
                         }
                     }
@@ -1762,7 +1762,7 @@ namespace cubifyit
                         if (xmlReader.Name == "offset") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileCUBE_BOUNDARY_OFFSET= Convert.ToSingle( val);
+                                fileCUBE_BOUNDARY_OFFSET= Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1778,7 +1778,7 @@ namespace cubifyit
                         if (xmlReader.Name == "hatch_retraction") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileHatchRetraction = Convert.ToSingle( val);
+                                fileHatchRetraction = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1786,7 +1786,7 @@ namespace cubifyit
                         if (xmlReader.Name == "fill_retraction") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileFillRetraction = Convert.ToSingle( val);
+                                fileFillRetraction = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1794,7 +1794,7 @@ namespace cubifyit
                         if (xmlReader.Name == "fill_down_spacing") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileFillDownSpacing = Convert.ToSingle( val);
+                                fileFillDownSpacing = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1802,7 +1802,7 @@ namespace cubifyit
                         if (xmlReader.Name == "fill_down_angle") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileFillDownAngle = Convert.ToSingle( val);
+                                fileFillDownAngle = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1811,7 +1811,7 @@ namespace cubifyit
                         if (xmlReader.Name == "fill_spacing") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileFillSpacing = Convert.ToSingle( val);
+                                fileFillSpacing = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1819,7 +1819,7 @@ namespace cubifyit
                         if (xmlReader.Name == "fill_minimum") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileFillMinimum = Convert.ToSingle( val);
+                                fileFillMinimum = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1827,7 +1827,7 @@ namespace cubifyit
                         if (xmlReader.Name == "scale") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileScale = Convert.ToSingle( val);
+                                fileScale = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1835,7 +1835,7 @@ namespace cubifyit
                         if (xmlReader.Name == "translateX") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileTranslateX = Convert.ToSingle( val);
+                                fileTranslateX = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1843,7 +1843,7 @@ namespace cubifyit
                         if (xmlReader.Name == "translateY") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileTranslateY = Convert.ToSingle( val);
+                                fileTranslateY = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1851,7 +1851,7 @@ namespace cubifyit
                         if (xmlReader.Name == "rotateX") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileRotateX = Convert.ToSingle( val);
+                                fileRotateX = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1859,7 +1859,7 @@ namespace cubifyit
                         if (xmlReader.Name == "rotateY") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileRotateY = Convert.ToSingle( val);
+                                fileRotateY = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1867,7 +1867,7 @@ namespace cubifyit
                         if (xmlReader.Name == "rotateZ") {
                             if (insideModel) {
                                 val = xmlReader.ReadString();
-                                fileRotateZ = Convert.ToSingle( val);
+                                fileRotateZ = Convert.ToSingle( val, ModelCulture);
                             }
                         }
                     }
@@ -1875,6 +1875,7 @@ namespace cubifyit
                     // Models whose work file name matches one already loaded are skipped with a
                     // log line.
                     if (xmlReader.NodeType == XmlNodeType.EndElement && xmlReader.Name == "Model") {
+                        insideModel = false;
                         //Check for duplicate model name
                         bool duplicateModel = false;
                         foreach( Model m in ModelList) {
@@ -1887,8 +1888,6 @@ namespace cubifyit
                                 val = Path.GetFileNameWithoutExtension(fileStlname);
                                 LogMessage( val + "\r is already loaded", LogFilePath);
                         }else {
-                            insideModel = false;
- 
                             float[] ModelColor = {m_Config.ModelColor.red/255F, m_Config.ModelColor.green/255F, m_Config.ModelColor.blue/255F};
                             // Model ids are numbered from 1, continuing from the count of models
                             // already loaded.
@@ -1992,10 +1991,9 @@ namespace cubifyit
                         }else {
                             ModelList.Add(model);
                         }
-                        // This checks the file's default units, not the model's own units, against
-                        // the platform. The model is then labelled with the platform units so it
-                        // is not converted again.
-                        if (ModelUnitFromFile != m_Config.DefaultUnits) {
+                        // This checks the model's own units against the platform. The model is
+                        // then labelled with the platform units so it is not converted again.
+                        if (model.ModelUnits != m_Config.DefaultUnits) {
                             if (model.ModelUnits == Units.MM) {
                                 model.unitScale = 1.0F/model.IN_MM;
                                 model.XYZScaleParts(1.0F/model.IN_MM, 1.0F/model.IN_MM, 1.0F/model.IN_MM);
