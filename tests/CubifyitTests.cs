@@ -233,6 +233,25 @@ namespace AxonTests
         }
 
         /// <summary>
+        /// A folder where the work file or the build file goes: the file cannot be written.
+        /// </summary>
+        [Theory]
+        [InlineData("part_build.stl")]
+        [InlineData("part.cube")]
+        public void FileThatCannotBeWrittenExitsOne(string blocked)
+        {
+            string stl = WriteStl("part.stl", 10.0f, false);
+            Directory.CreateDirectory(Path.Combine(folder, blocked));
+
+            string log = RunMainLogged(out int exitCode, stl);
+
+            Assert.Equal(1, exitCode);
+            Assert.DoesNotContain("Process completed successfully", log);
+            // No slicing without the work file
+            Assert.Equal(blocked == "part.cube", log.Contains("Preparing:"));
+        }
+
+        /// <summary>
         /// Two models of widths 10 and width: the first layer has one contour of each, apart.
         /// </summary>
         static void AssertTwoModelsPlacedApart(string buildFile, float width)
@@ -258,6 +277,21 @@ namespace AxonTests
             Assert.Equal(0, RunMain(job));
 
             AssertTwoModelsPlacedApart(Path.Combine(folder, "a.cube"), 12.7f);
+        }
+
+        [Fact]
+        public void XmlJobWhoseFirstModelFailsToSliceExitsOne()
+        {
+            string a = WriteStl("a.stl", 10.0f, false);
+            string b = WriteStl("b.stl", 10.0f, false);
+            // The slicer takes no layer thickness of 0.
+            string job = Path.Combine(folder, "job.xml");
+            File.WriteAllText(job, "<?xml version=\"1.0\"?>\n<job>\n" +
+                "<Model>\n<name>" + a + "</name>\n<layer_thickness>0</layer_thickness>\n</Model>\n" +
+                "<Model>\n<name>" + b + "</name>\n<layer_thickness>0.25</layer_thickness>\n</Model>\n</job>\n");
+
+            Assert.Equal(1, RunMain(job));
+            Assert.False(File.Exists(Path.Combine(folder, "a.cube")));
         }
 
         /// <summary>
@@ -300,6 +334,43 @@ namespace AxonTests
             string cube = Path.Combine(folder, "a.cube");
             AssertTwoModelsPlacedApart(cube, 5.0f);
             Assert.Contains("^DRM:K1", File.ReadAllLines(cube));
+        }
+
+        /// <summary>
+        /// Builds a creation file of one cube 10 mm wide with the tags given; gives back the
+        /// width built.
+        /// </summary>
+        float CreationCubeWidth(string defaultUnits, string modelTags)
+        {
+            string xml = "<?xml version=\"1.0\"?>\n<creation>\n<default_units>" + defaultUnits + "</default_units>\n" +
+                "<Model>\n<name>a.stl</name>\n<units>MM</units>\n" + modelTags + "</Model>\n</creation>\n";
+            string creation = WriteCreation(Encoding.UTF8.GetByteCount(xml), xml, BinaryStl(Cube(10.0f)));
+
+            Assert.Equal(0, RunMain(creation));
+
+            return Width(Contours(Path.Combine(folder, "a.cube"))[0], 0);
+        }
+
+        [Fact]
+        public void CreationFileModelInThePlatformUnitsKeepsItsSize()
+        {
+            // The file's default units are inches, the model's are the platform's (MM).
+            Assert.Equal(10.0f, CreationCubeWidth("Inch", ""), 2);
+        }
+
+        [Fact]
+        public void CreationFileReadsItsDecimalPointsWhateverTheLocale()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(5.0f, CreationCubeWidth("MM", "<scale>0.5</scale>\n"), 2);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
