@@ -442,9 +442,9 @@ namespace Axon
 
         /// <summary>
         /// Rebuilds the raft and support lists from MaterialProfiles. A "None" entry is loaded
-        /// first so it heads each list that offers it. A material is offered only if it is loaded in one of the
-        /// three jets and has a thickness/density profile that matches exactly (float equality on
-        /// thickness). The display types act as follows: 0 offers only None entries, 1 offers only
+        /// first so it heads each list that offers it. A material is offered only if it is loaded
+        /// in one of the three jets and has a thickness/density profile that matches exactly
+        /// (float equality on thickness). The display types act as follows: 0 offers only None entries, 1 offers only
         /// real materials, and any other value offers both.
         /// </summary>
         private void SetMaterials(float selectedLayerThickness, BuildConfigData.BuildStyleProfile.DensityMode selectedPartDensityMode)
