@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 /// same name (int and float 4 bytes, bool 1 byte).
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-public unsafe struct CBuildConfig
+public struct CBuildConfig
 {
     public int Extruder1_MaterialCode;
     public int Extruder2_MaterialCode;

@@ -170,9 +170,9 @@ public class CWindowsBuildSystemInterfaceApp
             buildConfig->Part_FirstLayer_Temperature = partProf.Part_FirstLayer_PLARaft_Temperature;
 
         buildConfig->Part_Temperature = partProf.Part_Temperature;
-        // The cast to int drops any fractional part of the fan layer and fan percent.
+        // The cast to int drops any fractional part of the fan layer.
         buildConfig->Part_FanOnLayer = (int)partProf.Part_FanOnLayer;
-        buildConfig->Part_FanOnPercent = (int)partProf.Part_FanOnPercent;
+        buildConfig->Part_FanOnPercent = partProf.Part_FanOnPercent;
 
         buildConfig->FillSpacing = partProf.FillSpacing;
         buildConfig->HatchSpacing = partProf.HatchSpacing;
