@@ -201,15 +201,15 @@ namespace Axon
         private void RdoZ_Checked(object sender, RoutedEventArgs e)
         {
             if (this.RdoZ006.IsChecked == true)
-                this.selectedLayerThickness = 0.06F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ006;
             else if (this.RdoZ01.IsChecked == true)
-                this.selectedLayerThickness = 0.1F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ01;
             else if (this.RdoZ0125.IsChecked == true)
-                this.selectedLayerThickness = 0.125F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ0125;
             else if (this.RdoZ05.IsChecked == true)
-                this.selectedLayerThickness = 0.5F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ05;
             else
-                this.selectedLayerThickness = 0.25F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ025;
             SetMaterials(this.selectedLayerThickness, this.selectedPartDensityMode);
         }
 
@@ -259,33 +259,33 @@ namespace Axon
                         BtnDeleteProfile.IsEnabled = true;
                     }
 
-                    // Thicknesses are matched by exact float equality against the same literals
+                    // Thicknesses are matched by exact float equality against the same constants
                     // the dialog writes. A stored value outside these five leaves the radios and
                     // selectedLayerThickness as they were.
-                    if (buildStyleProfile.LayerThickness == 0.06F)
+                    if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ006)
                     {
                         this.RdoZ006.IsChecked = true;
-                        this.selectedLayerThickness = 0.06F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ006;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.1F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ01)
                     {
                         this.RdoZ01.IsChecked = true;
-                        this.selectedLayerThickness = 0.1F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ01;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.125F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ0125)
                     {
                         this.RdoZ0125.IsChecked = true;
-                        this.selectedLayerThickness = 0.125F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ0125;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.25F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ025)
                     {
                         this.RdoZ025.IsChecked = true;
-                        this.selectedLayerThickness = 0.25F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ025;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.5F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ05)
                     {
                         this.RdoZ05.IsChecked = true;
-                        this.selectedLayerThickness = 0.5F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ05;
                     }
 
                     // The mode is set before the radios so the lists are built for the right mode.
@@ -645,15 +645,15 @@ namespace Axon
         private void WriteSettingsToBuildStyleProfile(BuildConfigData.BuildStyleProfile buildStyleProfile)
         {
             if (RdoZ006.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.06F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ006;
             else if (RdoZ01.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.1F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ01;
             else if (RdoZ0125.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.125F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             else if (RdoZ025.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.25F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             else if (RdoZ05.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.5F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
 
             if (RdoDensityHollow.IsChecked == true)
                 buildStyleProfile.PartDensityMode = BuildConfigData.BuildStyleProfile.DensityMode.HOLLOW;

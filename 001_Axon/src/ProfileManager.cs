@@ -469,7 +469,7 @@ namespace Axon
             BuildStyleProfile buildStyleProfile = new BuildStyleProfile();
 
             buildStyleProfile.Name = DefaultBuildStyleProfileName;
-            buildStyleProfile.LayerThickness = 0.25f;
+            buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             buildStyleProfile.PartDensityMode = BuildStyleProfile.DensityMode.Thick_Layers;
             buildStyleProfile.DetailAccuracyMode = BuildStyleProfile.DetailAccuracyMode_.Normal;
 
