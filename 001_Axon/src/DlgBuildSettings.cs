@@ -37,8 +37,8 @@ namespace Axon
         internal delegate bool ShellsWithinExtruderBounds(BuildConfigData.PrinterConfig.Extruder extruder, bool raftAllowance);
         private ShellsWithinExtruderBounds shellsWithinExtruderBounds;
 
-        private int allowedRaftDisplayType = 2;
-        private int allowedSupportsDisplayType = 2;
+        private SupportRaftDisplayType allowedRaftDisplayType = SupportRaftDisplayType.ENABLED;
+        private SupportRaftDisplayType allowedSupportsDisplayType = SupportRaftDisplayType.ENABLED;
 
         #endregion
 
@@ -88,7 +88,7 @@ namespace Axon
         {
             set
             {
-                allowedRaftDisplayType = (int)value;
+                allowedRaftDisplayType = value;
             }
         }
 
@@ -96,7 +96,7 @@ namespace Axon
         {
             set
             {
-                allowedSupportsDisplayType = (int)value;
+                allowedSupportsDisplayType = value;
             }
         }
 
@@ -453,12 +453,12 @@ namespace Axon
             List<BuildConfigData.MaterialProfile> raftMaterialSettings = new List<BuildConfigData.MaterialProfile>(MaterialProfiles.Count);
             List<BuildConfigData.MaterialProfile> supportsMaterialSettings = new List<BuildConfigData.MaterialProfile>(MaterialProfiles.Count);
 
-            if (this.allowedRaftDisplayType != 1)
+            if (this.allowedRaftDisplayType != SupportRaftDisplayType.DISABLEDON)
             {
                 raftMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
             }
 
-            if (this.allowedSupportsDisplayType != 1)
+            if (this.allowedSupportsDisplayType != SupportRaftDisplayType.DISABLEDON)
             {
                 supportsMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
             }
@@ -488,12 +488,12 @@ namespace Axon
                                 materialSettings.Add(material);
 
                                 // allowedRaftAndSupportsDisplaType == 2 means show materials in both drop downs
-                                if (this.allowedRaftDisplayType != 0)
+                                if (this.allowedRaftDisplayType != SupportRaftDisplayType.DISABLEDOFF)
                                 {
                                     raftMaterialSettings.Add(material);
                                 }
 
-                                if (this.allowedSupportsDisplayType != 0)
+                                if (this.allowedSupportsDisplayType != SupportRaftDisplayType.DISABLEDOFF)
                                 {
                                     supportsMaterialSettings.Add(material);
                                 }
