@@ -724,30 +724,30 @@ namespace Axon
         /// </summary>
         private void ValidateInt(TextBox textBox, ref string previousValue, int minVal, int maxVal)
         {
-            bool success = true;
+            bool invalid = true;
             try
             {
                 int value = int.Parse(textBox.Text);
-                if (value >= minVal && value <= maxVal) success = false;
+                if (value >= minVal && value <= maxVal) invalid = false;
             }
             catch { }
 
-            if (success)
+            if (invalid)
                 textBox.Text = previousValue;
             else
                 previousValue = textBox.Text;
         }
         private void ValidateFloat(TextBox textBox, ref string previousValue, float minVal, float maxVal)
         {
-            bool success = true;
+            bool invalid = true;
             try
             {
                 float value = float.Parse(textBox.Text);
-                if (value >= minVal && value <= maxVal) success = false;
+                if (value >= minVal && value <= maxVal) invalid = false;
             }
             catch { }
 
-            if (success)
+            if (invalid)
                 textBox.Text = previousValue;
             else
                 previousValue = textBox.Text;
