@@ -787,7 +787,7 @@ namespace Axon
             Window mainWindow = MainWindow.MainWindowInst;
             if (mainWindow == null) return;
 
-            System.Collections.Hashtable helpTopicHashTable = ((MainWindow)MainWindow.MainWindowInst).HelpTopicHashTable;
+            System.Collections.Hashtable helpTopicHashTable = MainWindow.MainWindowInst.HelpTopicHashTable;
             if (helpTopicHashTable == null) return;
 
             string startupPath = System.Windows.Forms.Application.StartupPath;
