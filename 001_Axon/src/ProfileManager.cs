@@ -142,13 +142,13 @@ namespace Axon
             }
             else
             {
-                string currentBuildStyleProfileName;
+                string existingProfileName;
 
-                foreach (string existingBuildStyleProfilePath in existingProfilePaths)
+                foreach (string existingProfilePath in existingProfilePaths)
                 {
-                    currentBuildStyleProfileName = Path.GetFileNameWithoutExtension(existingBuildStyleProfilePath);
+                    existingProfileName = Path.GetFileNameWithoutExtension(existingProfilePath);
 
-                    if (currentBuildStyleProfileName.ToLower().CompareTo(profileName) == 0)
+                    if (existingProfileName.ToLower().CompareTo(profileName) == 0)
                     {
                         result = ProfileNameValidationStatus.AlreadyExists;
                         break;
@@ -201,7 +201,7 @@ namespace Axon
         /// </summary>
         internal static BuildStyleProfile CreateNewBuildStyleProfile(BuildStyleProfile fromBuildStyleProfile, string newBuildStyleProfileName)
         {
-            BuildStyleProfile nBuildStyleProfile = null;
+            BuildStyleProfile newBuildStyleProfile = null;
 
             // Generate exisiting and new profile paths
             string buildStyleProfilePath = BuildStyleProfile.BuildStyleProfilePath(fromBuildStyleProfile.Name);
@@ -214,18 +214,18 @@ namespace Axon
 
                 // Load reads the copied file, whose stored name is still the source name, hence
                 // the rename below.
-                nBuildStyleProfile = LoadBuildStyleProfile((newBuildStyleProfileName));
+                newBuildStyleProfile = LoadBuildStyleProfile(newBuildStyleProfileName);
 
                 // As will already have created a bsp with the "new" name - resave under the new name rather
                 // than "fromBuildStyleProfile.Name"
-                nBuildStyleProfile.Name = newBuildStyleProfileName;
-                nBuildStyleProfile.Save(BuildStyleProfile.BuildStyleProfilesDirectory);
+                newBuildStyleProfile.Name = newBuildStyleProfileName;
+                newBuildStyleProfile.Save(BuildStyleProfile.BuildStyleProfilesDirectory);
             }
             catch (IOException)
             {
             }
 
-            return nBuildStyleProfile;
+            return newBuildStyleProfile;
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace Axon
         /// </summary>
         internal static MaterialProfile CreateNewMaterialProfile(MaterialProfile fromMaterialProfile, string newMaterialProfileName)
         {
-            MaterialProfile nMaterialProfile = null;
+            MaterialProfile newMaterialProfile = null;
 
             // Generate exisiting and new profile paths
             string materialProfilePath = MaterialProfile.MaterialProfilePath(fromMaterialProfile.Name);
@@ -247,18 +247,18 @@ namespace Axon
 
                 // If the copy is missing, LoadMaterialProfile gives back "None", which would then
                 // be renamed and saved.
-                nMaterialProfile = LoadMaterialProfile((newMaterialProfileName));
+                newMaterialProfile = LoadMaterialProfile(newMaterialProfileName);
 
                 // As will already have created a mp with the "new" name - resave under the new name rather
                 // than "fromMaterialProfile.Name"
-                nMaterialProfile.Name = newMaterialProfileName;
-                nMaterialProfile.Save();
+                newMaterialProfile.Name = newMaterialProfileName;
+                newMaterialProfile.Save();
             }
             catch (IOException)
             {
             }
 
-            return nMaterialProfile;
+            return newMaterialProfile;
         }
 
         /// <summary>
