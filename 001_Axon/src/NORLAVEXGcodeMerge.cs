@@ -394,15 +394,15 @@ namespace Axon
                                                 string fromMaterialName, string toMaterialName,
                                                 ref ChangeExtruderParams param )
         {
-            int tmpIdx = -1;
+            int partMaterialIdx = -1;
             if( fromMaterialName != string.Empty )
             {
                 if( fromMaterialName == buildStyleProfile.PartMaterialProfileName[0] )
-                    tmpIdx = 0;
+                    partMaterialIdx = 0;
                 else if( fromMaterialName == buildStyleProfile.PartMaterialProfileName[1] )
-                    tmpIdx = 1;
+                    partMaterialIdx = 1;
                 else if( fromMaterialName == buildStyleProfile.PartMaterialProfileName[2] )
-                    tmpIdx = 2;
+                    partMaterialIdx = 2;
                 else if( fromMaterialName == buildStyleProfile.SupportMaterialProfileName )
                 {
                     param.fromExtruderNum = (int)ProfileManager.GetExtruderFromMaterial( printerConfig, buildStyleProfile.SupportMaterialProfile );
@@ -419,23 +419,23 @@ namespace Axon
                     param.fromExtruderReverseRevs = buildStyleProfile.RaftMaterialProfile.ReverseRevs;
                     param.fromExtruderReverseRPM = buildStyleProfile.RaftMaterialProfile.ReverseRPM;
                 }
-                if( tmpIdx != -1 )
+                if( partMaterialIdx != -1 )
                 {
 
-                    param.fromExtruderNum = (int)ProfileManager.GetExtruderFromMaterial( printerConfig, buildStyleProfile.PartMaterialProfile( tmpIdx ) );
-                    param.fromStandbyTemperature = buildStyleProfile.PartMaterialProfile( tmpIdx ).StandbyTemperature;
+                    param.fromExtruderNum = (int)ProfileManager.GetExtruderFromMaterial( printerConfig, buildStyleProfile.PartMaterialProfile( partMaterialIdx ) );
+                    param.fromStandbyTemperature = buildStyleProfile.PartMaterialProfile( partMaterialIdx ).StandbyTemperature;
 
-                    param.fromExtruderReverseRevs = buildStyleProfile.PartMaterialProfile( tmpIdx ).ReverseRevs;
-                    param.fromExtruderReverseRPM = buildStyleProfile.PartMaterialProfile( tmpIdx ).ReverseRPM;
+                    param.fromExtruderReverseRevs = buildStyleProfile.PartMaterialProfile( partMaterialIdx ).ReverseRevs;
+                    param.fromExtruderReverseRPM = buildStyleProfile.PartMaterialProfile( partMaterialIdx ).ReverseRPM;
                 }
             }
-            tmpIdx = -1;
+            partMaterialIdx = -1;
             if( toMaterialName == buildStyleProfile.PartMaterialProfileName[0] )
-                tmpIdx = 0;
+                partMaterialIdx = 0;
             else if( toMaterialName == buildStyleProfile.PartMaterialProfileName[1] )
-                tmpIdx = 1;
+                partMaterialIdx = 1;
             else if( toMaterialName == buildStyleProfile.PartMaterialProfileName[2] )
-                tmpIdx = 2;
+                partMaterialIdx = 2;
             else if( toMaterialName == buildStyleProfile.SupportMaterialProfileName )
             {
                 param.toExtruderNum = (int)ProfileManager.GetExtruderFromMaterial( printerConfig, buildStyleProfile.SupportMaterialProfile );
@@ -460,26 +460,26 @@ namespace Axon
                 else
                     param.toFansOn = 0;
             }
-            if( tmpIdx != -1 )
+            if( partMaterialIdx != -1 )
             {
 
-                param.toExtruderNum = (int)ProfileManager.GetExtruderFromMaterial( printerConfig, buildStyleProfile.PartMaterialProfile( tmpIdx ) );
+                param.toExtruderNum = (int)ProfileManager.GetExtruderFromMaterial( printerConfig, buildStyleProfile.PartMaterialProfile( partMaterialIdx ) );
                 if( !firstPartAndSupportLayer )
-                    param.toExtruderBuildTemperature = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_Temperature;
+                    param.toExtruderBuildTemperature = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_Temperature;
                 else
-                    param.toExtruderBuildTemperature = ProfileManager.FirstLayerTemperature( buildStyleProfile, buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ) );
-                param.toExtruderPrimeRevs = buildStyleProfile.PartMaterialProfile( tmpIdx ).PrimeRevs;
-                param.toExtruderPrimeRPM = buildStyleProfile.PartMaterialProfile( tmpIdx ).PrimeRPM;
+                    param.toExtruderBuildTemperature = ProfileManager.FirstLayerTemperature( buildStyleProfile, buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ) );
+                param.toExtruderPrimeRevs = buildStyleProfile.PartMaterialProfile( partMaterialIdx ).PrimeRevs;
+                param.toExtruderPrimeRPM = buildStyleProfile.PartMaterialProfile( partMaterialIdx ).PrimeRPM;
 
-                param.toExtruderStopStartPrimeRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_Prime_Revs;
-                param.toExtruderStopStartReverseRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_Reverse_Revs;
-                param.toExtruderStopStartPrimeHoldoffRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_PrimeHoldoff_Revs;
-                param.toExtruderStopStartReverseHoldoffRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_ReverseHoldoff_Revs;
+                param.toExtruderStopStartPrimeRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_Prime_Revs;
+                param.toExtruderStopStartReverseRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_Reverse_Revs;
+                param.toExtruderStopStartPrimeHoldoffRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_PrimeHoldoff_Revs;
+                param.toExtruderStopStartReverseHoldoffRevs = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_ReverseHoldoff_Revs;
 
-                if( buildStyleProfile.PartMaterialProfile( tmpIdx ).PartFanOn &&
-                        buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_FanOnLayer != 0 &&
-                        layerNumber >= buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_FanOnLayer )
-                    param.toFansOn = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( tmpIdx ).Part_FanOnPercent;
+                if( buildStyleProfile.PartMaterialProfile( partMaterialIdx ).PartFanOn &&
+                        buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_FanOnLayer != 0 &&
+                        layerNumber >= buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_FanOnLayer )
+                    param.toFansOn = buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partMaterialIdx ).Part_FanOnPercent;
                 else
                     param.toFansOn = 0;
 
@@ -670,7 +670,7 @@ namespace Axon
         /// Alternative reader keyed by Z change instead of layer-time lines. MergeGcodeFiles calls
         /// only ReadMaterialFile.
         /// </summary>
-        private void ReadMaterialFile1( string materialFile, Dictionary<float, StringBuilder> materialLayers, float lastRaftLayerZ )
+        private void ReadMaterialFileByZChange( string materialFile, Dictionary<float, StringBuilder> materialLayers, float lastRaftLayerZ )
         {
             Match G1Match;
             float lastZHeight = 0;
@@ -747,20 +747,20 @@ namespace Axon
             printerConfig.GetExtruderFromMaterial( buildStyleProfile.PartMaterialProfile( 1 ) );
             printerConfig.GetExtruderFromMaterial( buildStyleProfile.PartMaterialProfile( 2 ) );
 
-            int mat_01_ID = 0;
-            int mat_02_ID = 0;
-            int mat_03_ID = 0;
+            int materialCode1 = 0;
+            int materialCode2 = 0;
+            int materialCode3 = 0;
 
             // The lengths are totals that the statistics object built up from every line written,
             // so this must run after the file is closed and fully written.
             if( gcodeStatistics.Extruder1LengthMm != 0 )
-                mat_01_ID = printerConfig.Extruder1MaterialProfile.MaterialCode;
+                materialCode1 = printerConfig.Extruder1MaterialProfile.MaterialCode;
             if( gcodeStatistics.Extruder2LengthMm != 0 )
-                mat_02_ID = printerConfig.Extruder2MaterialProfile.MaterialCode;
+                materialCode2 = printerConfig.Extruder2MaterialProfile.MaterialCode;
             if( gcodeStatistics.Extruder3LengthMm != 0 )
-                mat_03_ID = printerConfig.Extruder3MaterialProfile.MaterialCode;
+                materialCode3 = printerConfig.Extruder3MaterialProfile.MaterialCode;
 
-            NORLAVEXGcodeBuild.WriteBuildFileHeaderMaterialInfo( mergeFile, gcodeStatistics, mat_01_ID, mat_02_ID, mat_03_ID );
+            NORLAVEXGcodeBuild.WriteBuildFileHeaderMaterialInfo( mergeFile, gcodeStatistics, materialCode1, materialCode2, materialCode3 );
         }
 
         #endregion
