@@ -379,7 +379,7 @@ namespace Axon
 
             // Inserts before the last five characters, i.e. ahead of ".build"'s "build" after the
             // dot only if the name ends in ".build": "x.build" becomes "x._zbuild".
-            string bfbFilePath2 = bfbFilePath.Insert(bfbFilePath.Length - 5, "_z");
+            string zOffsetFilePath = bfbFilePath.Insert(bfbFilePath.Length - 5, "_z");
 
             StreamReader sr = GcodeFile.OpenRead(bfbFilePath);
            
@@ -421,7 +421,7 @@ namespace Axon
             // the written file.
             sw.Flush();
 
-            GcodeFile.WriteEncrypted(ms, bfbFilePath2);
+            GcodeFile.WriteEncrypted(ms, zOffsetFilePath);
 
             sw.Close();
             ms.Close();
@@ -434,7 +434,7 @@ namespace Axon
             {
             }
 
-            return (bfbFilePath2);
+            return zOffsetFilePath;
         }
 
         /// <summary>
