@@ -32,11 +32,11 @@ namespace IniFile
 
       public string IniReadString(string section, string key)
       {
-         var temp = new StringBuilder(255);
+         var buffer = new StringBuilder(255);
          // The buffer holds 255 characters, so longer values come back cut short; a missing key
          // yields the empty default.
-         Int32 i = GetPrivateProfileString(section, key, "", temp, 255, this.path);
-         return temp.ToString();
+         GetPrivateProfileString(section, key, "", buffer, 255, this.path);
+         return buffer.ToString();
       }
 
       public void IniWriteInt(string section, string key, Int32 value)
