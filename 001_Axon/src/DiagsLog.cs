@@ -27,8 +27,8 @@ namespace Axon
             StreamWriter streamW = null;
             try
             {
-                string strTemp = Path.GetTempPath();
-                streamW = new StreamWriter(strTemp + "\\" + logFilename, true);
+                string tempPath = Path.GetTempPath();
+                streamW = new StreamWriter(tempPath + "\\" + logFilename, true);
                 streamW.AutoFlush = true;
                 // en-GB fixes day/month order regardless of machine culture; milliseconds come
                 // from a second Now call and are not zero-padded.
