@@ -139,7 +139,7 @@ namespace Axon
             if ((loadThreadBgWorker != null) && (lastLoadPercent < percent))
             {
                 lastLoadPercent = percent;
-                loadThreadBgWorker.ReportProgress((int)percent);
+                loadThreadBgWorker.ReportProgress(percent);
             }
         }
 
