@@ -375,23 +375,23 @@ namespace Axon
         /// </summary>
         internal static int FirstLayerTemperature(BuildStyleProfile buildStyleProfile, MaterialLayerThicknessDensityProfile materialLayerThicknessDensityProfile)
         {
-            int temp = 0;
+            int temperature = 0;
 
             // ABS
             if (buildStyleProfile.RaftMaterialProfileName.StartsWith("ABS"))
             {
-                temp = materialLayerThicknessDensityProfile.Part_FirstLayer_ABSRaft_Temperature;
+                temperature = materialLayerThicknessDensityProfile.Part_FirstLayer_ABSRaft_Temperature;
             }
             else if (buildStyleProfile.RaftMaterialProfileName.StartsWith("PLA"))
             {
-                temp = materialLayerThicknessDensityProfile.Part_FirstLayer_PLARaft_Temperature;
+                temperature = materialLayerThicknessDensityProfile.Part_FirstLayer_PLARaft_Temperature;
             }
             else
             {
-                temp = materialLayerThicknessDensityProfile.Part_FirstLayer_NoRaft_Temperature;
+                temperature = materialLayerThicknessDensityProfile.Part_FirstLayer_NoRaft_Temperature;
             }
 
-            return temp;
+            return temperature;
         }
 
         /// <summary>
