@@ -793,8 +793,8 @@ namespace Axon
             string startupPath = System.Windows.Forms.Application.StartupPath;
             try
             {
-                FrameworkElement ribbonCtrl = e.Source as FrameworkElement;
-                System.Windows.Forms.Help.ShowHelp(null, startupPath + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, helpTopicHashTable[ribbonCtrl.Name].ToString());
+                FrameworkElement helpButton = e.Source as FrameworkElement;
+                System.Windows.Forms.Help.ShowHelp(null, startupPath + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, helpTopicHashTable[helpButton.Name].ToString());
             }
             catch
             {
