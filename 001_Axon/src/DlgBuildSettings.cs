@@ -37,8 +37,8 @@ namespace Axon
         internal delegate bool ShellsWithinExtruderBounds(BuildConfigData.PrinterConfig.Extruder extruder, bool raftAllowance);
         private ShellsWithinExtruderBounds shellsWithinExtruderBounds;
 
-        private int allowedRaftDisplayType = 2;
-        private int allowedSupportsDisplayType = 2;
+        private SupportRaftDisplayType allowedRaftDisplayType = SupportRaftDisplayType.ENABLED;
+        private SupportRaftDisplayType allowedSupportsDisplayType = SupportRaftDisplayType.ENABLED;
 
         #endregion
 
@@ -88,7 +88,7 @@ namespace Axon
         {
             set
             {
-                allowedRaftDisplayType = (int)value;
+                allowedRaftDisplayType = value;
             }
         }
 
@@ -96,7 +96,7 @@ namespace Axon
         {
             set
             {
-                allowedSupportsDisplayType = (int)value;
+                allowedSupportsDisplayType = value;
             }
         }
 
@@ -201,15 +201,15 @@ namespace Axon
         private void RdoZ_Checked(object sender, RoutedEventArgs e)
         {
             if (this.RdoZ006.IsChecked == true)
-                this.selectedLayerThickness = 0.06F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ006;
             else if (this.RdoZ01.IsChecked == true)
-                this.selectedLayerThickness = 0.1F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ01;
             else if (this.RdoZ0125.IsChecked == true)
-                this.selectedLayerThickness = 0.125F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ0125;
             else if (this.RdoZ05.IsChecked == true)
-                this.selectedLayerThickness = 0.5F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ05;
             else
-                this.selectedLayerThickness = 0.25F;
+                this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ025;
             SetMaterials(this.selectedLayerThickness, this.selectedPartDensityMode);
         }
 
@@ -259,33 +259,33 @@ namespace Axon
                         BtnDeleteProfile.IsEnabled = true;
                     }
 
-                    // Thicknesses are matched by exact float equality against the same literals
+                    // Thicknesses are matched by exact float equality against the same constants
                     // the dialog writes. A stored value outside these five leaves the radios and
                     // selectedLayerThickness as they were.
-                    if (buildStyleProfile.LayerThickness == 0.06F)
+                    if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ006)
                     {
                         this.RdoZ006.IsChecked = true;
-                        this.selectedLayerThickness = 0.06F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ006;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.1F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ01)
                     {
                         this.RdoZ01.IsChecked = true;
-                        this.selectedLayerThickness = 0.1F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ01;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.125F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ0125)
                     {
                         this.RdoZ0125.IsChecked = true;
-                        this.selectedLayerThickness = 0.125F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ0125;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.25F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ025)
                     {
                         this.RdoZ025.IsChecked = true;
-                        this.selectedLayerThickness = 0.25F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ025;
                     }
-                    else if (buildStyleProfile.LayerThickness == 0.5F)
+                    else if (buildStyleProfile.LayerThickness == AxonDataTypes.LayerThicknessZ05)
                     {
                         this.RdoZ05.IsChecked = true;
-                        this.selectedLayerThickness = 0.5F;
+                        this.selectedLayerThickness = AxonDataTypes.LayerThicknessZ05;
                     }
 
                     // The mode is set before the radios so the lists are built for the right mode.
@@ -453,12 +453,12 @@ namespace Axon
             List<BuildConfigData.MaterialProfile> raftMaterialSettings = new List<BuildConfigData.MaterialProfile>(MaterialProfiles.Count);
             List<BuildConfigData.MaterialProfile> supportsMaterialSettings = new List<BuildConfigData.MaterialProfile>(MaterialProfiles.Count);
 
-            if (this.allowedRaftDisplayType != 1)
+            if (this.allowedRaftDisplayType != SupportRaftDisplayType.DISABLEDON)
             {
                 raftMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
             }
 
-            if (this.allowedSupportsDisplayType != 1)
+            if (this.allowedSupportsDisplayType != SupportRaftDisplayType.DISABLEDON)
             {
                 supportsMaterialSettings.Add(BuildConfigData.MaterialProfile.Load("None"));
             }
@@ -488,12 +488,12 @@ namespace Axon
                                 materialSettings.Add(material);
 
                                 // allowedRaftAndSupportsDisplaType == 2 means show materials in both drop downs
-                                if (this.allowedRaftDisplayType != 0)
+                                if (this.allowedRaftDisplayType != SupportRaftDisplayType.DISABLEDOFF)
                                 {
                                     raftMaterialSettings.Add(material);
                                 }
 
-                                if (this.allowedSupportsDisplayType != 0)
+                                if (this.allowedSupportsDisplayType != SupportRaftDisplayType.DISABLEDOFF)
                                 {
                                     supportsMaterialSettings.Add(material);
                                 }
@@ -645,15 +645,15 @@ namespace Axon
         private void WriteSettingsToBuildStyleProfile(BuildConfigData.BuildStyleProfile buildStyleProfile)
         {
             if (RdoZ006.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.06F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ006;
             else if (RdoZ01.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.1F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ01;
             else if (RdoZ0125.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.125F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             else if (RdoZ025.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.25F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             else if (RdoZ05.IsChecked == true)
-                buildStyleProfile.LayerThickness = 0.5F;
+                buildStyleProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
 
             if (RdoDensityHollow.IsChecked == true)
                 buildStyleProfile.PartDensityMode = BuildConfigData.BuildStyleProfile.DensityMode.HOLLOW;
@@ -724,30 +724,30 @@ namespace Axon
         /// </summary>
         private void ValidateInt(TextBox textBox, ref string previousValue, int minVal, int maxVal)
         {
-            bool success = true;
+            bool invalid = true;
             try
             {
                 int value = int.Parse(textBox.Text);
-                if (value >= minVal && value <= maxVal) success = false;
+                if (value >= minVal && value <= maxVal) invalid = false;
             }
             catch { }
 
-            if (success)
+            if (invalid)
                 textBox.Text = previousValue;
             else
                 previousValue = textBox.Text;
         }
         private void ValidateFloat(TextBox textBox, ref string previousValue, float minVal, float maxVal)
         {
-            bool success = true;
+            bool invalid = true;
             try
             {
                 float value = float.Parse(textBox.Text);
-                if (value >= minVal && value <= maxVal) success = false;
+                if (value >= minVal && value <= maxVal) invalid = false;
             }
             catch { }
 
-            if (success)
+            if (invalid)
                 textBox.Text = previousValue;
             else
                 previousValue = textBox.Text;
@@ -787,14 +787,14 @@ namespace Axon
             Window mainWindow = MainWindow.MainWindowInst;
             if (mainWindow == null) return;
 
-            System.Collections.Hashtable helpTopicHashTable = ((MainWindow)MainWindow.MainWindowInst).HelpTopicHashTable;
+            System.Collections.Hashtable helpTopicHashTable = MainWindow.MainWindowInst.HelpTopicHashTable;
             if (helpTopicHashTable == null) return;
 
             string startupPath = System.Windows.Forms.Application.StartupPath;
             try
             {
-                FrameworkElement ribbonCtrl = e.Source as FrameworkElement;
-                System.Windows.Forms.Help.ShowHelp(null, startupPath + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, helpTopicHashTable[ribbonCtrl.Name].ToString());
+                FrameworkElement helpButton = e.Source as FrameworkElement;
+                System.Windows.Forms.Help.ShowHelp(null, startupPath + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, helpTopicHashTable[helpButton.Name].ToString());
             }
             catch
             {
