@@ -321,7 +321,7 @@ namespace Axon
 
             // multiMaterialGeometryModel3D is indexed by extruder number 1 to 3, the same as the
             // layer arrays.
-            for (byte gbyte = 1; gbyte <= 3; gbyte++)
+            for (byte gbyte = 1; gbyte <= MaxMaterials; gbyte++)
             {
                 if (multiMaterialGeometryModel3D[gbyte] != null)
                 {
@@ -567,9 +567,9 @@ namespace Axon
             RibbonRadioButton rbtn = sender as RibbonRadioButton;
 
             // Converting
-            double cr = 25.4f;
+            double cr = MmToInch;
             if (rbtn != RdoScaleMm)
-                cr = 1f / 25.4f;
+                cr = 1f / MmToInch;
 
             foreach (ModelsInfo modelInfo in modelsInfoList)
             {
@@ -602,9 +602,9 @@ namespace Axon
                 double slicedModelExtentXMin = TD_INFINIT;
                 double slicedModelExtentYMin = TD_INFINIT;
                 double slicedModelExtentZMin = TD_INFINIT;
-                double slicedModelExtentXMax = -1e30;
-                double slicedModelExtentYMax = -1e30;
-                double slicedModelExtentZMax = -1e30;
+                double slicedModelExtentXMax = -TD_INFINIT;
+                double slicedModelExtentYMax = -TD_INFINIT;
+                double slicedModelExtentZMax = -TD_INFINIT;
 
                 bool? result = new DlgMessage(this, "Load additional assembly model?", "Done").ShowDialog();
                 if (result == true)
@@ -655,9 +655,9 @@ namespace Axon
                     slicedModelExtentXMin = TD_INFINIT;
                     slicedModelExtentYMin = TD_INFINIT;
                     slicedModelExtentZMin = TD_INFINIT;
-                    slicedModelExtentXMax = -1e30;
-                    slicedModelExtentYMax = -1e30;
-                    slicedModelExtentZMax = -1e30;
+                    slicedModelExtentXMax = -TD_INFINIT;
+                    slicedModelExtentYMax = -TD_INFINIT;
+                    slicedModelExtentZMax = -TD_INFINIT;
 
                     mi = new ModelsInfo();
                     mi.TranslateTransform3D = new TranslateTransform3D();
@@ -679,8 +679,8 @@ namespace Axon
                             modelShells.Add(ms);
                         }
                         // The merged extents are the union of the parts' boxes, taken per axis.
-                        // They start at TD_INFINIT and -1e30 so the first part always replaces
-                        // them.
+                        // They start at TD_INFINIT and -TD_INFINIT so the first part always
+                        // replaces them.
                         if (mf.extents[0] < slicedModelExtentXMin)
                             slicedModelExtentXMin = mf.extents[0];
                         if (mf.extents[1] < slicedModelExtentYMin)

@@ -59,7 +59,7 @@ namespace Axon {
 			// Removing and re-adding a visual moves it to the end of the viewport's children. WPF
 			// draws 3D children in that order, so everything moved here draws after what is
 			// already in the viewport.
-			for(byte extruder = 1; extruder <= 3; extruder++) { 
+			for(byte extruder = 1; extruder <= MaxMaterials; extruder++) { 
 				if(multiMaterialGeometryModel3D[extruder] != null) {
 					myViewport.Children.Remove(multiMaterialGeometryModel3D[extruder]);	
 					myViewport.Children.Add(multiMaterialGeometryModel3D[extruder]);
@@ -135,7 +135,7 @@ namespace Axon {
 				BackMaterial = material
 			};
 			Transform3DGroup myScaleTransform3DGroup1 = new Transform3DGroup();
-			myScaleTransform3DGroup1.Children.Add(new TranslateTransform3D(0, 0, -1));	// to keep model from clipping in viewport
+			myScaleTransform3DGroup1.Children.Add(new TranslateTransform3D(0, 0, GcodeZOffset));	// to keep model from clipping in viewport
 			extruderGeometryModel3D.Transform = myScaleTransform3DGroup1;
 
 			return new ModelVisual3D {
@@ -300,7 +300,7 @@ namespace Axon {
 		private void MnuAbout_Click(Object sender, RoutedEventArgs e) {
 			DlgAbout aboutWindow = new DlgAbout() {
 				Owner = this,
-				Version = "V1.08",
+				Version = "V" + Version,
 				ReleaseDate = ReleaseDate
 			};
 			aboutWindow.ShowDialog();
@@ -428,9 +428,9 @@ namespace Axon {
 					double minX = TD_INFINIT;
 					double minY = TD_INFINIT;
 					double minZ = TD_INFINIT;
-					double maxX = -1e30;
-					double maxY = -1e30;
-					double maxZ = -1e30;
+					double maxX = -TD_INFINIT;
+					double maxY = -TD_INFINIT;
+					double maxZ = -TD_INFINIT;
 
 					Vector3D T_pointCursor = new Vector3D();
 					T_pointCursor = pointCursor - pointOriginal;

@@ -405,7 +405,7 @@ namespace Axon
             // We don't need to save and restore object model attributes to get the MeshGeometry3D with the correct size.
             int totalPositionCount = 0;
             // Slots 1 to 3 hold the material models; slot 0 is not part of the combined file.
-            for (byte i = 1; i <= 3; i++)
+            for (byte i = 1; i <= MaxMaterials; i++)
             {
                 if (multiMaterialGeometryModel3D[i] != null)
                 {
@@ -502,7 +502,7 @@ namespace Axon
                 this.modelCount--;
 
             //reset/remove 3 material stl model
-            for (byte i = 0; i <= 3; i++)
+            for (byte i = 0; i <= MaxMaterials; i++)
             {
                 if (multiMaterialGeometryModel3D[i] != null)
                 {
