@@ -214,9 +214,9 @@ namespace Axon
             {
                 throw new ApplicationException("Error loading print bed data", exception);
             }
-            double sizeX = config.BuildExtentX * MmToInch;
-            double sizeY = config.BuildExtentY * MmToInch;
-            bedExtents = new Rect3D(platform_X_Offset - sizeX / 2, -sizeY / 2, 0, sizeX, sizeY, config.BuildExtentZ * MmToInch);
+            double sizeX = config.BuildExtentX * MmPerInch;
+            double sizeY = config.BuildExtentY * MmPerInch;
+            bedExtents = new Rect3D(platform_X_Offset - sizeX / 2, -sizeY / 2, 0, sizeX, sizeY, config.BuildExtentZ * MmPerInch);
 
             if (bedGeometryModel3D != null)
                 myViewport.Children.Remove(bedGeometryModel3D);

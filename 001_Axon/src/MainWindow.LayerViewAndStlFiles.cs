@@ -567,9 +567,9 @@ namespace Axon
             RibbonRadioButton rbtn = sender as RibbonRadioButton;
 
             // Converting
-            double cr = MmToInch;
+            double cr = MmPerInch;
             if (rbtn != RdoScaleMm)
-                cr = 1f / MmToInch;
+                cr = 1f / MmPerInch;
 
             foreach (ModelsInfo modelInfo in modelsInfoList)
             {

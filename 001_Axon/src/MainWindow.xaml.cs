@@ -48,7 +48,7 @@ namespace Axon
 		/// This is millimetres per inch. Multiplying an inch value by it gives millimetres, e.g. 2
 		/// in × 25.4 = 50.8 mm.
 		/// </summary>
-		private const float MmToInch  = 25.4f;          // Convert millimetres to inches.
+		private const float MmPerInch = 25.4f;          // Millimetres in one inch.
 
 		// Absolute operatation limits are XYZ axis Limits on the Cube and Z temperature control settings as defined by the firmware.
 		private const float GcodeZOffset = -1;
@@ -199,7 +199,7 @@ namespace Axon
 		/// The same 25.4 factor is applied on all three axes, so a model drawn in inches is shown
 		/// at millimetre size.
 		/// </summary>
-		private ScaleTransform3D inchUnitsScaleTransform = new ScaleTransform3D(MmToInch, MmToInch, MmToInch);
+		private ScaleTransform3D inchUnitsScaleTransform = new ScaleTransform3D(MmPerInch, MmPerInch, MmPerInch);
 		private List<string> stlFilePath = new List<string>();
 
 		/// <summary>
