@@ -411,7 +411,7 @@ namespace Axon {
 			}
 			else if (isMoveModel && leftMouseDown && objectGeometryModel3D != null) {
 				Point _mp = Mouse.GetPosition(myViewport);
-				LineRange lrLine = new LineRange();
+				LineRange lrLine;
 				ViewportInfo.Point2DtoPoint3D(myViewport, _mp, out lrLine);
 
 				var res = GetHitTestResult(_mp);
@@ -432,8 +432,7 @@ namespace Axon {
 					double maxY = -TD_INFINIT;
 					double maxZ = -TD_INFINIT;
 
-					Vector3D T_pointCursor = new Vector3D();
-					T_pointCursor = pointCursor - pointOriginal;
+					Vector3D T_pointCursor = pointCursor - pointOriginal;
 					pickModelInfo.TranslateTransform3D.OffsetX = transOriginal.OffsetX + T_pointCursor.X;
 					pickModelInfo.TranslateTransform3D.OffsetY = transOriginal.OffsetY + T_pointCursor.Y;
 					pickModelInfo.TranslateTransform3D.OffsetZ = transOriginal.OffsetZ + T_pointCursor.Z;
@@ -523,7 +522,6 @@ namespace Axon {
 					if(!m_InShellPickMode) {
 						var res = GetHitTestResult(pointMouseDown);
 						if (res != null && res is ModelVisual3D && stlShellList.Contains(res)) {
-							GeometryModel3D shell = (GeometryModel3D)((ModelVisual3D)res).Content;
 							foreach(ModelsInfo modelsInfo in modelsInfoList) {
 								if(shellFound)
 									break;
@@ -571,8 +569,7 @@ namespace Axon {
 		private ModelVisual3D GetHitTestResult(Point location) {
 			var hitResult = VisualTreeHelper.HitTest(myViewport, location);
 			if (hitResult != null && hitResult.VisualHit is ModelVisual3D) {
-				var res = (ModelVisual3D)hitResult.VisualHit;
-				return res;
+				return (ModelVisual3D)hitResult.VisualHit;
 			}
 			return null;
 		}
@@ -618,7 +615,7 @@ namespace Axon {
 			// Unselected models show at opacity 1 and selected ones at 0.3.
 			if (leftMouseDown && !m_InShellPickMode && !mouseDrag && !isMoveModel) { // Left Mouse Button down, not Click Type Mouse Down, and no drag
 				Point interseciton = Mouse.GetPosition(myViewport);
-				LineRange lrLine = new LineRange();
+				LineRange lrLine;
 				ViewportInfo.Point2DtoPoint3D(myViewport, interseciton, out lrLine);
 
 				shellFound = false;
@@ -626,7 +623,6 @@ namespace Axon {
 					// Highlight selected shell
 					var res = GetHitTestResult(interseciton);
 					if (res != null && res is ModelVisual3D && stlShellList.Contains(res)) {
-						GeometryModel3D da = (GeometryModel3D)((ModelVisual3D)res).Content;
 						foreach(ModelsInfo modelsInfo in modelsInfoList) {
 							if(shellFound)
 								break;

@@ -119,7 +119,7 @@ namespace Axon
             // NextExtruder is 0-based; the material profile enum is 1-based, hence +1.
             int extruderInUse = NextExtruder();
 
-            DiffuseMaterial materialObject = GetMaterial(ProfileManager.GetMaterialFromExtruder(this.printerConfig, (BuildConfigData.PrinterConfig.Extruder)((int)(extruderInUse + 1))).Name).CloneCurrentValue();
+            DiffuseMaterial materialObject = GetMaterial(ProfileManager.GetMaterialFromExtruder(this.printerConfig, (BuildConfigData.PrinterConfig.Extruder)(extruderInUse + 1)).Name).CloneCurrentValue();
 
             GeometryModel3D myGeometryModel = new GeometryModel3D(objectMesh, materialObject);
             // The back faces use the same material, so inverted or open shells still draw in

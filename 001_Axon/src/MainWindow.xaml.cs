@@ -147,13 +147,9 @@ namespace Axon
 		}
 
 
-		/// <summary>
-		/// The argument arrives as object through Action&lt;string&gt;. The cast assumes the caller
-		/// always passes the version text.
-		/// </summary>
-		void DisplayUpdateMessage(object clientVersionLatest)
+		void DisplayUpdateMessage(string clientVersionLatest)
 		{
-			string message = "Version: " + (string)clientVersionLatest + " is available on printhub.example";
+			string message = "Version: " + clientVersionLatest + " is available on printhub.example";
 			new DlgMessage(this, message, false).ShowDialog();
 		}
 		#endregion
@@ -408,7 +404,7 @@ namespace Axon
 
                 // The gallery must be filled here, because GalCatProfile.Items[0] is read at the
                 // end of this method.
-                GalCatProfile.ItemsSource = (IEnumerable)ProfileManager.LoadBuildStyleProfiles();
+                GalCatProfile.ItemsSource = ProfileManager.LoadBuildStyleProfiles();
 
                 printerConfig = BuildConfigData.PrinterConfig.Load();
 
