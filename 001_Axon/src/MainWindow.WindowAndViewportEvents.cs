@@ -134,9 +134,9 @@ namespace Axon {
 			GeometryModel3D extruderGeometryModel3D = new GeometryModel3D(meshGeometry3DInfill, material) {
 				BackMaterial = material
 			};
-			Transform3DGroup myScaleTransform3DGroup1 = new Transform3DGroup();
-			myScaleTransform3DGroup1.Children.Add(new TranslateTransform3D(0, 0, GcodeZOffset));	// to keep model from clipping in viewport
-			extruderGeometryModel3D.Transform = myScaleTransform3DGroup1;
+			Transform3DGroup layerTransform = new Transform3DGroup();
+			layerTransform.Children.Add(new TranslateTransform3D(0, 0, GcodeZOffset));	// to keep model from clipping in viewport
+			extruderGeometryModel3D.Transform = layerTransform;
 
 			return new ModelVisual3D {
 				Content = extruderGeometryModel3D
@@ -360,12 +360,12 @@ namespace Axon {
 
 			if (leftMouseDown && !isMoveModel) {
 				//#################rotation########################
-				Point _mp = Mouse.GetPosition(myViewport);
+				Point mousePoint = Mouse.GetPosition(myViewport);
 				// The mouse position is moved so that the viewport centre is the origin and Y
 				// points up.
-				Point mp = new Point(_mp.X - myViewport.ActualWidth / 2, myViewport.ActualHeight / 2 - _mp.Y);
-				double dt_x = mp.X - ActualmouseMoveLastPosition.X;
-				double dt_y = mp.Y - ActualmouseMoveLastPosition.Y;
+				Point centredPoint = new Point(mousePoint.X - myViewport.ActualWidth / 2, myViewport.ActualHeight / 2 - mousePoint.Y);
+				double dt_x = centredPoint.X - ActualmouseMoveLastPosition.X;
+				double dt_y = centredPoint.Y - ActualmouseMoveLastPosition.Y;
 				double radians = 0.0;
 				// This gets the drag direction as an angle from 0 to 2π, built from asin of |dy|
 				// and the quadrant. A move on only one axis falls through to the exact 0, π/2, π
@@ -406,15 +406,15 @@ namespace Axon {
 				rotation.Axis = quaternionFromPitchAngle.Axis;
 				rotation.Angle = quaternionFromPitchAngle.Angle;
 
-				ActualmouseMoveLastPosition = mp;
+				ActualmouseMoveLastPosition = centredPoint;
 				return;
 			}
 			else if (isMoveModel && leftMouseDown && objectGeometryModel3D != null) {
-				Point _mp = Mouse.GetPosition(myViewport);
+				Point mousePoint = Mouse.GetPosition(myViewport);
 				LineRange lrLine;
-				ViewportInfo.Point2DtoPoint3D(myViewport, _mp, out lrLine);
+				ViewportInfo.Point2DtoPoint3D(myViewport, mousePoint, out lrLine);
 
-				var res = GetHitTestResult(_mp);
+				var res = GetHitTestResult(mousePoint);
 				if (res == null) 
 					return;
 
@@ -432,10 +432,10 @@ namespace Axon {
 					double maxY = -TD_INFINIT;
 					double maxZ = -TD_INFINIT;
 
-					Vector3D T_pointCursor = pointCursor - pointOriginal;
-					pickModelInfo.TranslateTransform3D.OffsetX = transOriginal.OffsetX + T_pointCursor.X;
-					pickModelInfo.TranslateTransform3D.OffsetY = transOriginal.OffsetY + T_pointCursor.Y;
-					pickModelInfo.TranslateTransform3D.OffsetZ = transOriginal.OffsetZ + T_pointCursor.Z;
+					Vector3D cursorMove = pointCursor - pointOriginal;
+					pickModelInfo.TranslateTransform3D.OffsetX = transOriginal.OffsetX + cursorMove.X;
+					pickModelInfo.TranslateTransform3D.OffsetY = transOriginal.OffsetY + cursorMove.Y;
+					pickModelInfo.TranslateTransform3D.OffsetZ = transOriginal.OffsetZ + cursorMove.Z;
 					this.LblPositionX.Content = pickModelInfo.TranslateTransform3D.OffsetX.ToString("F1") + " mm";
 					this.LblPositionY.Content = pickModelInfo.TranslateTransform3D.OffsetY.ToString("F1") + " mm"; 
 
@@ -486,10 +486,10 @@ namespace Axon {
 				return;
 			}
 			else if (isMoveModel) {
-				Point interseciton = Mouse.GetPosition(myViewport);
-				ModelVisual3D _mp3 = GetHitTestResult(interseciton);
-				if (_mp3 != null && _mp3 is ModelVisual3D)
-					if (stlShellList.Contains(_mp3)) {
+				Point mousePoint = Mouse.GetPosition(myViewport);
+				ModelVisual3D hitVisual = GetHitTestResult(mousePoint);
+				if (hitVisual != null && hitVisual is ModelVisual3D)
+					if (stlShellList.Contains(hitVisual)) {
 						Cursor = System.Windows.Input.Cursors.Hand;
 						myViewport.Cursor = Cursors.Hand;
 					}
@@ -553,8 +553,8 @@ namespace Axon {
 				rightMouseDown = true;
 			}
 			{
-				var interseciton = Mouse.GetPosition(myViewport);
-				ActualmouseMoveLastPosition = new Point(interseciton.X - myViewport.ActualWidth / 2, myViewport.ActualHeight / 2 - interseciton.Y);
+				var mousePoint = Mouse.GetPosition(myViewport);
+				ActualmouseMoveLastPosition = new Point(mousePoint.X - myViewport.ActualWidth / 2, myViewport.ActualHeight / 2 - mousePoint.Y);
 				mouseMoveLastPosition = Mouse.GetPosition(myCanvasViewport);
 			}
 		}
@@ -574,9 +574,9 @@ namespace Axon {
 			return null;
 		}
 
-		private void ht(MouseButtonEventArgs e){
-			var interseciton = e.GetPosition(myViewport);
-			ModelVisual3D resTest = GetHitTestResult(interseciton);
+		private void AssignShellToCurrentExtruder(MouseButtonEventArgs e){
+			var mousePoint = e.GetPosition(myViewport);
+			ModelVisual3D resTest = GetHitTestResult(mousePoint);
 			if (resTest == null)
 				return;
 			// Shells are reassigned only in shell pick mode.
@@ -587,8 +587,8 @@ namespace Axon {
 				string currentExtruderMaterial = GetMaterialFromConfig(currentExtruder);
 				// shellExtruderList holds zero-based extruder indexes and currentExtruder is
 				// one-based. That is why the +1 here and the -1 when storing.
-				int _ii = shellExtruderList[ShellIndex(resTest)];
-				string shellMaterial = GetMaterialFromConfig(_ii + 1);
+				int shellExtruder = shellExtruderList[ShellIndex(resTest)];
+				string shellMaterial = GetMaterialFromConfig(shellExtruder + 1);
 
 
 				// The shell's colour marks which extruder it belongs to, so two extruders with the
@@ -598,11 +598,11 @@ namespace Axon {
 					// assign the shells to a certain extruder
 					return; 
 				}
-				GeometryModel3D _gg = (GeometryModel3D)resTest.Content;
+				GeometryModel3D shellGeometry = (GeometryModel3D)resTest.Content;
 
 				DiffuseMaterial dm = new DiffuseMaterial(this.currentMaterial.CloneCurrentValue().Brush);
-				_gg.BackMaterial = dm;
-				_gg.Material = dm;
+				shellGeometry.BackMaterial = dm;
+				shellGeometry.Material = dm;
 
 
 				shellExtruderList[ShellIndex(resTest)] = currentExtruder - 1;
@@ -614,14 +614,14 @@ namespace Axon {
 			// A plain left click toggles selection for every shell of the model that was clicked.
 			// Unselected models show at opacity 1 and selected ones at 0.3.
 			if (leftMouseDown && !m_InShellPickMode && !mouseDrag && !isMoveModel) { // Left Mouse Button down, not Click Type Mouse Down, and no drag
-				Point interseciton = Mouse.GetPosition(myViewport);
+				Point mousePoint = Mouse.GetPosition(myViewport);
 				LineRange lrLine;
-				ViewportInfo.Point2DtoPoint3D(myViewport, interseciton, out lrLine);
+				ViewportInfo.Point2DtoPoint3D(myViewport, mousePoint, out lrLine);
 
 				shellFound = false;
 				if (!m_InShellPickMode) {
 					// Highlight selected shell
-					var res = GetHitTestResult(interseciton);
+					var res = GetHitTestResult(mousePoint);
 					if (res != null && res is ModelVisual3D && stlShellList.Contains(res)) {
 						foreach(ModelsInfo modelsInfo in modelsInfoList) {
 							if(shellFound)
@@ -659,7 +659,7 @@ namespace Axon {
 			// On every click with no drag, the click is passed on for shell assignment. It only
 			// takes effect in pick mode.
 			if(!mouseDrag) {								// Assign shell to current extruder when single click type mouse up event
-				ht(e);
+				AssignShellToCurrentExtruder(e);
 			}
 
 			leftMouseDown = false;
