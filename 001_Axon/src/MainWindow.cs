@@ -511,13 +511,13 @@ namespace Axon
                 }
             }
 
-            String text;
+            String combinedFilePath;
             if (Properties.Settings.Default.Material1STLfilepath != string.Empty)
             {
-                text = Path.GetDirectoryName(Properties.Settings.Default.Material1STLfilepath) + "\\" + "combined.stl";
-                if (File.Exists(text))
+                combinedFilePath = Path.GetDirectoryName(Properties.Settings.Default.Material1STLfilepath) + "\\" + "combined.stl";
+                if (File.Exists(combinedFilePath))
                 {
-                    File.Delete(text);
+                    File.Delete(combinedFilePath);
                 }
             }
 
