@@ -267,24 +267,24 @@ namespace Axon
                 // The label uses the first extruder that has a path on the current layer and shows
                 // the top of its bounds. For example, bounds Z = 0.20 and SizeZ = 0.25 give
                 // "0.45mm".
-                ModelVisual3D[] gmodel = gcodeLayers[gcodeLastLayerSlider];
-                int gcount = 0;
+                ModelVisual3D[] layerVisuals = gcodeLayers[gcodeLastLayerSlider];
+                int firstExtruder = 0;
 
-                if (gmodel[1] != null)
+                if (layerVisuals[1] != null)
                 {
-                    gcount = 1;
+                    firstExtruder = 1;
                 }
-                else if (gmodel[2] != null)
+                else if (layerVisuals[2] != null)
                 {
-                    gcount = 2;
+                    firstExtruder = 2;
                 }
-                else if (gmodel[3] != null)
+                else if (layerVisuals[3] != null)
                 {
-                    gcount = 3;
+                    firstExtruder = 3;
                 }
 
-                GeometryModel3D gmd = (GeometryModel3D)gmodel[gcount].Content;
-                LblZlayerHeight.Content = (gmd.Geometry.Bounds.Z + gmd.Geometry.Bounds.SizeZ).ToString("F2")+"mm";
+                GeometryModel3D layerGeometry = (GeometryModel3D)layerVisuals[firstExtruder].Content;
+                LblZlayerHeight.Content = (layerGeometry.Geometry.Bounds.Z + layerGeometry.Geometry.Bounds.SizeZ).ToString("F2")+"mm";
             }
 
             // Removing and adding again moves the bed, model, shells, bounding box and
@@ -302,15 +302,15 @@ namespace Axon
                 myViewport.Children.Add(objectGeometryModel3D);
             }
 
-            foreach (ModelVisual3D stlmc in stlShellList)
+            foreach (ModelVisual3D shell in stlShellList)
             {
-                GeometryModel3D gmdl = (GeometryModel3D)stlmc.Content;
-                DiffuseMaterial dm = (DiffuseMaterial)gmdl.Material;
+                GeometryModel3D shellGeometry = (GeometryModel3D)shell.Content;
+                DiffuseMaterial material = (DiffuseMaterial)shellGeometry.Material;
                 // Model shells are set to 30% opacity while paths are shown, so the layer paths
                 // inside stay visible.
-                dm.Brush.Opacity = 0.3;
-                myViewport.Children.Remove(stlmc);
-                myViewport.Children.Add(stlmc);
+                material.Brush.Opacity = 0.3;
+                myViewport.Children.Remove(shell);
+                myViewport.Children.Add(shell);
             }
 
             if(myViewport.Children.Contains(boundBoxGeometryModel3D))
@@ -321,12 +321,12 @@ namespace Axon
 
             // multiMaterialGeometryModel3D is indexed by extruder number 1 to 3, the same as the
             // layer arrays.
-            for (byte gbyte = 1; gbyte <= MaxMaterials; gbyte++)
+            for (byte extruder = 1; extruder <= MaxMaterials; extruder++)
             {
-                if (multiMaterialGeometryModel3D[gbyte] != null)
+                if (multiMaterialGeometryModel3D[extruder] != null)
                 {
-                    myViewport.Children.Remove(multiMaterialGeometryModel3D[gbyte]);
-                    myViewport.Children.Add(multiMaterialGeometryModel3D[gbyte]);
+                    myViewport.Children.Remove(multiMaterialGeometryModel3D[extruder]);
+                    myViewport.Children.Add(multiMaterialGeometryModel3D[extruder]);
                 }
             }
         }
@@ -342,13 +342,13 @@ namespace Axon
             {
                 if (ChkGcodeShowAllLayers.IsChecked == false)
                 {
-                    foreach (ModelVisual3D[] gmodel in gcodeLayers)
+                    foreach (ModelVisual3D[] layerVisuals in gcodeLayers)
                     {                        
-                        foreach (ModelVisual3D gmd in gmodel)
+                        foreach (ModelVisual3D visual in layerVisuals)
                         {
-                            if (gmd != null)
+                            if (visual != null)
                             {
-                                myViewport.Children.Remove(gmd);
+                                myViewport.Children.Remove(visual);
                             }
                         }
                     }
@@ -426,13 +426,13 @@ namespace Axon
                     myViewport.Children.Add(objectGeometryModel3D);
                 }
 
-                foreach (ModelVisual3D stlmc in stlShellList)
+                foreach (ModelVisual3D shell in stlShellList)
                 {
-                    GeometryModel3D gmdl = (GeometryModel3D)stlmc.Content;
-                    DiffuseMaterial dm = (DiffuseMaterial)gmdl.Material;
-                    dm.Brush.Opacity = 0.3;
-                    myViewport.Children.Remove(stlmc);
-                    myViewport.Children.Add(stlmc);
+                    GeometryModel3D shellGeometry = (GeometryModel3D)shell.Content;
+                    DiffuseMaterial material = (DiffuseMaterial)shellGeometry.Material;
+                    material.Brush.Opacity = 0.3;
+                    myViewport.Children.Remove(shell);
+                    myViewport.Children.Add(shell);
                 }
 
                 if (myViewport.Children.Contains(boundBoxGeometryModel3D))
@@ -467,13 +467,13 @@ namespace Axon
         {
             if (gcodeLayers != null)
             {
-                foreach (ModelVisual3D[] gmodel in gcodeLayers)
+                foreach (ModelVisual3D[] layerVisuals in gcodeLayers)
                 {
-                    foreach (ModelVisual3D gmd in gmodel)
+                    foreach (ModelVisual3D visual in layerVisuals)
                     {
-                        if (gmd != null)
+                        if (visual != null)
                         {
-                            myViewport.Children.Remove(gmd);
+                            myViewport.Children.Remove(visual);
                         }
                     }
                 }
@@ -567,9 +567,9 @@ namespace Axon
             RibbonRadioButton rbtn = sender as RibbonRadioButton;
 
             // Converting
-            double cr = MmPerInch;
+            double scaleFactor = MmPerInch;
             if (rbtn != RdoScaleMm)
-                cr = 1f / MmPerInch;
+                scaleFactor = 1f / MmPerInch;
 
             foreach (ModelsInfo modelInfo in modelsInfoList)
             {
@@ -580,7 +580,7 @@ namespace Axon
                     // down on Z = 0. For example, X extents 0 to 50.8 after scaling give a shift
                     // of -25.4 + offset.
                     ModelTranslate(modelInfo, -platform_X_Offset, 0, 0);
-                    ScaleSTLobject(modelInfo, cr, cr, cr);
+                    ScaleSTLobject(modelInfo, scaleFactor, scaleFactor, scaleFactor);
                     ModelTranslate (modelInfo, (modelInfo.extents[3] - modelInfo.extents[0]) / -2 - modelInfo.extents[0] + platform_X_Offset, (modelInfo.extents[4] - modelInfo.extents[1]) / -2 - modelInfo.extents[1], - modelInfo.extents[2]);
                 }
             }         
@@ -670,13 +670,13 @@ namespace Axon
                     modelShells.Clear();
                     foreach (ModelsInfo mf in modelsInfoGroupList)
                     {
-                        foreach (ModelVisual3D ms in mf.modelShells)
+                        foreach (ModelVisual3D shell in mf.modelShells)
                         {
-                            GeometryModel3D gmd = (GeometryModel3D)ms.Content;
-                            Transform3DGroup tf3dg = gmd.Transform as Transform3DGroup;
-                            tf3dg.Children.Remove(mf.TranslateTransform3D);
-                            tf3dg.Children.Add(mi.TranslateTransform3D);
-                            modelShells.Add(ms);
+                            GeometryModel3D shellGeometry = (GeometryModel3D)shell.Content;
+                            Transform3DGroup shellTransforms = shellGeometry.Transform as Transform3DGroup;
+                            shellTransforms.Children.Remove(mf.TranslateTransform3D);
+                            shellTransforms.Children.Add(mi.TranslateTransform3D);
+                            modelShells.Add(shell);
                         }
                         // The merged extents are the union of the parts' boxes, taken per axis.
                         // They start at TD_INFINIT and -TD_INFINIT so the first part always
@@ -823,9 +823,9 @@ namespace Axon
                 }
             }
 
-            bool ModelSelecteFlag = false;
+            bool modelClosed = false;
 
-            ArrayList mList = new ArrayList();
+            ArrayList closedModels = new ArrayList();
 
             foreach (ModelsInfo mInfo in modelsInfoList)
             {
@@ -833,20 +833,20 @@ namespace Axon
                 {
                     CloseStlModel(mInfo);
 
-                    ModelSelecteFlag = true;
+                    modelClosed = true;
                     // Closed models are collected first because modelsInfoList cannot change while
                     // the foreach runs over it.
-                    mList.Add(mInfo);
+                    closedModels.Add(mInfo);
                 }
             }
 
-            if (!ModelSelecteFlag)
+            if (!modelClosed)
             {
                 new DlgMessage(this, "No Model selected.\nPlease select the Model you wish to Close with a left mouse click.", false).ShowDialog();
                 return;
             }
 
-            foreach (ModelsInfo mInfo in mList)
+            foreach (ModelsInfo mInfo in closedModels)
             {
                 // stlFilePath is parallel to modelsInfoList. The path has to be removed before the
                 // model, while IndexOf can still find it.
