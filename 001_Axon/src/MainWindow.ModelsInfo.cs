@@ -42,7 +42,6 @@ namespace Axon
                 {
                     //get all the points from current mesh object
                     geometry = shell.Content as GeometryModel3D;
-                    meshGeometry = new MeshGeometry3D();
                     meshGeometry = geometry.Geometry as MeshGeometry3D;
                     foreach (Point3D position in meshGeometry.Positions)
                         bounds.Add(position);
