@@ -119,7 +119,7 @@ namespace Axon
             // NextExtruder is 0-based; the material profile enum is 1-based, hence +1.
             int extruderInUse = NextExtruder();
 
-            DiffuseMaterial materialObject = GetMaterial(ProfileManager.GetMaterialFromExtruder(this.printerConfig, (BuildConfigData.PrinterConfig.Extruder)((int)(extruderInUse + 1))).Name).CloneCurrentValue();
+            DiffuseMaterial materialObject = GetMaterial(ProfileManager.GetMaterialFromExtruder(this.printerConfig, (BuildConfigData.PrinterConfig.Extruder)(extruderInUse + 1)).Name).CloneCurrentValue();
 
             GeometryModel3D myGeometryModel = new GeometryModel3D(objectMesh, materialObject);
             // The back faces use the same material, so inverted or open shells still draw in
@@ -405,7 +405,7 @@ namespace Axon
             // We don't need to save and restore object model attributes to get the MeshGeometry3D with the correct size.
             int totalPositionCount = 0;
             // Slots 1 to 3 hold the material models; slot 0 is not part of the combined file.
-            for (byte i = 1; i <= 3; i++)
+            for (byte i = 1; i <= MaxMaterials; i++)
             {
                 if (multiMaterialGeometryModel3D[i] != null)
                 {
@@ -502,7 +502,7 @@ namespace Axon
                 this.modelCount--;
 
             //reset/remove 3 material stl model
-            for (byte i = 0; i <= 3; i++)
+            for (byte i = 0; i <= MaxMaterials; i++)
             {
                 if (multiMaterialGeometryModel3D[i] != null)
                 {
@@ -511,13 +511,13 @@ namespace Axon
                 }
             }
 
-            String text;
+            String combinedFilePath;
             if (Properties.Settings.Default.Material1STLfilepath != string.Empty)
             {
-                text = Path.GetDirectoryName(Properties.Settings.Default.Material1STLfilepath) + "\\" + "combined.stl";
-                if (File.Exists(text))
+                combinedFilePath = Path.GetDirectoryName(Properties.Settings.Default.Material1STLfilepath) + "\\" + "combined.stl";
+                if (File.Exists(combinedFilePath))
                 {
-                    File.Delete(text);
+                    File.Delete(combinedFilePath);
                 }
             }
 

@@ -48,7 +48,7 @@ namespace Axon
 		/// This is millimetres per inch. Multiplying an inch value by it gives millimetres, e.g. 2
 		/// in × 25.4 = 50.8 mm.
 		/// </summary>
-		private const float MmToInch  = 25.4f;          // Convert millimetres to inches.
+		private const float MmPerInch = 25.4f;          // Millimetres in one inch.
 
 		// Absolute operatation limits are XYZ axis Limits on the Cube and Z temperature control settings as defined by the firmware.
 		private const float GcodeZOffset = -1;
@@ -147,13 +147,9 @@ namespace Axon
 		}
 
 
-		/// <summary>
-		/// The argument arrives as object through Action&lt;string&gt;. The cast assumes the caller
-		/// always passes the version text.
-		/// </summary>
-		void DisplayUpdateMessage(object clientVersionLatest)
+		void DisplayUpdateMessage(string clientVersionLatest)
 		{
-			string message = "Version: " + (string)clientVersionLatest + " is available on printhub.example";
+			string message = "Version: " + clientVersionLatest + " is available on printhub.example";
 			new DlgMessage(this, message, false).ShowDialog();
 		}
 		#endregion
@@ -199,7 +195,7 @@ namespace Axon
 		/// The same 25.4 factor is applied on all three axes, so a model drawn in inches is shown
 		/// at millimetre size.
 		/// </summary>
-		private ScaleTransform3D inchUnitsScaleTransform = new ScaleTransform3D(MmToInch, MmToInch, MmToInch);
+		private ScaleTransform3D inchUnitsScaleTransform = new ScaleTransform3D(MmPerInch, MmPerInch, MmPerInch);
 		private List<string> stlFilePath = new List<string>();
 
 		/// <summary>
@@ -408,7 +404,7 @@ namespace Axon
 
                 // The gallery must be filled here, because GalCatProfile.Items[0] is read at the
                 // end of this method.
-                GalCatProfile.ItemsSource = (IEnumerable)ProfileManager.LoadBuildStyleProfiles();
+                GalCatProfile.ItemsSource = ProfileManager.LoadBuildStyleProfiles();
 
                 printerConfig = BuildConfigData.PrinterConfig.Load();
 
