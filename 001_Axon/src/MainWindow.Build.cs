@@ -51,8 +51,8 @@ namespace Axon
                                 if (shellExtruderList[count] == 2)
                                 {
                                     shellExtruderList[count] = 1;
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = (Material)redDiffuseMaterial.CloneCurrentValue();
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = (Material)redDiffuseMaterial.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = redDiffuseMaterial.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = redDiffuseMaterial.CloneCurrentValue();
                                 }
                             }
                             else if (printerConfig.NumExtruders == 1)
@@ -60,8 +60,8 @@ namespace Axon
                                 if (shellExtruderList[count] == 2 || shellExtruderList[count] == 1)
                                 {
                                     shellExtruderList[count] = 0;
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = (Material)blueDiffuseMaterial.CloneCurrentValue();
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = (Material)blueDiffuseMaterial.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = blueDiffuseMaterial.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = blueDiffuseMaterial.CloneCurrentValue();
                                 }
                             }
                         }
@@ -72,8 +72,8 @@ namespace Axon
                     {
                         if (shellExtruderList[count] == 0)
                         {
-                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = (Material)blueDiffuseMaterial.CloneCurrentValue();
-                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = (Material)blueDiffuseMaterial.CloneCurrentValue();
+                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = blueDiffuseMaterial.CloneCurrentValue();
+                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = blueDiffuseMaterial.CloneCurrentValue();
                         }
                     }
                     //Extruder2
@@ -83,8 +83,8 @@ namespace Axon
                         {
                             if (shellExtruderList[count] == 1)
                             {
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = (Material)redDiffuseMaterial.CloneCurrentValue();
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = (Material)redDiffuseMaterial.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = redDiffuseMaterial.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = redDiffuseMaterial.CloneCurrentValue();
                             }
                         }
                     }
@@ -96,8 +96,8 @@ namespace Axon
                         {
                             if (shellExtruderList[count] == 2)
                             {
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = (Material)yellowDiffuseMaterial.CloneCurrentValue();
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = (Material)yellowDiffuseMaterial.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = yellowDiffuseMaterial.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = yellowDiffuseMaterial.CloneCurrentValue();
                             }
                         }
                     }
@@ -847,7 +847,7 @@ namespace Axon
                 return;
             }
 
-            bool retVal = TranslateGeometry(delx, 0, 0);
+            TranslateGeometry(delx, 0, 0);
         }
 
         bool TranslateGeometry(double TranslateX, double TranslateY, double TranslateZ)

@@ -134,8 +134,7 @@ namespace Axon
                 foreach (ModelVisual3D tempShell in modelInfo.modelShells)
                 {
                     //Find the triangles that make of the shells of the model by casting the model.
-                    ModelVisual3D newModel = (ModelVisual3D)tempShell;
-                    GeometryModel3D gm = (GeometryModel3D)newModel.Content;
+                    GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
                     Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
                     ScaleTransform3D translate = new ScaleTransform3D(scaleMultiplierX, scaleMultiplierY, scaleMultiplierZ);
                     // The scale is appended to the end of each shell's transform group. Order in
@@ -171,8 +170,7 @@ namespace Axon
                     //Find the triangles that make of the shells of the model by casting the model.
                     foreach (ModelVisual3D tempShell in tempInfo.modelShells)
                     {
-                        ModelVisual3D newModel = (ModelVisual3D)tempShell;
-                        GeometryModel3D gm = (GeometryModel3D)newModel.Content;
+                        GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
                         Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
 
                         // Walk through the list of transforms. If the type of this transform is the one you want to remove, copy it to the back up collection
@@ -225,8 +223,7 @@ namespace Axon
                         foreach (ModelVisual3D tempShell in tempInfo.modelShells)
                         {
                             //Find the triangles that make of the shells of the model by casting the model.
-                            ModelVisual3D newModel = (ModelVisual3D)tempShell;
-                            GeometryModel3D gm = (GeometryModel3D)newModel.Content;
+                            GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
                                 Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
                                 // The same transform instance is added to every shell, so all
                                 // shells of a model turn together about the same axis.
@@ -270,8 +267,7 @@ namespace Axon
                         foreach (ModelVisual3D tempShell in tempInfo.modelShells)
                         {
                             //Find the triangles that make of the shells of the model by casting the model.
-                            ModelVisual3D newModel = (ModelVisual3D)tempShell;
-                            GeometryModel3D gm = (GeometryModel3D)newModel.Content;
+                            GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
                                 Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
                                 transformGroup.Children.Add(rotateY);
                         }
@@ -316,8 +312,7 @@ namespace Axon
                         foreach (ModelVisual3D tempShell in tempInfo.modelShells)
                         {
                             //Find the triangles that make of the shells of the model by casting the model.
-                            ModelVisual3D newModel = (ModelVisual3D)tempShell;
-                            GeometryModel3D gm = (GeometryModel3D)newModel.Content;
+                            GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
                                 Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
                                 transformGroup.Children.Add(rotateZ);
                         }
@@ -355,8 +350,7 @@ namespace Axon
                 {
                     foreach (ModelVisual3D tempShell in tempInfo.modelShells)
                     {
-                        ModelVisual3D newModel = (ModelVisual3D)tempShell;
-                        GeometryModel3D gm = (GeometryModel3D)newModel.Content;
+                        GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
                         Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
 
                         // Walk through the list of transforms in transformGroup. If the type of this transform is rotation,
