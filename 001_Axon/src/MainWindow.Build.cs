@@ -870,7 +870,7 @@ namespace Axon
                 return false;
             }
 
-            double minX = TD_INFINIT, minY = TD_INFINIT, minZ = TD_INFINIT, maxX = -1e30, maxY = -1e30, maxZ = -1e30;
+            double minX = TD_INFINIT, minY = TD_INFINIT, minZ = TD_INFINIT, maxX = -TD_INFINIT, maxY = -TD_INFINIT, maxZ = -TD_INFINIT;
 
             var newPos = new Vector3D(TranslateX, TranslateY, TranslateZ);
             pickModelInfo.TranslateTransform3D.OffsetX = transOriginal.OffsetX + newPos.X;
