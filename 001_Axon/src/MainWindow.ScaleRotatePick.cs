@@ -102,19 +102,19 @@ namespace Axon
             ScalePC = ScalePC / 100;
 
             // This MODIFIES the object, rather than just making a transformation
-            foreach (ModelsInfo tempInfo in modelsInfoList)
+            foreach (ModelsInfo modelInfo in modelsInfoList)
             {
-                if (tempInfo.modelSelected)
+                if (modelInfo.modelSelected)
                 {
                     modelSelected = true;
 
                     // Translate to Origin - Center of bed platform
-                    ModelTranslate(tempInfo, -(platform_X_Offset), 0,0);
+                    ModelTranslate(modelInfo, -(platform_X_Offset), 0,0);
 
-                    ScaleSTLobject(tempInfo, ScalePC, ScalePC, ScalePC);
+                    ScaleSTLobject(modelInfo, ScalePC, ScalePC, ScalePC);
 
                     // Translate back near origin with current platform
-                    ModelTranslate(tempInfo, (((tempInfo.extents[3] - tempInfo.extents[0]) / -2) - tempInfo.extents[0]) + platform_X_Offset, ((tempInfo.extents[4] - tempInfo.extents[1]) / -2) - tempInfo.extents[1], 0 - tempInfo.extents[2]);
+                    ModelTranslate(modelInfo, (((modelInfo.extents[3] - modelInfo.extents[0]) / -2) - modelInfo.extents[0]) + platform_X_Offset, ((modelInfo.extents[4] - modelInfo.extents[1]) / -2) - modelInfo.extents[1], 0 - modelInfo.extents[2]);
                     ProcessPrintMargins();
                 }
             }
@@ -131,15 +131,15 @@ namespace Axon
                                                     
             try
             {
-                foreach (ModelVisual3D tempShell in modelInfo.modelShells)
+                foreach (ModelVisual3D shell in modelInfo.modelShells)
                 {
                     //Find the triangles that make of the shells of the model by casting the model.
-                    GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
+                    GeometryModel3D gm = (GeometryModel3D)shell.Content;
                     Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
-                    ScaleTransform3D translate = new ScaleTransform3D(scaleMultiplierX, scaleMultiplierY, scaleMultiplierZ);
+                    ScaleTransform3D scale = new ScaleTransform3D(scaleMultiplierX, scaleMultiplierY, scaleMultiplierZ);
                     // The scale is appended to the end of each shell's transform group. Order in
                     // the group matters, so it acts after any earlier rotations and translations.
-                    transformGroup.Children.Add(translate);
+                    transformGroup.Children.Add(scale);
                 }
 
                 // Scaling changes the model's height and footprint, so the shells are realigned to
@@ -163,14 +163,14 @@ namespace Axon
             // list off the end of that collection and remove it.
 
 
-            foreach (ModelsInfo tempInfo in modelsInfoList)
+            foreach (ModelsInfo modelInfo in modelsInfoList)
             {
-                if (tempInfo.modelSelected)
+                if (modelInfo.modelSelected)
                 {
                     //Find the triangles that make of the shells of the model by casting the model.
-                    foreach (ModelVisual3D tempShell in tempInfo.modelShells)
+                    foreach (ModelVisual3D shell in modelInfo.modelShells)
                     {
-                        GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
+                        GeometryModel3D gm = (GeometryModel3D)shell.Content;
                         Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
 
                         // Walk through the list of transforms. If the type of this transform is the one you want to remove, copy it to the back up collection
@@ -194,7 +194,7 @@ namespace Axon
 
                     // Removing scales changes the extents, so the model is realigned and the
                     // margins are recomputed.
-                    AlignShellsToBed(tempInfo);
+                    AlignShellsToBed(modelInfo);
                     ProcessPrintMargins();
                 }
             }
@@ -206,31 +206,31 @@ namespace Axon
             {
                 // A non-numeric entry throws here and is swallowed by the empty catch below, so
                 // nothing happens and no message appears.
-                float RotateX = float.Parse(TxtRotateX.Text);
+                float angleX = float.Parse(TxtRotateX.Text);
                 // The angle is negated for X and Z but not for Y, so the same typed value turns
                 // the opposite way on those axes.
-                RotateTransform3D rotateX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -RotateX));
+                RotateTransform3D rotateX = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -angleX));
 
                 bool modelSelected = false;
 
                 // This MODIFIES the object, rather than just making a transformation
-                foreach (ModelsInfo tempInfo in modelsInfoList)
+                foreach (ModelsInfo modelInfo in modelsInfoList)
                 {
-                    if (tempInfo.modelSelected)
+                    if (modelInfo.modelSelected)
                     {
                         modelSelected = true;
 
-                        foreach (ModelVisual3D tempShell in tempInfo.modelShells)
+                        foreach (ModelVisual3D shell in modelInfo.modelShells)
                         {
                             //Find the triangles that make of the shells of the model by casting the model.
-                            GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
+                            GeometryModel3D gm = (GeometryModel3D)shell.Content;
                                 Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
                                 // The same transform instance is added to every shell, so all
                                 // shells of a model turn together about the same axis.
                                 transformGroup.Children.Add(rotateX);
                         }
 
-                        AlignShellsToBed(tempInfo);
+                        AlignShellsToBed(modelInfo);
                         ProcessPrintMargins();
                     }
                 }
@@ -253,26 +253,26 @@ namespace Axon
             {
                 bool modelSelected = false;
 
-                float RotateY = float.Parse(TxtRotateY.Text);
+                float angleY = float.Parse(TxtRotateY.Text);
               
-                RotateTransform3D rotateY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), RotateY));
+                RotateTransform3D rotateY = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), angleY));
 
                 // This MODIFIES the object, rather than just making a transformation
-                foreach (ModelsInfo tempInfo in modelsInfoList)
+                foreach (ModelsInfo modelInfo in modelsInfoList)
                 {
-                    if (tempInfo.modelSelected)
+                    if (modelInfo.modelSelected)
                     {
                         modelSelected = true;
 
-                        foreach (ModelVisual3D tempShell in tempInfo.modelShells)
+                        foreach (ModelVisual3D shell in modelInfo.modelShells)
                         {
                             //Find the triangles that make of the shells of the model by casting the model.
-                            GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
+                            GeometryModel3D gm = (GeometryModel3D)shell.Content;
                                 Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
                                 transformGroup.Children.Add(rotateY);
                         }
                         
-                        AlignShellsToBed(tempInfo);
+                        AlignShellsToBed(modelInfo);
                         ProcessPrintMargins();
                     }
                 }
@@ -295,31 +295,31 @@ namespace Axon
             {
                 bool modelSelected = false;
 
-                float RotateZ = float.Parse(TxtRotateZ.Text);
+                float angleZ = float.Parse(TxtRotateZ.Text);
                 RotateTransform3D rotateZ = new RotateTransform3D();
                 // This MODIFIES the object, rather than just making a transformation
-                foreach (ModelsInfo tempInfo in modelsInfoList)
+                foreach (ModelsInfo modelInfo in modelsInfoList)
                 {
-                    if (tempInfo.modelSelected)
+                    if (modelInfo.modelSelected)
                     {
                          // The pivot is the centre of this model's extents, so the rotation is
                          // rebuilt for each selected model. X and Y use no centre, so they rotate
                          // about the origin.
-                         rotateZ = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), -RotateZ), new Point3D((tempInfo.extents[0] + tempInfo.extents[3]) / 2, (tempInfo.extents[1] + tempInfo.extents[4]) / 2, (tempInfo.extents[2] + tempInfo.extents[5]) / 2));
+                         rotateZ = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), -angleZ), new Point3D((modelInfo.extents[0] + modelInfo.extents[3]) / 2, (modelInfo.extents[1] + modelInfo.extents[4]) / 2, (modelInfo.extents[2] + modelInfo.extents[5]) / 2));
 
                         modelSelected = true;
 
-                        foreach (ModelVisual3D tempShell in tempInfo.modelShells)
+                        foreach (ModelVisual3D shell in modelInfo.modelShells)
                         {
                             //Find the triangles that make of the shells of the model by casting the model.
-                            GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
+                            GeometryModel3D gm = (GeometryModel3D)shell.Content;
                                 Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
                                 transformGroup.Children.Add(rotateZ);
                         }
 
                         // Rotation can push parts below the bed or off-centre, so every rotate is
                         // followed by realigning and recomputing the margins.
-                        AlignShellsToBed(tempInfo);
+                        AlignShellsToBed(modelInfo);
                         ProcessPrintMargins();
                     }
                 }
@@ -344,13 +344,13 @@ namespace Axon
         // Removes all rotation transforms applied to the selected model.
         private void RevertRotations()
         {
-            foreach (ModelsInfo tempInfo in modelsInfoList)
+            foreach (ModelsInfo modelInfo in modelsInfoList)
             {
-                if (tempInfo.modelSelected)
+                if (modelInfo.modelSelected)
                 {
-                    foreach (ModelVisual3D tempShell in tempInfo.modelShells)
+                    foreach (ModelVisual3D shell in modelInfo.modelShells)
                     {
-                        GeometryModel3D gm = (GeometryModel3D)tempShell.Content;
+                        GeometryModel3D gm = (GeometryModel3D)shell.Content;
                         Transform3DGroup transformGroup = gm.Transform as Transform3DGroup;
 
                         // Walk through the list of transforms in transformGroup. If the type of this transform is rotation,
@@ -373,7 +373,7 @@ namespace Axon
                         }
                     }
 
-                   AlignShellsToBed(tempInfo);
+                   AlignShellsToBed(modelInfo);
                    ProcessPrintMargins();
                 }
             }
@@ -753,9 +753,9 @@ namespace Axon
             {
                 // The help file is expected next to the executable. A missing file or a failed
                 // launch is ignored.
-                string strHelpFullPath = System.Windows.Forms.Application.StartupPath;
+                string startupPath = System.Windows.Forms.Application.StartupPath;
                 // Opens the help at topic id "12".
-                System.Windows.Forms.Help.ShowHelp(null, strHelpFullPath + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, "12");
+                System.Windows.Forms.Help.ShowHelp(null, startupPath + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, "12");
             }
             catch
             {
