@@ -32,9 +32,9 @@ namespace Axon
         {
             int modelIndex = 0;
 
-            DiffuseMaterial blueDiffuseMaterial = new DiffuseMaterial(GetMaterial(printerConfig.Extruder1MaterialProfile.Name).CloneCurrentValue().Brush);
-            DiffuseMaterial redDiffuseMaterial = new DiffuseMaterial(GetMaterial(printerConfig.Extruder2MaterialProfile.Name).CloneCurrentValue().Brush);
-            DiffuseMaterial yellowDiffuseMaterial = new DiffuseMaterial(GetMaterial(printerConfig.Extruder3MaterialProfile.Name).CloneCurrentValue().Brush);
+            DiffuseMaterial extruder1Material = new DiffuseMaterial(GetMaterial(printerConfig.Extruder1MaterialProfile.Name).CloneCurrentValue().Brush);
+            DiffuseMaterial extruder2Material = new DiffuseMaterial(GetMaterial(printerConfig.Extruder2MaterialProfile.Name).CloneCurrentValue().Brush);
+            DiffuseMaterial extruder3Material = new DiffuseMaterial(GetMaterial(printerConfig.Extruder3MaterialProfile.Name).CloneCurrentValue().Brush);
 
             foreach (ModelsInfo modelInfo in modelsInfoList)
             {
@@ -51,8 +51,8 @@ namespace Axon
                                 if (shellExtruderList[count] == 2)
                                 {
                                     shellExtruderList[count] = 1;
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = redDiffuseMaterial.CloneCurrentValue();
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = redDiffuseMaterial.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = extruder2Material.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = extruder2Material.CloneCurrentValue();
                                 }
                             }
                             else if (printerConfig.NumExtruders == 1)
@@ -60,8 +60,8 @@ namespace Axon
                                 if (shellExtruderList[count] == 2 || shellExtruderList[count] == 1)
                                 {
                                     shellExtruderList[count] = 0;
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = blueDiffuseMaterial.CloneCurrentValue();
-                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = blueDiffuseMaterial.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = extruder1Material.CloneCurrentValue();
+                                    ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = extruder1Material.CloneCurrentValue();
                                 }
                             }
                         }
@@ -72,8 +72,8 @@ namespace Axon
                     {
                         if (shellExtruderList[count] == 0)
                         {
-                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = blueDiffuseMaterial.CloneCurrentValue();
-                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = blueDiffuseMaterial.CloneCurrentValue();
+                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = extruder1Material.CloneCurrentValue();
+                            ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = extruder1Material.CloneCurrentValue();
                         }
                     }
                     //Extruder2
@@ -83,8 +83,8 @@ namespace Axon
                         {
                             if (shellExtruderList[count] == 1)
                             {
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = redDiffuseMaterial.CloneCurrentValue();
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = redDiffuseMaterial.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = extruder2Material.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = extruder2Material.CloneCurrentValue();
                             }
                         }
                     }
@@ -96,8 +96,8 @@ namespace Axon
                         {
                             if (shellExtruderList[count] == 2)
                             {
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = yellowDiffuseMaterial.CloneCurrentValue();
-                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = yellowDiffuseMaterial.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).BackMaterial = extruder3Material.CloneCurrentValue();
+                                ((GeometryModel3D)((ModelVisual3D)modelInfo.modelShells[count - modelIndex]).Content).Material = extruder3Material.CloneCurrentValue();
                             }
                         }
                     }
@@ -287,9 +287,9 @@ namespace Axon
             this.GrdPrinterConfig.DataContext = printerConfig;
         }
 
-        private void SingleMaterialBuild(string stlFilePath)
+        private void SingleMaterialBuild(string stlBuildFilePath)
         {
-            if (stlFilePath != null)
+            if (stlBuildFilePath != null)
             {
                 try
                 {
@@ -298,15 +298,15 @@ namespace Axon
                     int extruder = currentExtruder - 1;
                     extruder = extruder % NumExtruders();
 
-                    norlavexGcodeBuild.BeginBuildNORLAVEXGcode(stlFilePath, printerConfig, selectedBuildStyleProfile, (byte)extruder, NORLAVEXBuildProgressEventHandler, NORLAVEXBuildCompletedEventHandler);
+                    norlavexGcodeBuild.BeginBuildNORLAVEXGcode(stlBuildFilePath, printerConfig, selectedBuildStyleProfile, (byte)extruder, NORLAVEXBuildProgressEventHandler, NORLAVEXBuildCompletedEventHandler);
                     if (this.automatedBuildFilePath == null)
                     {
                         dlgBuildProgress = new DlgBuildProgress();
                         dlgBuildProgress.Owner = this;
                         if (objectGeometryModel3D != null)
                         {
-                            GeometryModel3D geometyModel3D = (GeometryModel3D)objectGeometryModel3D.Content;
-                            dlgBuildProgress.MaxLayers = geometyModel3D.Bounds.SizeZ / selectedBuildStyleProfile.LayerThickness;
+                            GeometryModel3D geometryModel3D = (GeometryModel3D)objectGeometryModel3D.Content;
+                            dlgBuildProgress.MaxLayers = geometryModel3D.Bounds.SizeZ / selectedBuildStyleProfile.LayerThickness;
                         }
                         dlgBuildProgress.SelectedBuildStyleProfile = selectedBuildStyleProfile;
                         this.GrpBuildFile.Visibility = Visibility.Hidden;
@@ -344,7 +344,7 @@ namespace Axon
         private void CreateCombinedFile(bool build, string filePath)
         {
             extruderTranslatedPoints.Clear();
-            var original = double.MaxValue;
+            var lowestZ = double.MaxValue;
             // Reset prior to find extents for each extruder
             ResetTranslationMeshLimit();
 
@@ -353,9 +353,9 @@ namespace Axon
                 UpdateObjectSizeAndPosition(visual);
                 foreach (Point3D point in translatedMesh.Positions)
                 {
-                    if (point.Z < original)
+                    if (point.Z < lowestZ)
                     {
-                        original = point.Z;
+                        lowestZ = point.Z;
                     }
 
                     if (point.Z > maxZ)
@@ -375,7 +375,7 @@ namespace Axon
                 //Reset the shellfile paths
                 shellFilePaths[0] = destFile;
                 //Reset the extruder min for extruder 0
-                extruderMinZ[0] = original;
+                extruderMinZ[0] = lowestZ;
                 SaveExtruderStl(destFile);
             }
             else
@@ -392,7 +392,7 @@ namespace Axon
             for (int extruder = 0; extruder < NumExtruders(); extruder++)
             {
                 extruderTranslatedPoints.Clear();
-                var original = double.MaxValue;
+                var lowestZ = double.MaxValue;
                 // Reset prior to find extents for each extruder
                 ResetTranslationMeshLimit();
 
@@ -404,9 +404,9 @@ namespace Axon
                         UpdateObjectSizeAndPosition(visual);
                         foreach (Point3D point in translatedMesh.Positions)
                         {
-                            if (point.Z < original)
+                            if (point.Z < lowestZ)
                             {
-                                original = point.Z;
+                                lowestZ = point.Z;
                             }
 
                             if (point.Z > maxZ)
@@ -422,7 +422,7 @@ namespace Axon
                 // Create combined stl for each extruder indices
                 string destFile = string.Format("{0}\\Extruder{1}.stl", sourceDir, extruder);
                 shellFilePaths[extruder + 1] = destFile;
-                extruderMinZ[extruder + 1] = original;
+                extruderMinZ[extruder + 1] = lowestZ;
                 if (extruderTranslatedPoints.Count > 0)
                 {
                     SaveExtruderStl(destFile);
@@ -503,26 +503,26 @@ namespace Axon
                 //Reset this before building the second part of the file.
                 warnSaveBuildFile = false;
 
-                string[] mergedFilePath = new string[4];
-                mergedFilePath[0] = Path.GetDirectoryName(Axon.Properties.Settings.Default.Material1STLfilepath) + "\\combined.stl";
-                mergedFilePath[1] = Axon.Properties.Settings.Default.Material1STLfilepath;
-                mergedFilePath[2] = Axon.Properties.Settings.Default.Material2STLfilepath;
-                mergedFilePath[3] = Axon.Properties.Settings.Default.Material3STLfilepath;
-                double[] orginalZ = new double[4];
+                string[] materialFilePaths = new string[4];
+                materialFilePaths[0] = Path.GetDirectoryName(Axon.Properties.Settings.Default.Material1STLfilepath) + "\\combined.stl";
+                materialFilePaths[1] = Axon.Properties.Settings.Default.Material1STLfilepath;
+                materialFilePaths[2] = Axon.Properties.Settings.Default.Material2STLfilepath;
+                materialFilePaths[3] = Axon.Properties.Settings.Default.Material3STLfilepath;
+                double[] materialMinZ = new double[4];
 
                 GeometryModel3D gmod3D0 = (GeometryModel3D)multiMaterialGeometryModel3D[0].Content;
                 GeometryModel3D gmod3D1 = (GeometryModel3D)multiMaterialGeometryModel3D[1].Content;
                 GeometryModel3D gmod3D2 = (GeometryModel3D)multiMaterialGeometryModel3D[2].Content;
-                orginalZ[0] = gmod3D0.Bounds.Z;
-                orginalZ[1] = gmod3D1.Bounds.Z;
-                orginalZ[2] = gmod3D2.Bounds.Z;                
+                materialMinZ[0] = gmod3D0.Bounds.Z;
+                materialMinZ[1] = gmod3D1.Bounds.Z;
+                materialMinZ[2] = gmod3D2.Bounds.Z;                
                 if (multiMaterialGeometryModel3D[3] != null)
                 {
                     GeometryModel3D gmod3D3 = (GeometryModel3D)multiMaterialGeometryModel3D[3].Content;
-                    orginalZ[3] = gmod3D3.Bounds.Z;
+                    materialMinZ[3] = gmod3D3.Bounds.Z;
                 }
                  NORLAVEXMultiMaterialBuild multiMaterialBuild = new NORLAVEXMultiMaterialBuild();
-                multiMaterialBuild.MultiMaterialBuild(printerConfig, selectedBuildStyleProfile, mergedFilePath, orginalZ, MultiMaterialBuildProgressEventHandler, MultiMaterialBuildCompletedEventHandler);
+                multiMaterialBuild.MultiMaterialBuild(printerConfig, selectedBuildStyleProfile, materialFilePaths, materialMinZ, MultiMaterialBuildProgressEventHandler, MultiMaterialBuildCompletedEventHandler);
 
                 // Don't show the progress bar for automated builds
                 if (this.automatedBuildFilePath == null)
@@ -531,13 +531,13 @@ namespace Axon
                     dlgBuildProgress.Owner = this;
                     if (objectGeometryModel3D != null)
                     {
-                        GeometryModel3D geometyModel3D = (GeometryModel3D)objectGeometryModel3D.Content;
-                        dlgBuildProgress.MaxLayers = geometyModel3D.Bounds.SizeZ / selectedBuildStyleProfile.LayerThickness;
+                        GeometryModel3D geometryModel3D = (GeometryModel3D)objectGeometryModel3D.Content;
+                        dlgBuildProgress.MaxLayers = geometryModel3D.Bounds.SizeZ / selectedBuildStyleProfile.LayerThickness;
                     }
                     else if (multiMaterialGeometryModel3D[0] != null)
                     {
-                        GeometryModel3D geometyModel3D1 = (GeometryModel3D)multiMaterialGeometryModel3D[0].Content;
-                        dlgBuildProgress.MaxLayers = geometyModel3D1.Bounds.SizeZ / selectedBuildStyleProfile.LayerThickness;
+                        GeometryModel3D geometryModel3D = (GeometryModel3D)multiMaterialGeometryModel3D[0].Content;
+                        dlgBuildProgress.MaxLayers = geometryModel3D.Bounds.SizeZ / selectedBuildStyleProfile.LayerThickness;
                     }
                     dlgBuildProgress.SelectedBuildStyleProfile = selectedBuildStyleProfile;
                     bool? dlgStatus = dlgBuildProgress.ShowDialog();
@@ -761,20 +761,20 @@ namespace Axon
             try
             {
                 // Downloaded firmware will have same name as app version
-                using WebClient firmware = new WebClient();
+                using WebClient webClient = new WebClient();
                 var firmwareFileName = "cubex_v" + FirmwareVersion + ".hex";
                 var uri = "https://firmware.example/public/cube/" + firmwareFileName;
-                string appDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\CubeX\\" + firmwareFileName;
+                string hexFilePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\CubeX\\" + firmwareFileName;
                  
                 try 
                 {
-                    firmware.DownloadFile(uri, appDir);                   
+                    webClient.DownloadFile(uri, hexFilePath);                   
                 }
                 catch (Exception e) 
                 {
                     dlgFirmwareProgress.Close();
                     firmwareFileName = "";
-                    appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                    hexFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     var message = "Firmware download error:\rCheck Internet Connection.\r" + e.Message;
                     var dlgMessage = new DlgMessage(this, message, false);
                     dlgMessage.ShowDialog();
@@ -785,7 +785,7 @@ namespace Axon
                 bool bootLoaderDetect = BootLoader.DetectBootloader();
                 if (bootLoaderDetect)
                 {                    
-                    int res = BootLoader.OpenHexFile(Path.GetDirectoryName(appDir), Path.GetFileName(appDir));
+                    int res = BootLoader.OpenHexFile(Path.GetDirectoryName(hexFilePath), Path.GetFileName(hexFilePath));
                     if (res == 0)
                     {                        
                         loadThreadBgWorker = new BackgroundWorker();
@@ -826,7 +826,7 @@ namespace Axon
                 DiagsLog.WriteLine(message, excp);
             }
         }
-        private BitmapImage SetExtruderBackGround(PrinterConfig.Extruder Extruder)
+        private BitmapImage GetExtruderBucketImage(PrinterConfig.Extruder Extruder)
         {
             string fileName = GetExtruderColor(Extruder).Replace(" ", "-");
 
@@ -853,17 +853,17 @@ namespace Axon
         bool TranslateGeometry(double TranslateX, double TranslateY, double TranslateZ)
         {
             // to see if a Model is Selected
-            bool bExist = false;
+            bool modelSelected = false;
             foreach (ModelsInfo modelInfo in modelsInfoList)
             {
                 if ((modelInfo.modelSelected) == true)
                 {
-                    bExist = true;
+                    modelSelected = true;
                     pickModelInfo = modelInfo;
                     transOriginal = modelInfo.TranslateTransform3D.Clone();
                 }
             }
-            if (bExist == false)
+            if (modelSelected == false)
             {
                 DlgMessage warningMsg = new DlgMessage(this, "No model selected.\nPlease select the Model you wish to Translate with a left mouse click.", false);
                 warningMsg.ShowDialog();

@@ -343,7 +343,7 @@ namespace Axon
         private void SetExtruderButton(RibbonToggleButton button, PrinterConfig.Extruder extruder)
         {
             string material = GetMaterialFromConfig((int)extruder);
-            button.LargeImageSource = SetExtruderBackGround(extruder);
+            button.LargeImageSource = GetExtruderBucketImage(extruder);
             button.IsEnabled = buttonsEnabled && material != "" && material != "None";
         }
 
