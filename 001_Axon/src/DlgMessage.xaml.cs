@@ -35,15 +35,15 @@ namespace Axon
         /// <summary>
         /// The first text is for OK and the second for Cancel.
         /// </summary>
-        public DlgMessage(Window owner, string message, string btn1text, string btn2text)
+        public DlgMessage(Window owner, string message, string okText, string cancelText)
         {
             InitializeComponent();
 
             Owner = owner;
 
             txtMessage.Text = message;
-            setCancelText(btn2text);
-            setOkText(btn1text);
+            setCancelText(cancelText);
+            setOkText(okText);
         }
 
         public void setCancelText(string text)
