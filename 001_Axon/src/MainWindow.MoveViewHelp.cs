@@ -200,18 +200,18 @@ namespace Axon
         /// <summary>
         /// Change's all UI components Enable state when Pick Color Tool Button is enabled
         /// </summary>
-        private void ButtonStateWhilePickColor(RibbonToggleButton BtnPickColor)
+        private void ButtonStateWhilePickColor(RibbonToggleButton pickButton)
         {
          
             // The Move Geometry group is locked as a whole here, while the Pick Shells group stays
             // enabled because it holds the picking tool itself.
-            GrpStlFile.IsEnabled = !BtnPickColor.IsChecked.Value;
-            GrpGeometryScale.IsEnabled = !BtnPickColor.IsChecked.Value;
-            GrpGeometryRotate.IsEnabled = !BtnPickColor.IsChecked.Value;
-            GrpBuildGcode.IsEnabled = !BtnPickColor.IsChecked.Value;
-            GrpGcodeFile.IsEnabled = !BtnPickColor.IsChecked.Value;
-            BtnAutoPlace.IsEnabled = !BtnPickColor.IsChecked.Value;
-            GrpMoveGeometry.IsEnabled = !BtnPickColor.IsChecked.Value;
+            GrpStlFile.IsEnabled = !pickButton.IsChecked.Value;
+            GrpGeometryScale.IsEnabled = !pickButton.IsChecked.Value;
+            GrpGeometryRotate.IsEnabled = !pickButton.IsChecked.Value;
+            GrpBuildGcode.IsEnabled = !pickButton.IsChecked.Value;
+            GrpGcodeFile.IsEnabled = !pickButton.IsChecked.Value;
+            BtnAutoPlace.IsEnabled = !pickButton.IsChecked.Value;
+            GrpMoveGeometry.IsEnabled = !pickButton.IsChecked.Value;
             
 
         }
@@ -394,14 +394,14 @@ namespace Axon
         /// </summary>
         private void BtnHelpCADFile_Click(object sender, RoutedEventArgs e)
         {
-            string PathToHelpFile;
+            string startupPath;
 
-            PathToHelpFile = System.Windows.Forms.Application.StartupPath;
+            startupPath = System.Windows.Forms.Application.StartupPath;
             try
             {
                 // Any failure shows "No Help found", and that includes no hovered element, or a
                 // Name that has no entry in the topic table.
-                System.Windows.Forms.Help.ShowHelp(null, PathToHelpFile + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, hashTableTopic[ElementHover.Name].ToString());
+                System.Windows.Forms.Help.ShowHelp(null, startupPath + "\\CubeXHelp.chm", System.Windows.Forms.HelpNavigator.TopicId, hashTableTopic[ElementHover.Name].ToString());
             }
             catch
             {
