@@ -55,16 +55,16 @@ namespace Axon
         {
 
             bool ValueIncorrect = true;
-            double nresultX;
+            double translationX;
             try
             {
 
-                nresultX = double.Parse(TxtTranslateX.Text);
+                translationX = double.Parse(TxtTranslateX.Text);
 
                 // The bounds are exclusive, so 10000 and -10000 are rejected and the last accepted
                 // text is put back. Unparsable text and empty text are rejected the same way, by
                 // the catch.
-                if (nresultX > -10000 && nresultX < 10000)
+                if (translationX > -10000 && translationX < 10000)
                     ValueIncorrect = false;
 
             }
@@ -83,12 +83,12 @@ namespace Axon
         private void TxtTranslateY_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             bool ValueIncorrect = true;
-            double nresultY;
+            double translationY;
             try
             {
-                nresultY = double.Parse(TxtTranslateY.Text);
+                translationY = double.Parse(TxtTranslateY.Text);
 
-                if (nresultY > -10000 && nresultY < 10000)
+                if (translationY > -10000 && translationY < 10000)
                     ValueIncorrect = false;
 
             }
