@@ -768,7 +768,7 @@ namespace Axon
             ShowPrinterConfigDialog(true);
         }
 
-        // Launches the printer configuration dialog. IsCancelEnabled will disable the Cancel button when true, if the
+        // Launches the printer configuration dialog. IsCancelEnabled false disables the Cancel button, when the
         // cancel button will interfere with the app's state - such as when we're creating a new printer configuration
         // from scratch.
         private void ShowPrinterConfigDialog(bool IsCancelEnabled)
