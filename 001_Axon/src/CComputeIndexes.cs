@@ -438,22 +438,22 @@ namespace Axon
       /// A negative edge index means the face runs the edge backwards and becomes m_Face1; a
       /// positive index makes it m_Face0.
       /// </summary>
-      int AddNewFace(int[] face)
+      int AddNewFace(int[] verts)
       {
-         CFace Face = new CFace();
+         CFace face = new CFace();
          for (int i = 0; i < 3; i++)
          {
             int nxt = (i + 1) % 3;
             // Builds edges 0-1, 1-2 and 2-0 in winding order.
-            Face.m_Edge[i] = AddNewEdge(face[i], face[nxt]);
+            face.m_Edge[i] = AddNewEdge(verts[i], verts[nxt]);
          }
-         Face.m_Verts[0] = face[0];
-         Face.m_Verts[1] = face[1];
-         Face.m_Verts[2] = face[2];
-         int iface = AddFace(Face);
+         face.m_Verts[0] = verts[0];
+         face.m_Verts[1] = verts[1];
+         face.m_Verts[2] = verts[2];
+         int iface = AddFace(face);
          for (int i = 0; i < 3; i++)
          {
-            int iEdge = Face.m_Edge[i];
+            int iEdge = face.m_Edge[i];
             CEdge edge = GetEdge(iEdge);
             // A third face on the same directed edge overwrites the earlier face.
             if (iEdge > 0)
@@ -522,44 +522,44 @@ namespace Axon
       // m_EdgeList.Count will be 1-based if initial edge
       int AddNewEdge(int iv0, int iv1)
       {
-         int[] v = new int[2];
-         int n, v0;
+         int[] verts = new int[2];
+         int n, iEdge;
          bool found = false;
          CEdge edge = new CEdge();
          // The next free slot; 0 is the dummy, so a new edge is never 0 and its sign can carry
          // direction.
          int index = m_EdgeList.Count;   // original code opps to call this edge 1, could be face "1" - definitely confusing. better to assume our edge(1-based) == -index (0-based)
-         v[0] = iv0;
-         v[1] = iv1;
+         verts[0] = iv0;
+         verts[1] = iv1;
          for (n = 0; n < 2; n++)
          {
-            CVertex vert = GetVertex(v[n]);
-            v0 = vert.m_EdgeIndex;
-            while (v0 != 0)
+            CVertex vert = GetVertex(verts[n]);
+            iEdge = vert.m_EdgeIndex;
+            while (iEdge != 0)
             {
-               CEdge e = GetEdge(v0);
+               CEdge e = GetEdge(iEdge);
                // Finding the reverse direction is the normal case of two faces sharing an edge,
                // and returns the negative index.
                if ((e.m_Vertex0 == iv1) && (e.m_Vertex1 == iv0))
                {
-                  index = -v0;
+                  index = -iEdge;
                   found = true;
                   break;
                }
                if ((e.m_Vertex0 == iv0) && (e.m_Vertex1 == iv1))
                {
-                  index = v0;
+                  index = iEdge;
                   found = true;
                   break;
                }
                // Follows this vertex's chain through whichever Next field belongs to it.
-               if (e.m_Vertex0 == v[n])
+               if (e.m_Vertex0 == verts[n])
                {
-                  v0 = e.m_Next0;
+                  iEdge = e.m_Next0;
                }
                else
                {
-                  v0 = e.m_Next1;
+                  iEdge = e.m_Next1;
                }
             }
             if (found)
@@ -577,7 +577,7 @@ namespace Axon
                edge.m_Next1 = vert.m_EdgeIndex;
             }
             vert.m_EdgeIndex = index;
-            SetVertex(vert, v[n]);
+            SetVertex(vert, verts[n]);
          }
          // a duplicate edge is never added again
          if (!found)
