@@ -38,10 +38,9 @@ namespace Axon
 
       public static CVector CrossProduct(CVector v1, CVector v2)
       {
-         CVector v = new CVector(v1.m_Coords[1] * v2.m_Coords[2] - v1.m_Coords[2] * v2.m_Coords[1],
+         return new CVector(v1.m_Coords[1] * v2.m_Coords[2] - v1.m_Coords[2] * v2.m_Coords[1],
                        v1.m_Coords[2] * v2.m_Coords[0] - v1.m_Coords[0] * v2.m_Coords[2],
                        v1.m_Coords[0] * v2.m_Coords[1] - v1.m_Coords[1] * v2.m_Coords[0]);
-         return v;
       }
 
       public void Normalize()
@@ -211,7 +210,7 @@ namespace Axon
             // Divides by ln 2 to get the binary exponent, so about 20 significant bits are kept
             // plus a factor of 100. For value 8, dPow = 3, scale = 2^17 * 100.
             double dPow = (System.Math.Log(System.Math.Abs(value)) / 0.69314718056);
-            dPow = System.Math.Pow(2.0, (double)(20 - (int)dPow));
+            dPow = System.Math.Pow(2.0, 20 - (int)dPow);
             dPow *= 100;
             value = System.Math.Floor((value * dPow) + 0.5) / dPow;
         }
@@ -352,7 +351,7 @@ namespace Axon
 
         CVertex GetVertex(int index)
         {
-            return (CVertex)m_VertexList[index];
+            return m_VertexList[index];
         }
 
         void SetVertex(CVertex vertex, int index)
@@ -374,7 +373,7 @@ namespace Axon
 
         public CFace GetFace(int index)
         {
-            return (CFace)m_FaceList[index];
+            return m_FaceList[index];
         }
 
         public int NumFaces()
@@ -389,7 +388,7 @@ namespace Axon
         // return the verts as a Point3D[3]
         public void GetVerts(int iFace, ref Point3D[] verts)
         {
-            CFace face = (CFace)m_FaceList[iFace];
+            CFace face = m_FaceList[iFace];
             CVertex v0, v1, v2;
             v0 = GetVertex(face.m_Verts[0]);
             v1 = GetVertex(face.m_Verts[1]);
@@ -638,7 +637,7 @@ namespace Axon
          int nMarkedFaces = markedFaces.Count;
          for (int i = 0; i < nMarkedFaces; i++)
          {
-            int iFace = (int)markedFaces[i];
+            int iFace = markedFaces[i];
             CFace face = GetFace(iFace);
 
             // Already marked faces are skipped, so duplicates in the list and cycles end the loop.
