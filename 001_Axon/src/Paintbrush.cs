@@ -39,7 +39,7 @@ namespace Axon
  
         /// <summary>
         /// Same value as SHELL_SELECTED_TRI. CopyCTLtoMeshGeometry compares against this value and
-        /// the literal 0x7FFFFFFE, so keep them in step with the enum.
+        /// SHELL_CUT_TRI, so keep it in step with the enum.
         /// </summary>
         private const int TriAttributeMax = 2147483647;
 
@@ -360,7 +360,7 @@ namespace Axon
 
               RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
               if (result2 != null)
-                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, Color.FromArgb(255, 185, 132, 0));
+                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_DrawBrushColor);
            }
            else
            {
@@ -377,7 +377,7 @@ namespace Axon
 
               RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
               if (result2 != null)
-                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, Color.FromArgb(255, 185, 132, 0));
+                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_DrawBrushColor);
            }
 
            // Advances past Init, as in SetState, so later clicks paint.
@@ -519,7 +519,6 @@ namespace Axon
         /// </summary>
         private void InitModelVis3D_PaintbrSlctn(Viewport3D myViewport, ModelVisual3D Shell)
         {
-           Color BrushColor = Color.FromArgb(255, (byte)185, (byte)132, (byte)0);             
             
            if (m_MV3D_PaintbrSlctn_Tri != null)
            {
@@ -563,7 +562,7 @@ namespace Axon
 
            geometry = new GeometryModel3D();
            geometry.Geometry = mesh;
-           geometry.Material = new DiffuseMaterial(new SolidColorBrush(BrushColor));
+           geometry.Material = new DiffuseMaterial(new SolidColorBrush(m_DrawBrushColor));
            geometry.BackMaterial = new DiffuseMaterial(Brushes.White);
            geometry.Transform = new Transform3DGroup();
            foreach (TranslateTransform3D transf in ((Transform3DGroup)((GeometryModel3D)Shell.Content).Transform).Children)
@@ -721,7 +720,7 @@ namespace Axon
 
               if(ShellNo>0)
               {
-                 if (_Attribute == 0) 
+                 if (_Attribute == (int)TRIATTRIBUTE.SHELL_ORIGINAL_TRI) 
                  {
                     Vtx0 = new Point3D(Vtx0_X, Vtx0_Y, Vtx0_Z);
                     Vtx1 = new Point3D(Vtx1_X, Vtx1_Y, Vtx1_Z);
@@ -758,7 +757,7 @@ namespace Axon
               // && binds tighter than ||. This reads as (ShellNo>0 and attribute matches) or
               // (ShellNo==0 and selected or cut).
               if ((ShellNo>0) && (_Attribute == ShellNo) || 
-                  (ShellNo==0)&& ((_Attribute == TriAttributeMax)||(_Attribute == 0x7FFFFFFE))
+                  (ShellNo==0)&& ((_Attribute == TriAttributeMax)||(_Attribute == (int)TRIATTRIBUTE.SHELL_CUT_TRI))
                  ) 
               {
                  Vtx0 = new Point3D(Vtx0_X, Vtx0_Y, Vtx0_Z);
