@@ -358,9 +358,9 @@ namespace Axon
               InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
               InitShell();
 
-              RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-              if (result2 != null)
-                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_DrawBrushColor);
+              RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+              if (meshHit != null)
+                 DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_DrawBrushColor);
            }
            else
            {
@@ -375,9 +375,9 @@ namespace Axon
               if (m_CTL_SegmTriArrayCreated == false)
                  CreateSegmTriangleArray(SelectedShell);
 
-              RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-              if (result2 != null)
-                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_DrawBrushColor);
+              RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+              if (meshHit != null)
+                 DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_DrawBrushColor);
            }
 
            // Advances past Init, as in SetState, so later clicks paint.
@@ -450,13 +450,13 @@ namespace Axon
                           if (((m_SelectedModel != null) && (m_SelectedModel == SelectedShell)) || 
                               ((m_SelectedModel == null) && (SelectedShell != bedGeometryModel3D)))  // If a triangle of the part is hit 
                           {
-                             RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                             if (result2 != null)
+                             RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                             if (meshHit != null)
                              {
                                 if (m_State == PAINTBRSTATE.Draw)
-                                   DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_DrawBrushColor);
+                                   DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_DrawBrushColor);
                                 else if (m_State == PAINTBRSTATE.Erase)
-                                   DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_EraseBrushColor);
+                                   DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_EraseBrushColor);
                              }
                           }
                           else
@@ -469,41 +469,41 @@ namespace Axon
                     }
                     else if ((m_State == PAINTBRSTATE.Draw) && (m_SelectedModel != null) && (m_SelectedModel == SelectedShell))
                     {
-                       RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                       if (result2 != null)
+                       RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                       if (meshHit != null)
                        {
                           // The dot is hidden while painting so it does not cover the triangles
                           // just added.
                           ShowHide_BrushDot(myViewport, Visibility.Hidden);
                           AddBrushTriangles(myViewport, 
                                             SelectedShell,
-                                            result2.VertexIndex1,
-                                            result2.VertexIndex2,
-                                            result2.VertexIndex3);
+                                            meshHit.VertexIndex1,
+                                            meshHit.VertexIndex2,
+                                            meshHit.VertexIndex3);
                        }
                     }
                     else if ((m_State == PAINTBRSTATE.Erase) && (m_SelectedModel != null) && (m_SelectedModel == SelectedShell))
                     {
-                       RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                       if (result2 != null)
+                       RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                       if (meshHit != null)
                        {
                           // The dot stays visible while erasing, in the erase colour, so the
                           // erased area can be seen.
-                          DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_EraseBrushColor);
+                          DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_EraseBrushColor);
                           EraseBrushTriangles(myViewport,
-                                              result2.VertexIndex1,
-                                              result2.VertexIndex2,
-                                              result2.VertexIndex3);
+                                              meshHit.VertexIndex1,
+                                              meshHit.VertexIndex2,
+                                              meshHit.VertexIndex3);
                        }
                     }
                     else if (Keyboard.IsKeyDown(Key.T))
                     {
                           if (m_MV3D_PaintbrSlctn_Tri == null)
                               InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
-                          RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                          if (result2 != null)
+                          RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                          if (meshHit != null)
                           {
-                              PickTriangle(SelectedShell, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, true);
+                              PickTriangle(SelectedShell, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, true);
                           }
                     }
                     return SelectedShell;
@@ -699,12 +699,12 @@ namespace Axon
            int NoOfTri = GetCTL_NoOfTriangles();
 
            Int32Collection Index  = new Int32Collection();
-           Int32Collection Index2 = null;           
+           Int32Collection ShellIndex = null;           
 
            Point3DCollection Vtx      = new Point3DCollection();
            Point3DCollection Vtx_Shel = new Point3DCollection();
 
-           Index2 = new Int32Collection();
+           ShellIndex = new Int32Collection();
 
            // j counts triangles in the selection mesh and k counts triangles in the model mesh.
            // Each new mesh is non-indexed, so triangle n uses positions 3n..3n+2.
@@ -768,9 +768,9 @@ namespace Axon
                  Vtx_Shel.Add(Vtx1);
                  Vtx_Shel.Add(Vtx2);
                 
-                 Index2.Add(0+j*3);
-                 Index2.Add(1+j*3);
-                 Index2.Add(2+j*3);
+                 ShellIndex.Add(0+j*3);
+                 ShellIndex.Add(1+j*3);
+                 ShellIndex.Add(2+j*3);
 
                  j++;
               }
@@ -788,7 +788,7 @@ namespace Axon
           ((MeshGeometry3D)((GeometryModel3D)m_SelectedModel.Content).Geometry).TriangleIndices = Index;
           ((MeshGeometry3D)((GeometryModel3D)m_SelectedModel.Content).Geometry).Positions = Vtx;
 
-          ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices = Index2;
+          ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices = ShellIndex;
           ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions = Vtx_Shel;
 
           ShowHide_SelectedModel(myViewport, Visibility.Visible);
@@ -820,7 +820,7 @@ namespace Axon
 
             int i, j=0;
 
-            Int32Collection ModelTriIndices_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).TriangleIndices;
+            Int32Collection DotTriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).TriangleIndices;
             Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).Positions;
 
 
@@ -831,17 +831,17 @@ namespace Axon
             GetBrushDotTri(BrushDotTri,ref NoOfBrushDotTriAdded, TriangleIndx);
 
             // The dot is rebuilt each call, never accumulated.
-            ModelTriIndices_Copy.Clear();
+            DotTriIndices.Clear();
 
             for(j=0;j<NoOfBrushDotTriAdded;j++)
             {
                i = BrushDotTri[j];
-               ModelTriIndices_Copy.Add(i * 3);
-               ModelTriIndices_Copy.Add(i * 3 + 1);
-               ModelTriIndices_Copy.Add(i * 3 + 2);
+               DotTriIndices.Add(i * 3);
+               DotTriIndices.Add(i * 3 + 1);
+               DotTriIndices.Add(i * 3 + 2);
             }
 
-            if(ModelTriIndices_Copy.Count > 0)
+            if(DotTriIndices.Count > 0)
                ShowHide_BrushDot(myViewport,Visibility.Visible);
             else
                ShowHide_BrushDot(myViewport, Visibility.Hidden);
@@ -906,7 +906,7 @@ namespace Axon
 
             int i, j=0;
 
-            Int32Collection ModelTriIndices_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
+            Int32Collection TriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
             Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions;
 
             ErasedBrushTri = new int[GetCTL_NoOfTriangles()];
@@ -918,12 +918,12 @@ namespace Axon
                i = ErasedBrushTri[j];
                // Remove drops the first matching index value. Each value i*3.. appears at most
                // once in a non-indexed mesh, so this removes that triangle's three entries.
-               ModelTriIndices_Copy.Remove(i * 3);
-               ModelTriIndices_Copy.Remove(i * 3 + 1);
-               ModelTriIndices_Copy.Remove(i * 3 + 2);
+               TriIndices.Remove(i * 3);
+               TriIndices.Remove(i * 3 + 1);
+               TriIndices.Remove(i * 3 + 2);
             }
 
-            if(ModelTriIndices_Copy.Count > 0)
+            if(TriIndices.Count > 0)
                ShowHide_PaintbrSlctn_Tri(myViewport,Visibility.Visible);
             else
                ShowHide_PaintbrSlctn_Tri(myViewport,Visibility.Hidden);
@@ -1761,7 +1761,7 @@ namespace Axon
            // Count-2 bound skips an incomplete trailing triple.
            for(int i=0;i<(Vtx_Idx.Count-2);i+=3)
            {
-              string str = (i/3).ToString();
+              string TriNoText = (i/3).ToString();
               // Tri barycentre
               Point3D Vtx0 = Vtx[Vtx_Idx[i+0]];
               Point3D Vtx1 = Vtx[Vtx_Idx[i+1]];
@@ -1784,7 +1784,7 @@ namespace Axon
               WFTriNo.Origin      = new Point3D(Vtx_TriNo.X,Vtx_TriNo.Y,Vtx_TriNo.Z);
               WFTriNo.VerticalAlignment   = VerticalAlignment.Center;
               WFTriNo.HorizontalAlignment = HorizontalAlignment.Center;
-              WFTriNo.Text = str;
+              WFTriNo.Text = TriNoText;
 
               // Edges v0→v1 and v0→v2 span the triangle's plane, so the text lies flat on it.
               WFTriNo.BaselineDirection = new Vector3D(x1,y1,z1);
