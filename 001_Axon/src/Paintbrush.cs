@@ -821,7 +821,6 @@ namespace Axon
             int i, j=0;
 
             Int32Collection DotTriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).TriangleIndices;
-            Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).Positions;
 
 
             // One slot per native triangle, so every triangle fits even if the brush covers the
@@ -859,16 +858,12 @@ namespace Axon
             int[] AddedBrushTri;
             int NoOfBrushTriAdded=0;
 
-            // Unused.
-            Color Color = Color.FromArgb(255,134,83,0);
-
             if (m_MV3D_PaintbrSlctn_Tri == null)
                 return 1;
 
             int i, j=0;
 
             Int32Collection TriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
-            Point3DCollection Vtx         = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions;
 
             // Sized like the dot buffer: one slot per native triangle always covers every triangle.
             AddedBrushTri = new int[GetCTL_NoOfTriangles()];
@@ -907,7 +902,6 @@ namespace Axon
             int i, j=0;
 
             Int32Collection TriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
-            Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions;
 
             ErasedBrushTri = new int[GetCTL_NoOfTriangles()];
             int TriangleIndx = SelectedTri_Vtx1 / 3;
