@@ -642,8 +642,8 @@ namespace Axon
         {
            Point3D Vtx0,Vtx1,Vtx2;
            
-           Int32Collection Index = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-           Point3DCollection Vtx = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+           Int32Collection Index = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+           Point3DCollection Vtx = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
 
            if(Index.Count % 3 != 0)
               return 1;
@@ -1722,8 +1722,8 @@ namespace Axon
 
               // The wireframe shares the mesh collections, and DestroyWireFrame detaches them
               // before dropping it.
-              WF.TriangleIndices = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-              WF.Positions = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+              WF.TriangleIndices = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+              WF.Positions = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
 
 
               
@@ -1749,8 +1749,8 @@ namespace Axon
            DestroyTriNo(myViewport, ref MV3D_TriNo);
            MV3D_TriNo = new ModelVisual3D();
 
-           Vtx_Idx  = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-           Vtx = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+           Vtx_Idx  = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+           Vtx = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
             
            // Count-2 bound skips an incomplete trailing triple.
            for(int i=0;i<(Vtx_Idx.Count-2);i+=3)
@@ -1803,8 +1803,8 @@ namespace Axon
         /// </summary>
         private void WriteMeshGeometry3DtoExcel(ModelVisual3D Shell)
         {
-           Int32Collection Index = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-           Point3DCollection Vtx = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+           Int32Collection Index = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+           Point3DCollection Vtx = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
 
            Point3D Vtx0, Vtx1, Vtx2;
 
