@@ -11,11 +11,11 @@ namespace Axon
     /// <summary>
     /// Reads a .creation file as cubifyit's Program.ReadCreation does: the file is enciphered as a
     /// whole with the program's key; deciphered it holds a 4-byte XML length, the XML, then one
-    /// binary STL for each Model element, which StlFileLoader reads from strm2.
+    /// binary STL for each Model element, which StlFileLoader reads from modelStream.
     /// </summary>
     class CreationFileReader
     {
-        public MemoryStream strm2;
+        public MemoryStream modelStream;
         public Units Units = Units.MM;
         public bool Raft;
         public bool Supports;
@@ -24,7 +24,7 @@ namespace Axon
         public ArrayList localListDRMKeyValues;
 
         /// <summary>
-        /// Leaves strm2 just after the XML. The models load only under the key rule of
+        /// Leaves modelStream just after the XML. The models load only under the key rule of
         /// ReadCreation: keys held and none of the file's among them, nothing loads; else the file's
         /// keys are held from now on, or those of the held keys that the file has.
         /// </summary>
@@ -37,8 +37,8 @@ namespace Axon
             int xmlSize = BitConverter.ToInt32(data, 0);
             if (xmlSize < 0 || xmlSize > data.Length - 4)
                 throw new ApplicationException("Invalid creation file header.");
-            strm2 = new MemoryStream(data);
-            strm2.Position = 4 + xmlSize;
+            modelStream = new MemoryStream(data);
+            modelStream.Position = 4 + xmlSize;
 
             ArrayList fileKeys = new ArrayList();
             using (XmlReader xmlReader = XmlReader.Create(new MemoryStream(data, 4, xmlSize)))

@@ -99,13 +99,13 @@ namespace Axon
                        // this field.
                        this.loadThreadStlMeshPositions = new List<Point3D>();
                        //load stl file data from creation archive - calls AddVertexPoints
-                       StlFileReaderWriter.ReadBinaryStlFile(ref creationFile.strm2, AddVertexPoints, scaleFactor);
+                       StlFileReaderWriter.ReadBinaryStlFile(ref creationFile.modelStream, AddVertexPoints, scaleFactor);
                        m.LoadThreadStlMeshPositions = this.loadThreadStlMeshPositions;
                     }
                  }
 
                  // Closed even when loadModels is false, since ReadCreation opened it.
-                 creationFile.strm2.Close();
+                 creationFile.modelStream.Close();
               }
               else
               {
