@@ -200,7 +200,7 @@ namespace Axon
             {
                 float[] N = new float[3];
                 float[] vertexs = new float[3];
-                byte[] temp = new byte[4];
+                byte[] buffer = new byte[4];
 
                 int iTriangle = 0;
 
@@ -208,44 +208,44 @@ namespace Axon
                 {
                     
                     // Header
-                    byte[] abc = new byte[80];
-                    stream.ReadExactly(abc, 0, 80);
+                    byte[] header = new byte[80];
+                    stream.ReadExactly(header, 0, 80);
                     // Number of triangles
                     uint triangles;
                     // ReadExactly throws at the end of a short stream, so a truncated model or a
-                    // corrupt triangle count fails instead of reusing stale bytes in temp.
-                    stream.ReadExactly(temp, 0, 4);
+                    // corrupt triangle count fails instead of reusing stale bytes in buffer.
+                    stream.ReadExactly(buffer, 0, 4);
                     
                     // Read as signed then cast, so counts above int.MaxValue wrap to the same
                     // unsigned value.
-                    triangles = (uint)BitConverter.ToInt32(temp, 0);
+                    triangles = (uint)BitConverter.ToInt32(buffer, 0);
 
                     for (iTriangle = 0; iTriangle < triangles; iTriangle++)
                     {
                         // Normal vector  
-                        stream.ReadExactly(temp, 0, 4);
-                        N[0] = BitConverter.ToSingle(temp, 0);
-                        stream.ReadExactly(temp, 0, 4);
-                        N[1] = BitConverter.ToSingle(temp, 0);
-                        stream.ReadExactly(temp, 0, 4);
-                        N[2] = BitConverter.ToSingle(temp, 0);
+                        stream.ReadExactly(buffer, 0, 4);
+                        N[0] = BitConverter.ToSingle(buffer, 0);
+                        stream.ReadExactly(buffer, 0, 4);
+                        N[1] = BitConverter.ToSingle(buffer, 0);
+                        stream.ReadExactly(buffer, 0, 4);
+                        N[2] = BitConverter.ToSingle(buffer, 0);
 
                         for (int i = 0; i < 3; i++)
                         {
                             // Vertex
-                            stream.ReadExactly(temp, 0, 4);
-                            vertexs[0] = BitConverter.ToSingle(temp, 0)*scale;//added scale for viewport scaling
-                            stream.ReadExactly(temp, 0, 4);
-                            vertexs[1] = BitConverter.ToSingle(temp, 0)*scale;
-                            stream.ReadExactly(temp, 0, 4);
-                            vertexs[2] = BitConverter.ToSingle(temp, 0)*scale;
+                            stream.ReadExactly(buffer, 0, 4);
+                            vertexs[0] = BitConverter.ToSingle(buffer, 0)*scale;//added scale for viewport scaling
+                            stream.ReadExactly(buffer, 0, 4);
+                            vertexs[1] = BitConverter.ToSingle(buffer, 0)*scale;
+                            stream.ReadExactly(buffer, 0, 4);
+                            vertexs[2] = BitConverter.ToSingle(buffer, 0)*scale;
 
                             addVertexPointsDelegate(vertexs[0], vertexs[1], vertexs[2], (byte)((100 * stream.Position) / stream.Length));
                         }
 
                         // Attribute length. (can be ignored)
-                        stream.ReadExactly(temp, 0, 2);
-                        short attributeByteCount = BitConverter.ToInt16(temp, 0);
+                        stream.ReadExactly(buffer, 0, 2);
+                        short attributeByteCount = BitConverter.ToInt16(buffer, 0);
                     }
 
                     success = true;
