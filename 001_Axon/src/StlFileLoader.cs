@@ -52,7 +52,7 @@ namespace Axon
         {
             if (e.Error != null)
             {
-                DiagsLog.WriteLine("Error loading STL file", e.Error as Exception);
+                DiagsLog.WriteLine("Error loading STL file", e.Error);
             }
             // Runs even after an error, so the handler may receive null or partial positions.
             LoadStlFileCompleted(this.loadStlFileCompletedEventHandler);

@@ -245,7 +245,6 @@ namespace Axon
 
                         // Attribute length. (can be ignored)
                         stream.ReadExactly(buffer, 0, 2);
-                        short attributeByteCount = BitConverter.ToInt16(buffer, 0);
                     }
 
                     success = true;
