@@ -76,7 +76,7 @@ namespace Axon
             }
             else
             {
-                tdVerifyResult = ReadTDVeriryResult(tdVerifyResultFilePath);
+                tdVerifyResult = ReadTDVerifyResult(tdVerifyResultFilePath);
             }
             // A null handler is accepted and the result is simply dropped.
             if (tdVerifyCompletedEventHandler != null)
@@ -86,9 +86,9 @@ namespace Axon
         }
 
         //
-        // ReadTDVeriryResult
+        // ReadTDVerifyResult
         //
-        private TDVerifyResult ReadTDVeriryResult(string tdVerifyResultFilePath)
+        private TDVerifyResult ReadTDVerifyResult(string tdVerifyResultFilePath)
         {
             // Stays Undefined when the report is missing, unreadable or has no verdict line.
             TDVerifyResult tdVerifyResult = TDVerifyResult.Undefined;
