@@ -350,12 +350,12 @@ namespace Axon
         /// model resets the native shell and the painted triangles and gets fresh selection and
         /// brush-dot visuals. Both paths show the brush dot at the hit and advance the state.
         /// </summary>
-        private void Init(HitTestResult result, ModelVisual3D SelectedShell, Viewport3D myViewport)
+        private void Init(HitTestResult result, ModelVisual3D HitModel, Viewport3D myViewport)
         {
-           if ((m_SelectedModel == null) || (m_SelectedModel != SelectedShell))
+           if ((m_SelectedModel == null) || (m_SelectedModel != HitModel))
            {
-              InitSelectedShell(SelectedShell, myViewport);
-              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
+              InitSelectedShell(HitModel, myViewport);
+              InitModelVis3D_PaintbrSlctn(myViewport, HitModel);
               InitShell();
 
               RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
@@ -366,14 +366,14 @@ namespace Axon
            {
               // After a cut the model has new positions and the selection holds the finished
               // shell's own, so fresh visuals are built on the model's, leaving the shell shown.
-              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
+              InitModelVis3D_PaintbrSlctn(myViewport, HitModel);
               InitShell();
               ClearTriangles();
               Reset(myViewport);
               // The cut mesh is sent to the native side again, as NewShell does, so triangle
               // numbers match.
               if (m_CTL_SegmTriArrayCreated == false)
-                 CreateSegmTriangleArray(SelectedShell);
+                 CreateSegmTriangleArray(HitModel);
 
               RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
               if (meshHit != null)
@@ -438,7 +438,7 @@ namespace Axon
             {
                 if (result.VisualHit is ModelVisual3D)
                 {
-                    ModelVisual3D SelectedShell = (ModelVisual3D)result.VisualHit;
+                    ModelVisual3D HitModel = (ModelVisual3D)result.VisualHit;
                     // A released button only updates the hover preview. It never changes the
                     // selection.
                     if (LeftMouseBtn == MouseButtonState.Released)
@@ -447,8 +447,8 @@ namespace Axon
                        {
                           // Preview is shown only over the selected model, or over anything but
                           // the bed when nothing is selected yet. Anywhere else the dot is hidden.
-                          if (((m_SelectedModel != null) && (m_SelectedModel == SelectedShell)) || 
-                              ((m_SelectedModel == null) && (SelectedShell != bedGeometryModel3D)))  // If a triangle of the part is hit 
+                          if (((m_SelectedModel != null) && (m_SelectedModel == HitModel)) || 
+                              ((m_SelectedModel == null) && (HitModel != bedGeometryModel3D)))  // If a triangle of the part is hit 
                           {
                              RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
                              if (meshHit != null)
@@ -463,11 +463,11 @@ namespace Axon
                              ShowHide_BrushDot(myViewport,Visibility.Hidden);
                        }
                     }
-                    else if ((m_State == PAINTBRSTATE.Init) && (SelectedShell != bedGeometryModel3D))// If a triangle of the part is hit 
+                    else if ((m_State == PAINTBRSTATE.Init) && (HitModel != bedGeometryModel3D))// If a triangle of the part is hit 
                     {
-                          Init(result, SelectedShell, myViewport);
+                          Init(result, HitModel, myViewport);
                     }
-                    else if ((m_State == PAINTBRSTATE.Draw) && (m_SelectedModel != null) && (m_SelectedModel == SelectedShell))
+                    else if ((m_State == PAINTBRSTATE.Draw) && (m_SelectedModel != null) && (m_SelectedModel == HitModel))
                     {
                        RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
                        if (meshHit != null)
@@ -476,13 +476,13 @@ namespace Axon
                           // just added.
                           ShowHide_BrushDot(myViewport, Visibility.Hidden);
                           AddBrushTriangles(myViewport, 
-                                            SelectedShell,
+                                            HitModel,
                                             meshHit.VertexIndex1,
                                             meshHit.VertexIndex2,
                                             meshHit.VertexIndex3);
                        }
                     }
-                    else if ((m_State == PAINTBRSTATE.Erase) && (m_SelectedModel != null) && (m_SelectedModel == SelectedShell))
+                    else if ((m_State == PAINTBRSTATE.Erase) && (m_SelectedModel != null) && (m_SelectedModel == HitModel))
                     {
                        RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
                        if (meshHit != null)
@@ -499,14 +499,14 @@ namespace Axon
                     else if (Keyboard.IsKeyDown(Key.T))
                     {
                           if (m_MV3D_PaintbrSlctn_Tri == null)
-                              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
+                              InitModelVis3D_PaintbrSlctn(myViewport, HitModel);
                           RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
                           if (meshHit != null)
                           {
-                              PickTriangle(SelectedShell, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, true);
+                              PickTriangle(HitModel, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, true);
                           }
                     }
-                    return SelectedShell;
+                    return HitModel;
                 }
             }            
             return null;
