@@ -39,7 +39,7 @@ namespace Axon
  
         /// <summary>
         /// Same value as SHELL_SELECTED_TRI. CopyCTLtoMeshGeometry compares against this value and
-        /// the literal 0x7FFFFFFE, so keep them in step with the enum.
+        /// SHELL_CUT_TRI, so keep it in step with the enum.
         /// </summary>
         private const int TriAttributeMax = 2147483647;
 
@@ -350,34 +350,34 @@ namespace Axon
         /// model resets the native shell and the painted triangles and gets fresh selection and
         /// brush-dot visuals. Both paths show the brush dot at the hit and advance the state.
         /// </summary>
-        private void Init(HitTestResult result, ModelVisual3D SelectedShell, Viewport3D myViewport)
+        private void Init(HitTestResult result, ModelVisual3D HitModel, Viewport3D myViewport)
         {
-           if ((m_SelectedModel == null) || (m_SelectedModel != SelectedShell))
+           if ((m_SelectedModel == null) || (m_SelectedModel != HitModel))
            {
-              InitSelectedShell(SelectedShell, myViewport);
-              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
+              InitSelectedShell(HitModel, myViewport);
+              InitModelVis3D_PaintbrSlctn(myViewport, HitModel);
               InitShell();
 
-              RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-              if (result2 != null)
-                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, Color.FromArgb(255, 185, 132, 0));
+              RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+              if (meshHit != null)
+                 DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_DrawBrushColor);
            }
            else
            {
               // After a cut the model has new positions and the selection holds the finished
               // shell's own, so fresh visuals are built on the model's, leaving the shell shown.
-              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
+              InitModelVis3D_PaintbrSlctn(myViewport, HitModel);
               InitShell();
               ClearTriangles();
               Reset(myViewport);
               // The cut mesh is sent to the native side again, as NewShell does, so triangle
               // numbers match.
               if (m_CTL_SegmTriArrayCreated == false)
-                 CreateSegmTriangleArray(SelectedShell);
+                 CreateSegmTriangleArray(HitModel);
 
-              RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-              if (result2 != null)
-                 DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, Color.FromArgb(255, 185, 132, 0));
+              RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+              if (meshHit != null)
+                 DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_DrawBrushColor);
            }
 
            // Advances past Init, as in SetState, so later clicks paint.
@@ -438,7 +438,7 @@ namespace Axon
             {
                 if (result.VisualHit is ModelVisual3D)
                 {
-                    ModelVisual3D SelectedShell = (ModelVisual3D)result.VisualHit;
+                    ModelVisual3D HitModel = (ModelVisual3D)result.VisualHit;
                     // A released button only updates the hover preview. It never changes the
                     // selection.
                     if (LeftMouseBtn == MouseButtonState.Released)
@@ -447,66 +447,66 @@ namespace Axon
                        {
                           // Preview is shown only over the selected model, or over anything but
                           // the bed when nothing is selected yet. Anywhere else the dot is hidden.
-                          if (((m_SelectedModel != null) && (m_SelectedModel == SelectedShell)) || 
-                              ((m_SelectedModel == null) && (SelectedShell != bedGeometryModel3D)))  // If a triangle of the part is hit 
+                          if (((m_SelectedModel != null) && (m_SelectedModel == HitModel)) || 
+                              ((m_SelectedModel == null) && (HitModel != bedGeometryModel3D)))  // If a triangle of the part is hit 
                           {
-                             RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                             if (result2 != null)
+                             RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                             if (meshHit != null)
                              {
                                 if (m_State == PAINTBRSTATE.Draw)
-                                   DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_DrawBrushColor);
+                                   DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_DrawBrushColor);
                                 else if (m_State == PAINTBRSTATE.Erase)
-                                   DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_EraseBrushColor);
+                                   DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_EraseBrushColor);
                              }
                           }
                           else
                              ShowHide_BrushDot(myViewport,Visibility.Hidden);
                        }
                     }
-                    else if ((m_State == PAINTBRSTATE.Init) && (SelectedShell != bedGeometryModel3D))// If a triangle of the part is hit 
+                    else if ((m_State == PAINTBRSTATE.Init) && (HitModel != bedGeometryModel3D))// If a triangle of the part is hit 
                     {
-                          Init(result, SelectedShell, myViewport);
+                          Init(result, HitModel, myViewport);
                     }
-                    else if ((m_State == PAINTBRSTATE.Draw) && (m_SelectedModel != null) && (m_SelectedModel == SelectedShell))
+                    else if ((m_State == PAINTBRSTATE.Draw) && (m_SelectedModel != null) && (m_SelectedModel == HitModel))
                     {
-                       RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                       if (result2 != null)
+                       RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                       if (meshHit != null)
                        {
                           // The dot is hidden while painting so it does not cover the triangles
                           // just added.
                           ShowHide_BrushDot(myViewport, Visibility.Hidden);
                           AddBrushTriangles(myViewport, 
-                                            SelectedShell,
-                                            result2.VertexIndex1,
-                                            result2.VertexIndex2,
-                                            result2.VertexIndex3);
+                                            HitModel,
+                                            meshHit.VertexIndex1,
+                                            meshHit.VertexIndex2,
+                                            meshHit.VertexIndex3);
                        }
                     }
-                    else if ((m_State == PAINTBRSTATE.Erase) && (m_SelectedModel != null) && (m_SelectedModel == SelectedShell))
+                    else if ((m_State == PAINTBRSTATE.Erase) && (m_SelectedModel != null) && (m_SelectedModel == HitModel))
                     {
-                       RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                       if (result2 != null)
+                       RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                       if (meshHit != null)
                        {
                           // The dot stays visible while erasing, in the erase colour, so the
                           // erased area can be seen.
-                          DrawBrushDot(myViewport, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, m_EraseBrushColor);
+                          DrawBrushDot(myViewport, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, m_EraseBrushColor);
                           EraseBrushTriangles(myViewport,
-                                              result2.VertexIndex1,
-                                              result2.VertexIndex2,
-                                              result2.VertexIndex3);
+                                              meshHit.VertexIndex1,
+                                              meshHit.VertexIndex2,
+                                              meshHit.VertexIndex3);
                        }
                     }
                     else if (Keyboard.IsKeyDown(Key.T))
                     {
                           if (m_MV3D_PaintbrSlctn_Tri == null)
-                              InitModelVis3D_PaintbrSlctn(myViewport, SelectedShell);
-                          RayMeshGeometry3DHitTestResult result2 = result as RayMeshGeometry3DHitTestResult;
-                          if (result2 != null)
+                              InitModelVis3D_PaintbrSlctn(myViewport, HitModel);
+                          RayMeshGeometry3DHitTestResult meshHit = result as RayMeshGeometry3DHitTestResult;
+                          if (meshHit != null)
                           {
-                              PickTriangle(SelectedShell, result2.VertexIndex1, result2.VertexIndex2, result2.VertexIndex3, true);
+                              PickTriangle(HitModel, meshHit.VertexIndex1, meshHit.VertexIndex2, meshHit.VertexIndex3, true);
                           }
                     }
-                    return SelectedShell;
+                    return HitModel;
                 }
             }            
             return null;
@@ -519,7 +519,6 @@ namespace Axon
         /// </summary>
         private void InitModelVis3D_PaintbrSlctn(Viewport3D myViewport, ModelVisual3D Shell)
         {
-           Color BrushColor = Color.FromArgb(255, (byte)185, (byte)132, (byte)0);             
             
            if (m_MV3D_PaintbrSlctn_Tri != null)
            {
@@ -563,7 +562,7 @@ namespace Axon
 
            geometry = new GeometryModel3D();
            geometry.Geometry = mesh;
-           geometry.Material = new DiffuseMaterial(new SolidColorBrush(BrushColor));
+           geometry.Material = new DiffuseMaterial(new SolidColorBrush(m_DrawBrushColor));
            geometry.BackMaterial = new DiffuseMaterial(Brushes.White);
            geometry.Transform = new Transform3DGroup();
            foreach (TranslateTransform3D transf in ((Transform3DGroup)((GeometryModel3D)Shell.Content).Transform).Children)
@@ -643,8 +642,8 @@ namespace Axon
         {
            Point3D Vtx0,Vtx1,Vtx2;
            
-           Int32Collection Index = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-           Point3DCollection Vtx = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+           Int32Collection Index = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+           Point3DCollection Vtx = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
 
            if(Index.Count % 3 != 0)
               return 1;
@@ -700,12 +699,12 @@ namespace Axon
            int NoOfTri = GetCTL_NoOfTriangles();
 
            Int32Collection Index  = new Int32Collection();
-           Int32Collection Index2 = null;           
+           Int32Collection ShellIndex = null;           
 
            Point3DCollection Vtx      = new Point3DCollection();
            Point3DCollection Vtx_Shel = new Point3DCollection();
 
-           Index2 = new Int32Collection();
+           ShellIndex = new Int32Collection();
 
            // j counts triangles in the selection mesh and k counts triangles in the model mesh.
            // Each new mesh is non-indexed, so triangle n uses positions 3n..3n+2.
@@ -721,7 +720,7 @@ namespace Axon
 
               if(ShellNo>0)
               {
-                 if (_Attribute == 0) 
+                 if (_Attribute == (int)TRIATTRIBUTE.SHELL_ORIGINAL_TRI) 
                  {
                     Vtx0 = new Point3D(Vtx0_X, Vtx0_Y, Vtx0_Z);
                     Vtx1 = new Point3D(Vtx1_X, Vtx1_Y, Vtx1_Z);
@@ -758,7 +757,7 @@ namespace Axon
               // && binds tighter than ||. This reads as (ShellNo>0 and attribute matches) or
               // (ShellNo==0 and selected or cut).
               if ((ShellNo>0) && (_Attribute == ShellNo) || 
-                  (ShellNo==0)&& ((_Attribute == TriAttributeMax)||(_Attribute == 0x7FFFFFFE))
+                  (ShellNo==0)&& ((_Attribute == TriAttributeMax)||(_Attribute == (int)TRIATTRIBUTE.SHELL_CUT_TRI))
                  ) 
               {
                  Vtx0 = new Point3D(Vtx0_X, Vtx0_Y, Vtx0_Z);
@@ -769,9 +768,9 @@ namespace Axon
                  Vtx_Shel.Add(Vtx1);
                  Vtx_Shel.Add(Vtx2);
                 
-                 Index2.Add(0+j*3);
-                 Index2.Add(1+j*3);
-                 Index2.Add(2+j*3);
+                 ShellIndex.Add(0+j*3);
+                 ShellIndex.Add(1+j*3);
+                 ShellIndex.Add(2+j*3);
 
                  j++;
               }
@@ -789,7 +788,7 @@ namespace Axon
           ((MeshGeometry3D)((GeometryModel3D)m_SelectedModel.Content).Geometry).TriangleIndices = Index;
           ((MeshGeometry3D)((GeometryModel3D)m_SelectedModel.Content).Geometry).Positions = Vtx;
 
-          ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices = Index2;
+          ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices = ShellIndex;
           ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions = Vtx_Shel;
 
           ShowHide_SelectedModel(myViewport, Visibility.Visible);
@@ -821,8 +820,7 @@ namespace Axon
 
             int i, j=0;
 
-            Int32Collection ModelTriIndices_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).TriangleIndices;
-            Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).Positions;
+            Int32Collection DotTriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_BrushDot.Content).Geometry).TriangleIndices;
 
 
             // One slot per native triangle, so every triangle fits even if the brush covers the
@@ -832,17 +830,17 @@ namespace Axon
             GetBrushDotTri(BrushDotTri,ref NoOfBrushDotTriAdded, TriangleIndx);
 
             // The dot is rebuilt each call, never accumulated.
-            ModelTriIndices_Copy.Clear();
+            DotTriIndices.Clear();
 
             for(j=0;j<NoOfBrushDotTriAdded;j++)
             {
                i = BrushDotTri[j];
-               ModelTriIndices_Copy.Add(i * 3);
-               ModelTriIndices_Copy.Add(i * 3 + 1);
-               ModelTriIndices_Copy.Add(i * 3 + 2);
+               DotTriIndices.Add(i * 3);
+               DotTriIndices.Add(i * 3 + 1);
+               DotTriIndices.Add(i * 3 + 2);
             }
 
-            if(ModelTriIndices_Copy.Count > 0)
+            if(DotTriIndices.Count > 0)
                ShowHide_BrushDot(myViewport,Visibility.Visible);
             else
                ShowHide_BrushDot(myViewport, Visibility.Hidden);
@@ -860,16 +858,12 @@ namespace Axon
             int[] AddedBrushTri;
             int NoOfBrushTriAdded=0;
 
-            // Unused.
-            Color Color = Color.FromArgb(255,134,83,0);
-
             if (m_MV3D_PaintbrSlctn_Tri == null)
                 return 1;
 
             int i, j=0;
 
             Int32Collection TriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
-            Point3DCollection Vtx         = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions;
 
             // Sized like the dot buffer: one slot per native triangle always covers every triangle.
             AddedBrushTri = new int[GetCTL_NoOfTriangles()];
@@ -907,8 +901,7 @@ namespace Axon
 
             int i, j=0;
 
-            Int32Collection ModelTriIndices_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
-            Point3DCollection ModelVtx_Copy = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).Positions;
+            Int32Collection TriIndices = ((MeshGeometry3D)((GeometryModel3D)m_MV3D_PaintbrSlctn_Tri.Content).Geometry).TriangleIndices;
 
             ErasedBrushTri = new int[GetCTL_NoOfTriangles()];
             int TriangleIndx = SelectedTri_Vtx1 / 3;
@@ -919,12 +912,12 @@ namespace Axon
                i = ErasedBrushTri[j];
                // Remove drops the first matching index value. Each value i*3.. appears at most
                // once in a non-indexed mesh, so this removes that triangle's three entries.
-               ModelTriIndices_Copy.Remove(i * 3);
-               ModelTriIndices_Copy.Remove(i * 3 + 1);
-               ModelTriIndices_Copy.Remove(i * 3 + 2);
+               TriIndices.Remove(i * 3);
+               TriIndices.Remove(i * 3 + 1);
+               TriIndices.Remove(i * 3 + 2);
             }
 
-            if(ModelTriIndices_Copy.Count > 0)
+            if(TriIndices.Count > 0)
                ShowHide_PaintbrSlctn_Tri(myViewport,Visibility.Visible);
             else
                ShowHide_PaintbrSlctn_Tri(myViewport,Visibility.Hidden);
@@ -1729,8 +1722,8 @@ namespace Axon
 
               // The wireframe shares the mesh collections, and DestroyWireFrame detaches them
               // before dropping it.
-              WF.TriangleIndices = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-              WF.Positions = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+              WF.TriangleIndices = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+              WF.Positions = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
 
 
               
@@ -1756,13 +1749,13 @@ namespace Axon
            DestroyTriNo(myViewport, ref MV3D_TriNo);
            MV3D_TriNo = new ModelVisual3D();
 
-           Vtx_Idx  = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-           Vtx = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+           Vtx_Idx  = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+           Vtx = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
             
            // Count-2 bound skips an incomplete trailing triple.
            for(int i=0;i<(Vtx_Idx.Count-2);i+=3)
            {
-              string str = (i/3).ToString();
+              string TriNoText = (i/3).ToString();
               // Tri barycentre
               Point3D Vtx0 = Vtx[Vtx_Idx[i+0]];
               Point3D Vtx1 = Vtx[Vtx_Idx[i+1]];
@@ -1785,7 +1778,7 @@ namespace Axon
               WFTriNo.Origin      = new Point3D(Vtx_TriNo.X,Vtx_TriNo.Y,Vtx_TriNo.Z);
               WFTriNo.VerticalAlignment   = VerticalAlignment.Center;
               WFTriNo.HorizontalAlignment = HorizontalAlignment.Center;
-              WFTriNo.Text = str;
+              WFTriNo.Text = TriNoText;
 
               // Edges v0→v1 and v0→v2 span the triangle's plane, so the text lies flat on it.
               WFTriNo.BaselineDirection = new Vector3D(x1,y1,z1);
@@ -1810,8 +1803,8 @@ namespace Axon
         /// </summary>
         private void WriteMeshGeometry3DtoExcel(ModelVisual3D Shell)
         {
-           Int32Collection Index = (Int32Collection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
-           Point3DCollection Vtx = (Point3DCollection)((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
+           Int32Collection Index = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).TriangleIndices;
+           Point3DCollection Vtx = ((MeshGeometry3D)((GeometryModel3D)Shell.Content).Geometry).Positions;
 
            Point3D Vtx0, Vtx1, Vtx2;
 
