@@ -180,7 +180,7 @@ namespace cubifyit
         private int readSTLFile( string stlFileName, Config config, Units units, bool raft, bool supports)
         {
             int ret = 0;
-            int i = 0;;
+            int id = 0;
             string str1 = stlFileName;
             Units modelUnits = units;
             float fileDefaultCUBE_LAYER_THICKNESS = config.CUBE_LAYER_THICKNESS;
@@ -214,55 +214,55 @@ namespace cubifyit
             try
             {
                 float[] fileModelColor = {0.0f, 0.0f, 0.0f};
-                Model temp7 = new Model(fileModelColor, fileDefaultCUBE_LAYER_THICKNESS, fileModelType, i);
-                temp7.ModelName = str1;
-                temp7.ModelWorkName = WorkFileName( str1);
-                temp7.ModelNameOnly = Path.GetFileName(str1);
-                temp7.ModelUnits = modelUnits;
+                Model model = new Model(fileModelColor, fileDefaultCUBE_LAYER_THICKNESS, fileModelType, id);
+                model.ModelName = str1;
+                model.ModelWorkName = WorkFileName( str1);
+                model.ModelNameOnly = Path.GetFileName(str1);
+                model.ModelUnits = modelUnits;
 
-                temp7.OverrideConfigurationParams = fileOverrideConfigurationParams;
-                temp7.MultipleBorders = fileCUBE_BOUNDARY;
-                temp7.LineWidthCompensation = fileLineCompensation;
-                temp7.MultipleBorderOffset = fileCUBE_BOUNDARY_OFFSET;
-                temp7.NewComp = fileNewComp;
-                temp7.CreateRaft = raftOnOff;
-                temp7.CreateSupports = supportsOnOff;
-                temp7.SupportAngle = fileSupportAngle;
-                temp7.RandomizeBoundaries = fileRandomizeBoundaries;
-                temp7.NewRetraction = fileNewRetraction;
-                temp7.HatchRetraction = fileHatchRetraction;
-                temp7.FillRetraction = fileFillRetraction;
-                temp7.FillDownSpacing = fileFillDownSpacing;
-                temp7.FillSpacing = fileFillSpacing;
-                temp7.FillMinium = fileFillMinimum;
-                temp7.Scale = fileScale;
-                temp7.RotateX = fileRotateX; 
-                temp7.RotateY = fileRotateY; 
-                temp7.RotateZ = fileRotateZ; 
-                temp7.TranslateX = fileTranslateX;
-                temp7.TranslateY = fileTranslateY;
-                temp7.NumberOfSkins = fileNumberOfSkins;
+                model.OverrideConfigurationParams = fileOverrideConfigurationParams;
+                model.MultipleBorders = fileCUBE_BOUNDARY;
+                model.LineWidthCompensation = fileLineCompensation;
+                model.MultipleBorderOffset = fileCUBE_BOUNDARY_OFFSET;
+                model.NewComp = fileNewComp;
+                model.CreateRaft = raftOnOff;
+                model.CreateSupports = supportsOnOff;
+                model.SupportAngle = fileSupportAngle;
+                model.RandomizeBoundaries = fileRandomizeBoundaries;
+                model.NewRetraction = fileNewRetraction;
+                model.HatchRetraction = fileHatchRetraction;
+                model.FillRetraction = fileFillRetraction;
+                model.FillDownSpacing = fileFillDownSpacing;
+                model.FillSpacing = fileFillSpacing;
+                model.FillMinium = fileFillMinimum;
+                model.Scale = fileScale;
+                model.RotateX = fileRotateX; 
+                model.RotateY = fileRotateY; 
+                model.RotateZ = fileRotateZ; 
+                model.TranslateX = fileTranslateX;
+                model.TranslateY = fileTranslateY;
+                model.NumberOfSkins = fileNumberOfSkins;
 
-                LogMessage("Loading model file: "+ temp7.ModelName, LogFilePath);
-                string temp8 = temp7.ReadSTL(temp7.ModelName);
+                LogMessage("Loading model file: "+ model.ModelName, LogFilePath);
+                string temp8 = model.ReadSTL(model.ModelName);
                 // Unit conversion is baked into the vertices by ApplyModelMatrix. ResetMatrixList
                 // then clears the pending transforms so that the next scale or rotate starts from
                 // identity.
-                if (temp7.ModelUnits != config.DefaultUnits) {
-                    if (temp7.ModelUnits == Units.MM) {
+                if (model.ModelUnits != config.DefaultUnits) {
+                    if (model.ModelUnits == Units.MM) {
                         // The model is in MM and the platform is in inches, so geometry is divided
                         // by IN_MM. unitScale records the factor so that support models built
                         // later can copy it.
-                        temp7.unitScale = 1.0F/temp7.IN_MM;
-                        temp7.XYZScaleParts(1.0F/temp7.IN_MM, 1.0F/temp7.IN_MM, 1.0F/temp7.IN_MM);
-                        temp7.ApplyModelMatrix();
-                        temp7.ResetMatrixList();
+                        model.unitScale = 1.0F/model.IN_MM;
+                        model.XYZScaleParts(1.0F/model.IN_MM, 1.0F/model.IN_MM, 1.0F/model.IN_MM);
+                        model.ApplyModelMatrix();
+                        model.ResetMatrixList();
                         LogMessage("Model units MM, Platform units Inch; Model converted to inch.", LogFilePath);
                     }else {
-                        temp7.unitScale = temp7.IN_MM;
-                        temp7.XYZScaleParts(temp7.IN_MM, temp7.IN_MM, temp7.IN_MM);
-                        temp7.ApplyModelMatrix();
-                        temp7.ResetMatrixList();
+                        model.unitScale = model.IN_MM;
+                        model.XYZScaleParts(model.IN_MM, model.IN_MM, model.IN_MM);
+                        model.ApplyModelMatrix();
+                        model.ResetMatrixList();
                         LogMessage("Model units Inch, Platform units MM; Model converted to MM.", LogFilePath);
                     }
                 }
@@ -271,27 +271,27 @@ namespace cubifyit
                     ret=1;
                     errorMessage = temp8;
                 }else {
-                    ModelList.Add(temp7);
+                    ModelList.Add(model);
                 }
-                if ((temp7.Scale != 1.0f) || (config.ShrinkFactorX != 1.0f) || (config.ShrinkFactorY != 1.0f) || (config.ShrinkFactorZ != 1.0f)) {
+                if ((model.Scale != 1.0f) || (config.ShrinkFactorX != 1.0f) || (config.ShrinkFactorY != 1.0f) || (config.ShrinkFactorZ != 1.0f)) {
                     // Scale and shrink factors are combined by adding, not multiplying: scale +
                     // shrink - 1. For example, Scale 2.0 with ShrinkFactorX 1.02 gives 2.02 on X,
                     // not 2.04. Scale is then reset to 1.0 so that later code does not apply it
                     // again.
-                    temp7.XYZScaleParts(temp7.Scale + config.ShrinkFactorX - 1.0f, temp7.Scale + config.ShrinkFactorY - 1.0f, temp7.Scale + config.ShrinkFactorZ - 1.0f);
-                    temp7.ApplyModelMatrix();
-                    temp7.ResetMatrixList();
-                    temp7.Scale = 1.0f;
+                    model.XYZScaleParts(model.Scale + config.ShrinkFactorX - 1.0f, model.Scale + config.ShrinkFactorY - 1.0f, model.Scale + config.ShrinkFactorZ - 1.0f);
+                    model.ApplyModelMatrix();
+                    model.ResetMatrixList();
+                    model.Scale = 1.0f;
                 }
                 // Rotation is applied after scaling and baked in the same way. The angles are then
                 // zeroed so that the part is not rotated a second time.
-                if (temp7.RotateX != 0.0F || temp7.RotateY != 0.0F || temp7.RotateZ != 0.0F) {
-                    temp7.RotateAboutExtentsCenter(temp7.RotateX, temp7.RotateY , temp7.RotateZ, 1.0, 1.0, 1.0);
-                    temp7.ApplyModelMatrix();
-                    temp7.ResetMatrixList();
-                    temp7.RotateX=0.0F;
-                    temp7.RotateY=0.0F;
-                    temp7.RotateZ=0.0F;
+                if (model.RotateX != 0.0F || model.RotateY != 0.0F || model.RotateZ != 0.0F) {
+                    model.RotateAboutExtentsCenter(model.RotateX, model.RotateY , model.RotateZ, 1.0, 1.0, 1.0);
+                    model.ApplyModelMatrix();
+                    model.ResetMatrixList();
+                    model.RotateX=0.0F;
+                    model.RotateY=0.0F;
+                    model.RotateZ=0.0F;
                 }
             }catch( Exception e) {
                 errorMessage = e.Message;
