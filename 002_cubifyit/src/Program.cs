@@ -181,16 +181,12 @@ namespace cubifyit
         {
             int ret = 0;
             int id = 0;
-            string str1 = stlFileName;
-            Units modelUnits = units;
             float fileDefaultCUBE_LAYER_THICKNESS = config.CUBE_LAYER_THICKNESS;
             MODEL_TYPE fileModelType = MODEL_TYPE.STL;
             int fileCUBE_BOUNDARY = config.MultipleBoundaries;  // could be submitted as a command line arg
             float fileLineCompensation = config.LineWidthCompensation; // could be submitted as a command line arg
             float fileCUBE_BOUNDARY_OFFSET = (float)config.MultipleBoundersOffset; //  could be submitted as a command line arg
             bool fileNewComp = config.NewComp;// could be submitted as a command line arg
-            bool raftOnOff = raft;
-            bool supportsOnOff = supports;
             float fileSupportAngle = config.SupportAngleDeg;
             bool fileRandomizeBoundaries = config.RandomizePolylists;
             bool fileNewRetraction = config.CUBE_NEW_RETRACTION;
@@ -215,18 +211,18 @@ namespace cubifyit
             {
                 float[] fileModelColor = {0.0f, 0.0f, 0.0f};
                 Model model = new Model(fileModelColor, fileDefaultCUBE_LAYER_THICKNESS, fileModelType, id);
-                model.ModelName = str1;
-                model.ModelWorkName = WorkFileName( str1);
-                model.ModelNameOnly = Path.GetFileName(str1);
-                model.ModelUnits = modelUnits;
+                model.ModelName = stlFileName;
+                model.ModelWorkName = WorkFileName( stlFileName);
+                model.ModelNameOnly = Path.GetFileName(stlFileName);
+                model.ModelUnits = units;
 
                 model.OverrideConfigurationParams = fileOverrideConfigurationParams;
                 model.MultipleBorders = fileCUBE_BOUNDARY;
                 model.LineWidthCompensation = fileLineCompensation;
                 model.MultipleBorderOffset = fileCUBE_BOUNDARY_OFFSET;
                 model.NewComp = fileNewComp;
-                model.CreateRaft = raftOnOff;
-                model.CreateSupports = supportsOnOff;
+                model.CreateRaft = raft;
+                model.CreateSupports = supports;
                 model.SupportAngle = fileSupportAngle;
                 model.RandomizeBoundaries = fileRandomizeBoundaries;
                 model.NewRetraction = fileNewRetraction;
