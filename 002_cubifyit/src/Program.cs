@@ -240,7 +240,7 @@ namespace cubifyit
                 model.NumberOfSkins = fileNumberOfSkins;
 
                 LogMessage("Loading model file: "+ model.ModelName, LogFilePath);
-                string temp8 = model.ReadSTL(model.ModelName);
+                string loadResult = model.ReadSTL(model.ModelName);
                 // Unit conversion is baked into the vertices by ApplyModelMatrix. ResetMatrixList
                 // then clears the pending transforms so that the next scale or rotate starts from
                 // identity.
@@ -262,10 +262,10 @@ namespace cubifyit
                         LogMessage("Model units Inch, Platform units MM; Model converted to MM.", LogFilePath);
                     }
                 }
-                if (temp8 != "OK") {
-                    LogMessage("Model load error: "+ temp8, LogFilePath);
+                if (loadResult != "OK") {
+                    LogMessage("Model load error: "+ loadResult, LogFilePath);
                     ret=1;
-                    errorMessage = temp8;
+                    errorMessage = loadResult;
                 }else {
                     ModelList.Add(model);
                 }
@@ -668,7 +668,7 @@ namespace cubifyit
                         model.TranslateY = fileTranslateY;
                         model.NumberOfSkins = fileNumberOfSkins;
                         LogMessage("Loading model file: "+model.ModelName, LogFilePath);
-                        string temp8 = model.ReadSTL(model.ModelName);
+                        string loadResult = model.ReadSTL(model.ModelName);
                         if (model.ModelUnits != config.DefaultUnits) {
                             if (model.ModelUnits == Units.MM) {
                                 model.unitScale = 1.0F/model.IN_MM;
@@ -684,10 +684,10 @@ namespace cubifyit
                                 LogMessage("Model units Inch, Platform units MM; Model converted to MM.", LogFilePath);
                             }
                         }
-                        if (temp8 != "OK") {
-                            LogMessage("Model load error: "+ temp8, LogFilePath);
+                        if (loadResult != "OK") {
+                            LogMessage("Model load error: "+ loadResult, LogFilePath);
                             returnCode = 1;
-                            errorMessage = temp8;
+                            errorMessage = loadResult;
                         }else {
                             ModelList.Add(model);
                         }
@@ -1979,11 +1979,11 @@ namespace cubifyit
                 }
                 if( loadFlag) {
                     foreach( Model model in filelist) {
-                        string temp8 = model.ReadBinarySTL(ref stlMemStream);
-                        if (temp8 != "OK") {
-                            LogMessage("Model load error: "+ temp8, LogFilePath);
+                        string loadResult = model.ReadBinarySTL(ref stlMemStream);
+                        if (loadResult != "OK") {
+                            LogMessage("Model load error: "+ loadResult, LogFilePath);
                             ret=1;
-                            errorMessage = temp8;
+                            errorMessage = loadResult;
                         }else {
                             ModelList.Add(model);
                         }
@@ -2125,9 +2125,9 @@ namespace cubifyit
                 if( ModelList.Count > 0) {
                     foreach (Model model in ModelList) {
                         if (model.ModelType == MODEL_TYPE.STL) {
-                            string temp8 = WriteSTL(model);
-                            if (temp8 != "OK") {
-                                errorMessage = temp8;
+                            string writeResult = WriteSTL(model);
+                            if (writeResult != "OK") {
+                                errorMessage = writeResult;
                                 LogMessage("Error: " + errorMessage, LogFilePath);
                                 return 1;
                             }
