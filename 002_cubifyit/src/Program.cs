@@ -775,10 +775,10 @@ namespace cubifyit
             int GridSize = m_Config.GridSize;
             float BeamCompensation = 0.0F;
             float ZLayerCompensation = 0.0F;
-            string temp = ".srg";      
-            if (temp == ".srg") {
+            string supportStyleExtension = ".srg";      
+            if (supportStyleExtension == ".srg") {
                 m_SupportPattern = SUPPORTTYPE.CURTAIN_SUPPORTS;
-            }else if (temp == ".frg") {
+            }else if (supportStyleExtension == ".frg") {
                 m_SupportPattern = SUPPORTTYPE.FINEPOINT_SUPPORTS;
             }
             float MinimumSupportHeight = 0.0F;
@@ -2052,17 +2052,17 @@ namespace cubifyit
             AbortCtl2odf(false);
             AbortGenDefaults(false);
             ConvergeAbort(0);
-            byte[] keyString = System.Text.Encoding.ASCII.GetBytes(BlowFishCSharp.Blowfish.UnScrambleKey( Program.keyString));
-            BlowfishEncrypt = new BlowFishCSharp.Blowfish( keyString);
+            byte[] keyBytes = System.Text.Encoding.ASCII.GetBytes(BlowFishCSharp.Blowfish.UnScrambleKey( Program.keyString));
+            BlowfishEncrypt = new BlowFishCSharp.Blowfish( keyBytes);
             Config m_Config = Config.Load();
             int returnCode = 0;
             LogFilePath = string.Empty;
             if (args != null && args.Length > 0) {
 				string pathName = args[0];
-			    string str2 = System.IO.Path.GetExtension(pathName);
+			    string extension = System.IO.Path.GetExtension(pathName);
             
                 // The extension test ignores case, so .XML and .Stl are accepted.
-                if (string.Compare(str2, ".xml", true) == 0) {
+                if (string.Compare(extension, ".xml", true) == 0) {
                     // With no build style profile the shrink factors come from the config, as for .stl and .creation.
                     returnCode = readXmlFile(pathName, m_Config, (buildStyleProfile != null) ? buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partIndex) :
                         new MaterialLayerThicknessDensityProfile { ShrinkFactorX = m_Config.ShrinkFactorX, ShrinkFactorY = m_Config.ShrinkFactorY, ShrinkFactorZ = m_Config.ShrinkFactorZ });
@@ -2072,10 +2072,10 @@ namespace cubifyit
                     }
 
                 }
-                else if (string.Compare(str2, ".creation", true) == 0) {
+                else if (string.Compare(extension, ".creation", true) == 0) {
                     returnCode = ReadCreation(pathName, m_Config);
                 }
-                else if (string.Compare(str2, ".stl", true) == 0) {
+                else if (string.Compare(extension, ".stl", true) == 0) {
 				    Units modelUnits = Units.MM;
 					bool useRaft = false;
 					bool useSupports = false;
