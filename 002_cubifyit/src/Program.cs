@@ -25,7 +25,7 @@ namespace cubifyit
         bool abortPrint = false;
         private enum LICENSE : int{ LICENSE_ON = 0, LICENSE_OFF = 1 };
         bool licensKeyEnable = false;
-        BlowFishCSharp.Blowfish BlowfishEncrypt;
+        BlowFishCSharp.Blowfish BlowfishDecrypt;
         public float[] m_PlatformExtents =  new float[3];
         string FirmwareVersion = "1.00";
         // These are the functions from other built DLLs used by cubifyit
@@ -1522,7 +1522,7 @@ namespace cubifyit
                 byteArray = Reader.ReadBytes(length);              //Read all bytes from the file into a byte array.
                 // The whole file is decrypted in place before any of it is parsed, so the header
                 // length below is read from plaintext.
-                BlowfishEncrypt.Decipher(byteArray, length);
+                BlowfishDecrypt.Decipher(byteArray, length);
                 Reader.Close();
 
                 stlMemStream.Write(byteArray, 0, length);
@@ -2053,7 +2053,7 @@ namespace cubifyit
             AbortGenDefaults(false);
             ConvergeAbort(0);
             byte[] keyBytes = System.Text.Encoding.ASCII.GetBytes(BlowFishCSharp.Blowfish.UnScrambleKey( Program.keyString));
-            BlowfishEncrypt = new BlowFishCSharp.Blowfish( keyBytes);
+            BlowfishDecrypt = new BlowFishCSharp.Blowfish( keyBytes);
             Config m_Config = Config.Load();
             int returnCode = 0;
             LogFilePath = string.Empty;
