@@ -856,9 +856,9 @@ namespace cubifyit
                 partProfile = buildStyleProfile.PartMaterialLayerThicknessDensityProfile(partIndex);
             }
             //Create supports
-            bool returnSuccess, zsliceSuccess;
+            bool regionsGenerated, supportsGenerated;
             string argument;
-            returnSuccess = zsliceSuccess = false;
+            regionsGenerated = supportsGenerated = false;
             foreach (Model model in ModelList) {
                 // The support decision comes from the first source that applies: the model's own
                 // flag if it overrides the configuration, else the config, else the build style,
@@ -882,19 +882,19 @@ namespace cubifyit
                 if (abortPrint) break;
                 // Models that are already support meshes are not given supports of their own.
                 if (model.ModelType != MODEL_TYPE.STL_SUPPORTS) {
-                    returnSuccess = _ctl2odf( model, m_Config, buildStyleProfile, partIndex);
-                    if (returnSuccess) {
+                    regionsGenerated = _ctl2odf( model, m_Config, buildStyleProfile, partIndex);
+                    if (regionsGenerated) {
                         LogMessage("Generating supports: "+  model.ModelNameOnly, LogFilePath);
                         if( OnProgressUpdate != null)
                         {
                             OnProgressUpdate( "Generating supports", 0);
                         }
-                        zsliceSuccess = _GenerateDefaults( model, m_Config, buildStyleProfile);
+                        supportsGenerated = _GenerateDefaults( model, m_Config, buildStyleProfile);
                         if( OnProgressUpdate != null)
                         {
                             OnProgressUpdate( "Generating supports", 100);
                         }
-                        if( zsliceSuccess) {
+                        if( supportsGenerated) {
                             string fileWorkName = model.ModelWorkName;
                             // The support mesh is named after the work file. For example,
                             // gear_build.stl gives gear_build_s.stl.
@@ -903,21 +903,21 @@ namespace cubifyit
                             // Config colours are 0–255, while Model takes values from 0 to 1. For
                             // example, red 255 gives 1.0.
                             float[] ModelColor = {m_Config.ModelColor.red/255F, m_Config.ModelColor.green/255F, m_Config.ModelColor.blue/255F};
-                            Model modelS;
+                            Model supportModel;
                             if (buildStyleProfile == null)
                             {
-                                modelS = new Model(ModelColor, m_Config.CUBE_LAYER_THICKNESS, MODEL_TYPE.STL_SUPPORTS, -1);
+                                supportModel = new Model(ModelColor, m_Config.CUBE_LAYER_THICKNESS, MODEL_TYPE.STL_SUPPORTS, -1);
                             }
                             else
                             {
-                                modelS = new Model(ModelColor, buildStyleProfile.LayerThickness, MODEL_TYPE.STL_SUPPORTS, -1);
+                                supportModel = new Model(ModelColor, buildStyleProfile.LayerThickness, MODEL_TYPE.STL_SUPPORTS, -1);
                             }
 
-                            modelS.ModelName = fileWorkName;
-                            modelS.ModelWorkName = fileWorkName;
-                            modelS.ModelUnits = model.ModelUnits;
-                            modelS.unitScale = model.unitScale;
-                            supportModels.Add(modelS);
+                            supportModel.ModelName = fileWorkName;
+                            supportModel.ModelWorkName = fileWorkName;
+                            supportModel.ModelUnits = model.ModelUnits;
+                            supportModel.unitScale = model.unitScale;
+                            supportModels.Add(supportModel);
                             if( m_Config.CubifyCleanUp)
                             {
                                 FileInfo ODFfile = new FileInfo( model.ODFFileName);
@@ -952,7 +952,7 @@ namespace cubifyit
                 ModelList.Add(model);
             }
             
-            int headerSize = 0;
+            int shellBorders = 0;
             // Slicing is skipped entirely if any part's support generation failed.
             if(ret == 0) {
                 foreach (Model model in ModelList) {
@@ -964,14 +964,14 @@ namespace cubifyit
                         {
                             model.CreateRaft = m_Config.CreateRaft;
                             
-                            headerSize = m_Config.CUBE_THIN_SHELL;
+                            shellBorders = m_Config.CUBE_THIN_SHELL;
                             if (m_Config.OutsideShell == Cubify.OUTSIDESHELL.Medium) {
-                                headerSize = m_Config.CUBE_MEDIUM_SHELL;
+                                shellBorders = m_Config.CUBE_MEDIUM_SHELL;
                             }
                             else if (m_Config.OutsideShell == Cubify.OUTSIDESHELL.Thick) {
-                                headerSize = m_Config.CUBE_THICK_SHELL;
+                                shellBorders = m_Config.CUBE_THICK_SHELL;
                             }
-                            model.MultipleBorders = headerSize;
+                            model.MultipleBorders = shellBorders;
 	                        
                             model.MultipleBorderOffset = (float)m_Config.MultipleBoundersOffset;
                             model.LineWidthCompensation = m_Config.LineWidthCompensation;
