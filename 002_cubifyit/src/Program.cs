@@ -1089,9 +1089,6 @@ namespace cubifyit
             
             if( !abortPrint && ret == 0)
             {
-                string fileWorkNameCube = CubeFileName;
-                fileWorkNameCube = Path.GetFileName(fileWorkNameCube);
-
                 // Speeds and temperatures are pushed from the config only when there is no build
                 // style profile. With a profile, CreateCubeFile3 receives the profile instead.
                 if (buildStyleProfile == null)
