@@ -1349,12 +1349,12 @@ namespace cubifyit
             Triangle tri;
             BinaryWriter Writer =null;
 
-            float[] vert1 = new float[3];
-            float[] vert2 = new float[3];
+            float[] vertex = new float[3];
+            float[] transformedVertex = new float[3];
             int size;
             int i, j;
-            int numberOfMaskLoops;
-            int slider;
+            int facetsLeft;
+            int chunk;
             byte[] bytes;
 
             // The first 80 bytes are the STL header copied from the model. The remaining 4 bytes
@@ -1367,10 +1367,10 @@ namespace cubifyit
                 header[i] = model.m_header[i];
             }
             // Facets are written in chunks of 0x4000 (16384). A model with 40000 triangles is
-            // written as 16384 + 16384 + 7232. Facet index i + slider * writeSize walks through
+            // written as 16384 + 16384 + 7232. Facet index i + chunk * writeSize walks through
             // m_Triangles in order.
             int writeSize = 0x4000;		
-            vert1[0] = vert1[1] = vert1[2] = 0.0f;
+            vertex[0] = vertex[1] = vertex[2] = 0.0f;
 
             MemoryStream memStream = new MemoryStream();
            
@@ -1389,25 +1389,25 @@ namespace cubifyit
                     // The buffer is pinned so the native encryptor gets a fixed address. It must
                     // stay pinned until gch.Free.
                     GCHandle gch = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                    IntPtr pStruct = gch.AddrOfPinnedObject();
-                    SaveEncryptFile(model.ModelWorkName, pStruct, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));
+                    IntPtr bufferAddress = gch.AddrOfPinnedObject();
+                    SaveEncryptFile(model.ModelWorkName, bufferAddress, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));
                     Writer.Write(bytes, 0, bytes.Length);
                     gch.Free();
 
-                    numberOfMaskLoops = model.m_NumberOfTriangles;
+                    facetsLeft = model.m_NumberOfTriangles;
                     int numberOfFacets = 0;
-                    slider = 0;
-                    while (numberOfMaskLoops > 0)
+                    chunk = 0;
+                    while (facetsLeft > 0)
                     {
-                        if (numberOfMaskLoops > writeSize)
+                        if (facetsLeft > writeSize)
                         {
                             numberOfFacets = writeSize;
-                            numberOfMaskLoops -= writeSize;
+                            facetsLeft -= writeSize;
                         }
                         else
                         {
-                            numberOfFacets = numberOfMaskLoops;
-                            numberOfMaskLoops = 0;
+                            numberOfFacets = facetsLeft;
+                            facetsLeft = 0;
                         }
 
                         // clear the memory stream for each loop
@@ -1419,20 +1419,20 @@ namespace cubifyit
                         for (i = 0; i < numberOfFacets; i++)
                         {
 
-                            tri = new Triangle(model.m_Triangles[i + slider * writeSize]);
+                            tri = new Triangle(model.m_Triangles[i + chunk * writeSize]);
 
                             for (j = 0; j < 3; j++)
                             {
-                                vert1[0] = tri.Vertices[j].x;
-                                vert1[1] = tri.Vertices[j].y;
-                                vert1[2] = tri.Vertices[j].z;
+                                vertex[0] = tri.Vertices[j].x;
+                                vertex[1] = tri.Vertices[j].y;
+                                vertex[2] = tri.Vertices[j].z;
                                 // Every vertex is passed through the model's current matrix. The
                                 // normal is then recomputed from the transformed vertices, because
                                 // rotation and non-uniform scale change it.
-                                model.CurrentMatrix.GetTransformedVertex(vert1, vert2);
-                                tri.Vertices[j].x = vert2[0];
-                                tri.Vertices[j].y = vert2[1];
-                                tri.Vertices[j].z = vert2[2];
+                                model.CurrentMatrix.GetTransformedVertex(vertex, transformedVertex);
+                                tri.Vertices[j].x = transformedVertex[0];
+                                tri.Vertices[j].y = transformedVertex[1];
+                                tri.Vertices[j].z = transformedVertex[2];
                             }
                             tri.normal = tri.find_normal();
 
@@ -1476,11 +1476,11 @@ namespace cubifyit
 
                         bytes = memStream.ToArray();
                         gch = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                        pStruct = gch.AddrOfPinnedObject();
-                        SaveEncryptFile(model.ModelWorkName, pStruct, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));             
+                        bufferAddress = gch.AddrOfPinnedObject();
+                        SaveEncryptFile(model.ModelWorkName, bufferAddress, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));             
                         Writer.Write(bytes, 0, bytes.Length);
                         gch.Free();
-                        slider++;
+                        chunk++;
 
                     }
                 }
