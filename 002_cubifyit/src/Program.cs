@@ -1512,7 +1512,7 @@ namespace cubifyit
             byte[] headerArray = new byte[4];
 
             ArrayList objList = new ArrayList(); 
-            ArrayList filelist = new ArrayList();
+            ArrayList fileModels = new ArrayList();
             using (Reader = new BinaryReader(File.Open(filename, FileMode.Open)))
             {
                 int length = (int)Reader.BaseStream.Length;  //Get the length of the file.
@@ -1922,7 +1922,7 @@ namespace cubifyit
                                 model.AddDRM( key);
                             }
 
-                            filelist.Add(model);
+                            fileModels.Add(model);
     
                         }
                     } 
@@ -1975,7 +1975,7 @@ namespace cubifyit
                     }
                 }
                 if( loadFlag) {
-                    foreach( Model model in filelist) {
+                    foreach( Model model in fileModels) {
                         string loadResult = model.ReadBinarySTL(ref stlMemStream);
                         if (loadResult != "OK") {
                             LogMessage("Model load error: "+ loadResult, LogFilePath);
