@@ -54,7 +54,7 @@ public class Model
     public float FillSpacing;
     public float FillDownSpacing;
     public float FillDownAngle;
-    public float FillMinium;
+    public float FillMinimum;
     public int NumberOfSkins;
 
     public float Scale = 1.0F;

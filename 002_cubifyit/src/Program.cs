@@ -230,7 +230,7 @@ namespace cubifyit
                 model.FillRetraction = fileFillRetraction;
                 model.FillDownSpacing = fileFillDownSpacing;
                 model.FillSpacing = fileFillSpacing;
-                model.FillMinium = fileFillMinimum;
+                model.FillMinimum = fileFillMinimum;
                 model.Scale = fileScale;
                 model.RotateX = fileRotateX; 
                 model.RotateY = fileRotateY; 
@@ -658,7 +658,7 @@ namespace cubifyit
                         model.FillRetraction = fileFillRetraction;
                         model.FillDownSpacing = fileFillDownSpacing;
                         model.FillSpacing = fileFillSpacing;
-                        model.FillMinium = fileFillMinimum;
+                        model.FillMinimum = fileFillMinimum;
 
                         model.Scale = fileScale;
                         model.RotateX = fileRotateX; 
@@ -1905,7 +1905,7 @@ namespace cubifyit
                             model.HatchRetraction = fileHatchRetraction;
                             model.FillRetraction = fileFillRetraction;
                             model.FillSpacing = fileFillSpacing;
-                            model.FillMinium = fileFillMinimum;
+                            model.FillMinimum = fileFillMinimum;
 
                             model.Scale = fileScale;
                             model.RotateX = fileRotateX; 
