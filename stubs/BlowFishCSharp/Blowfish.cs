@@ -10,12 +10,12 @@ namespace BlowFishCSharp
 {
     public class Blowfish
     {
-        private BlowfishEngine engine = new BlowfishEngine();
+        private BlowfishEngine decipherEngine = new BlowfishEngine();
         private BlowfishEngine encipherEngine = new BlowfishEngine();
 
         public Blowfish(byte[] key)
         {
-            engine.Init(false, new KeyParameter(key));
+            decipherEngine.Init(false, new KeyParameter(key));
             encipherEngine.Init(true, new KeyParameter(key));
         }
 
@@ -38,7 +38,7 @@ namespace BlowFishCSharp
         {
             for (int offset = 0; offset + 8 <= length; offset += 8)
             {
-                engine.ProcessBlock(data, offset, data, offset);
+                decipherEngine.ProcessBlock(data, offset, data, offset);
             }
         }
 
