@@ -42,13 +42,13 @@ namespace cubifyit
  
         //ZSLICENT.DLL
         [DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void zsliceAbortAPI(  int foo  );  
+        public static extern void zsliceAbortAPI(  int abort  );  
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int  getCurrentLayerAPI(  );
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int  getTotalLayersAPI(  );
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
-        public static extern int zsliceAPI( string foo );
+        public static extern int zsliceAPI( string crgFileName );
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int getSliceStatusAPI();
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
@@ -88,7 +88,7 @@ namespace cubifyit
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern void AddDRM(  string Name );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
-        public static extern void SetFirmwareVersion(  string Name );
+        public static extern void SetFirmwareVersion(  string version );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int AddSliceModel( string fileNamePtr, float fillSpacing, float fillDownSpacing, float fillDownAngle, float hatchSpacing, float minFillVector, 
             float fillRetraction, float hatchRetraction, bool newRetraction,
@@ -100,7 +100,7 @@ namespace cubifyit
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern void SET_CUBE_JUMP_SPEED( float value );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
-        public static extern void SET_CUBE_MIN_LAYER_TIME( int valueQuickLayerDwellTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime );
+        public static extern void SET_CUBE_MIN_LAYER_TIME( int minLayerTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern void SET_CUBE_DRAW_RAFT_PART_SPEED( float value );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
