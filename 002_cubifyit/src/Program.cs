@@ -2131,27 +2131,27 @@ namespace cubifyit
                         }
                     }
                     Model firstModel = (Model)ModelList[0];
-                    string fileWorkName = firstModel.ModelName;
-                    fileWorkName = Path.GetFileName(fileWorkName);
+                    string buildFileName = firstModel.ModelName;
+                    buildFileName = Path.GetFileName(buildFileName);
                     //If there is no build style profile specified we default to the old build style Cube2
                     if (buildStyleProfile == null)
                     {
                         // The output goes next to the input file. For example, part.stl gives
                         // part.cube in the same folder.
-                        fileWorkName = fileWorkName.Remove(fileWorkName.LastIndexOf('.')) + ".cube";
-                        fileWorkName = Path.Combine(Path.GetDirectoryName(pathName), fileWorkName);
-                        returnCode = PrintModels( fileWorkName, m_Config, null, null, 0);
+                        buildFileName = buildFileName.Remove(buildFileName.LastIndexOf('.')) + ".cube";
+                        buildFileName = Path.Combine(Path.GetDirectoryName(pathName), buildFileName);
+                        returnCode = PrintModels( buildFileName, m_Config, null, null, 0);
                     }
                     else
                     {
                         //Rather than using cube as a file extension we use build for the build style file
-                        fileWorkName = fileWorkName.Remove(fileWorkName.LastIndexOf('.')) + ".build";
+                        buildFileName = buildFileName.Remove(buildFileName.LastIndexOf('.')) + ".build";
                         // With a build style profile, the output takes the .build extension. It is
                         // placed in the folder of the first model rather than the folder of the
                         // input path.
-                        fileWorkName = Path.Combine(Path.GetDirectoryName(firstModel.ModelName), fileWorkName);
+                        buildFileName = Path.Combine(Path.GetDirectoryName(firstModel.ModelName), buildFileName);
 
-                        returnCode = PrintModels(fileWorkName, m_Config, printerConfig, buildStyleProfile, partIndex);
+                        returnCode = PrintModels(buildFileName, m_Config, printerConfig, buildStyleProfile, partIndex);
                     }
                 }
             }
