@@ -857,7 +857,6 @@ namespace cubifyit
             }
             //Create supports
             bool regionsGenerated, supportsGenerated;
-            string argument;
             regionsGenerated = supportsGenerated = false;
             foreach (Model model in ModelList) {
                 // The support decision comes from the first source that applies: the model's own
@@ -995,7 +994,6 @@ namespace cubifyit
                     model.sliFileName = "";
                     model.crgFileName = "";
                     model.CreateSliceParamsFile(model.ModelWorkName, model.ModelType, partProfile);
-                    argument = model.crgFileName.ToString();
                     LogMessage("Preparing: " + model.ModelName, LogFilePath);
                     if( OnProgressUpdate != null)
                     {
@@ -1004,7 +1002,7 @@ namespace cubifyit
                     // The slicer runs asynchronously. The code waits 2 s, then polls until the
                     // first layer is reported, because the total layer count is read only after
                     // that; a failure the slicer reports, or an abort, ends the wait too.
-                    zsliceAPI( argument);
+                    zsliceAPI( model.crgFileName);
                     Thread.Sleep(2000);
                     while( getCurrentLayerAPI() < 1 && getSliceStatusAPI() <= 0 && !abortPrint) Thread.Sleep(1000);
                     int totalLayers = getTotalLayersAPI();
@@ -1012,7 +1010,7 @@ namespace cubifyit
                     // Polling stops one layer short of the total, and waitForSliceToComplete waits
                     // for the rest. Progress example: layer 50 of 200 gives 25.
                     while( getCurrentLayerAPI() < (totalLayers - 1) && getSliceStatusAPI() <= 0 && !abortPrint) {
-                        percent = ((float)getCurrentLayerAPI()/(float)totalLayers)*100;
+                        percent = ((float)getCurrentLayerAPI()/totalLayers)*100;
                         if( OnProgressUpdate != null)
                         {
                             OnProgressUpdate( "Slicing layers", (int)percent);
