@@ -25,7 +25,7 @@ namespace cubifyit
         bool abortPrint = false;
         private enum LICENSE : int{ LICENSE_ON = 0, LICENSE_OFF = 1 };
         bool licensKeyEnable = false;
-        BlowFishCSharp.Blowfish BlowfishEncrypt;
+        BlowFishCSharp.Blowfish BlowfishDecrypt;
         public float[] m_PlatformExtents =  new float[3];
         string FirmwareVersion = "1.00";
         // These are the functions from other built DLLs used by cubifyit
@@ -42,13 +42,13 @@ namespace cubifyit
  
         //ZSLICENT.DLL
         [DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void zsliceAbortAPI(  int foo  );  
+        public static extern void zsliceAbortAPI(  int abort  );  
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int  getCurrentLayerAPI(  );
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int  getTotalLayersAPI(  );
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
-        public static extern int zsliceAPI( string foo );
+        public static extern int zsliceAPI( string crgFileName );
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int getSliceStatusAPI();
         [ DllImport("zslicent.dll", CallingConvention = CallingConvention.Cdecl ) ]
@@ -88,7 +88,7 @@ namespace cubifyit
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern void AddDRM(  string Name );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
-        public static extern void SetFirmwareVersion(  string Name );
+        public static extern void SetFirmwareVersion(  string version );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern int AddSliceModel( string fileNamePtr, float fillSpacing, float fillDownSpacing, float fillDownAngle, float hatchSpacing, float minFillVector, 
             float fillRetraction, float hatchRetraction, bool newRetraction,
@@ -100,7 +100,7 @@ namespace cubifyit
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern void SET_CUBE_JUMP_SPEED( float value );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
-        public static extern void SET_CUBE_MIN_LAYER_TIME( int valueQuickLayerDwellTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime );
+        public static extern void SET_CUBE_MIN_LAYER_TIME( int minLayerTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
         public static extern void SET_CUBE_DRAW_RAFT_PART_SPEED( float value );
         [ DllImport("convergecube.dll", CallingConvention = CallingConvention.Cdecl ) ]
@@ -180,17 +180,13 @@ namespace cubifyit
         private int readSTLFile( string stlFileName, Config config, Units units, bool raft, bool supports)
         {
             int ret = 0;
-            int i = 0;;
-            string str1 = stlFileName;
-            Units modelUnits = units;
+            int id = 0;
             float fileDefaultCUBE_LAYER_THICKNESS = config.CUBE_LAYER_THICKNESS;
             MODEL_TYPE fileModelType = MODEL_TYPE.STL;
             int fileCUBE_BOUNDARY = config.MultipleBoundaries;  // could be submitted as a command line arg
             float fileLineCompensation = config.LineWidthCompensation; // could be submitted as a command line arg
             float fileCUBE_BOUNDARY_OFFSET = (float)config.MultipleBoundersOffset; //  could be submitted as a command line arg
             bool fileNewComp = config.NewComp;// could be submitted as a command line arg
-            bool raftOnOff = raft;
-            bool supportsOnOff = supports;
             float fileSupportAngle = config.SupportAngleDeg;
             bool fileRandomizeBoundaries = config.RandomizePolylists;
             bool fileNewRetraction = config.CUBE_NEW_RETRACTION;
@@ -214,84 +210,84 @@ namespace cubifyit
             try
             {
                 float[] fileModelColor = {0.0f, 0.0f, 0.0f};
-                Model temp7 = new Model(fileModelColor, fileDefaultCUBE_LAYER_THICKNESS, fileModelType, i);
-                temp7.ModelName = str1;
-                temp7.ModelWorkName = WorkFileName( str1);
-                temp7.ModelNameOnly = Path.GetFileName(str1);
-                temp7.ModelUnits = modelUnits;
+                Model model = new Model(fileModelColor, fileDefaultCUBE_LAYER_THICKNESS, fileModelType, id);
+                model.ModelName = stlFileName;
+                model.ModelWorkName = WorkFileName( stlFileName);
+                model.ModelNameOnly = Path.GetFileName(stlFileName);
+                model.ModelUnits = units;
 
-                temp7.OverrideConfigurationParams = fileOverrideConfigurationParams;
-                temp7.MultipleBorders = fileCUBE_BOUNDARY;
-                temp7.LineWidthCompensation = fileLineCompensation;
-                temp7.MultipleBorderOffset = fileCUBE_BOUNDARY_OFFSET;
-                temp7.NewComp = fileNewComp;
-                temp7.CreateRaft = raftOnOff;
-                temp7.CreateSupports = supportsOnOff;
-                temp7.SupportAngle = fileSupportAngle;
-                temp7.RandomizeBoundaries = fileRandomizeBoundaries;
-                temp7.NewRetraction = fileNewRetraction;
-                temp7.HatchRetraction = fileHatchRetraction;
-                temp7.FillRetraction = fileFillRetraction;
-                temp7.FillDownSpacing = fileFillDownSpacing;
-                temp7.FillSpacing = fileFillSpacing;
-                temp7.FillMinium = fileFillMinimum;
-                temp7.Scale = fileScale;
-                temp7.RotateX = fileRotateX; 
-                temp7.RotateY = fileRotateY; 
-                temp7.RotateZ = fileRotateZ; 
-                temp7.TranslateX = fileTranslateX;
-                temp7.TranslateY = fileTranslateY;
-                temp7.NumberOfSkins = fileNumberOfSkins;
+                model.OverrideConfigurationParams = fileOverrideConfigurationParams;
+                model.MultipleBorders = fileCUBE_BOUNDARY;
+                model.LineWidthCompensation = fileLineCompensation;
+                model.MultipleBorderOffset = fileCUBE_BOUNDARY_OFFSET;
+                model.NewComp = fileNewComp;
+                model.CreateRaft = raft;
+                model.CreateSupports = supports;
+                model.SupportAngle = fileSupportAngle;
+                model.RandomizeBoundaries = fileRandomizeBoundaries;
+                model.NewRetraction = fileNewRetraction;
+                model.HatchRetraction = fileHatchRetraction;
+                model.FillRetraction = fileFillRetraction;
+                model.FillDownSpacing = fileFillDownSpacing;
+                model.FillSpacing = fileFillSpacing;
+                model.FillMinimum = fileFillMinimum;
+                model.Scale = fileScale;
+                model.RotateX = fileRotateX; 
+                model.RotateY = fileRotateY; 
+                model.RotateZ = fileRotateZ; 
+                model.TranslateX = fileTranslateX;
+                model.TranslateY = fileTranslateY;
+                model.NumberOfSkins = fileNumberOfSkins;
 
-                LogMessage("Loading model file: "+ temp7.ModelName, LogFilePath);
-                string temp8 = temp7.ReadSTL(temp7.ModelName);
+                LogMessage("Loading model file: "+ model.ModelName, LogFilePath);
+                string loadResult = model.ReadSTL(model.ModelName);
                 // Unit conversion is baked into the vertices by ApplyModelMatrix. ResetMatrixList
                 // then clears the pending transforms so that the next scale or rotate starts from
                 // identity.
-                if (temp7.ModelUnits != config.DefaultUnits) {
-                    if (temp7.ModelUnits == Units.MM) {
+                if (model.ModelUnits != config.DefaultUnits) {
+                    if (model.ModelUnits == Units.MM) {
                         // The model is in MM and the platform is in inches, so geometry is divided
                         // by IN_MM. unitScale records the factor so that support models built
                         // later can copy it.
-                        temp7.unitScale = 1.0F/temp7.IN_MM;
-                        temp7.XYZScaleParts(1.0F/temp7.IN_MM, 1.0F/temp7.IN_MM, 1.0F/temp7.IN_MM);
-                        temp7.ApplyModelMatrix();
-                        temp7.ResetMatrixList();
+                        model.unitScale = 1.0F/model.IN_MM;
+                        model.XYZScaleParts(1.0F/model.IN_MM, 1.0F/model.IN_MM, 1.0F/model.IN_MM);
+                        model.ApplyModelMatrix();
+                        model.ResetMatrixList();
                         LogMessage("Model units MM, Platform units Inch; Model converted to inch.", LogFilePath);
                     }else {
-                        temp7.unitScale = temp7.IN_MM;
-                        temp7.XYZScaleParts(temp7.IN_MM, temp7.IN_MM, temp7.IN_MM);
-                        temp7.ApplyModelMatrix();
-                        temp7.ResetMatrixList();
+                        model.unitScale = model.IN_MM;
+                        model.XYZScaleParts(model.IN_MM, model.IN_MM, model.IN_MM);
+                        model.ApplyModelMatrix();
+                        model.ResetMatrixList();
                         LogMessage("Model units Inch, Platform units MM; Model converted to MM.", LogFilePath);
                     }
                 }
-                if (temp8 != "OK") {
-                    LogMessage("Model load error: "+ temp8, LogFilePath);
+                if (loadResult != "OK") {
+                    LogMessage("Model load error: "+ loadResult, LogFilePath);
                     ret=1;
-                    errorMessage = temp8;
+                    errorMessage = loadResult;
                 }else {
-                    ModelList.Add(temp7);
+                    ModelList.Add(model);
                 }
-                if ((temp7.Scale != 1.0f) || (config.ShrinkFactorX != 1.0f) || (config.ShrinkFactorY != 1.0f) || (config.ShrinkFactorZ != 1.0f)) {
+                if ((model.Scale != 1.0f) || (config.ShrinkFactorX != 1.0f) || (config.ShrinkFactorY != 1.0f) || (config.ShrinkFactorZ != 1.0f)) {
                     // Scale and shrink factors are combined by adding, not multiplying: scale +
                     // shrink - 1. For example, Scale 2.0 with ShrinkFactorX 1.02 gives 2.02 on X,
                     // not 2.04. Scale is then reset to 1.0 so that later code does not apply it
                     // again.
-                    temp7.XYZScaleParts(temp7.Scale + config.ShrinkFactorX - 1.0f, temp7.Scale + config.ShrinkFactorY - 1.0f, temp7.Scale + config.ShrinkFactorZ - 1.0f);
-                    temp7.ApplyModelMatrix();
-                    temp7.ResetMatrixList();
-                    temp7.Scale = 1.0f;
+                    model.XYZScaleParts(model.Scale + config.ShrinkFactorX - 1.0f, model.Scale + config.ShrinkFactorY - 1.0f, model.Scale + config.ShrinkFactorZ - 1.0f);
+                    model.ApplyModelMatrix();
+                    model.ResetMatrixList();
+                    model.Scale = 1.0f;
                 }
                 // Rotation is applied after scaling and baked in the same way. The angles are then
                 // zeroed so that the part is not rotated a second time.
-                if (temp7.RotateX != 0.0F || temp7.RotateY != 0.0F || temp7.RotateZ != 0.0F) {
-                    temp7.RotateAboutExtentsCenter(temp7.RotateX, temp7.RotateY , temp7.RotateZ, 1.0, 1.0, 1.0);
-                    temp7.ApplyModelMatrix();
-                    temp7.ResetMatrixList();
-                    temp7.RotateX=0.0F;
-                    temp7.RotateY=0.0F;
-                    temp7.RotateZ=0.0F;
+                if (model.RotateX != 0.0F || model.RotateY != 0.0F || model.RotateZ != 0.0F) {
+                    model.RotateAboutExtentsCenter(model.RotateX, model.RotateY , model.RotateZ, 1.0, 1.0, 1.0);
+                    model.ApplyModelMatrix();
+                    model.ResetMatrixList();
+                    model.RotateX=0.0F;
+                    model.RotateY=0.0F;
+                    model.RotateZ=0.0F;
                 }
             }catch( Exception e) {
                 errorMessage = e.Message;
@@ -662,7 +658,7 @@ namespace cubifyit
                         model.FillRetraction = fileFillRetraction;
                         model.FillDownSpacing = fileFillDownSpacing;
                         model.FillSpacing = fileFillSpacing;
-                        model.FillMinium = fileFillMinimum;
+                        model.FillMinimum = fileFillMinimum;
 
                         model.Scale = fileScale;
                         model.RotateX = fileRotateX; 
@@ -672,7 +668,7 @@ namespace cubifyit
                         model.TranslateY = fileTranslateY;
                         model.NumberOfSkins = fileNumberOfSkins;
                         LogMessage("Loading model file: "+model.ModelName, LogFilePath);
-                        string temp8 = model.ReadSTL(model.ModelName);
+                        string loadResult = model.ReadSTL(model.ModelName);
                         if (model.ModelUnits != config.DefaultUnits) {
                             if (model.ModelUnits == Units.MM) {
                                 model.unitScale = 1.0F/model.IN_MM;
@@ -688,10 +684,10 @@ namespace cubifyit
                                 LogMessage("Model units Inch, Platform units MM; Model converted to MM.", LogFilePath);
                             }
                         }
-                        if (temp8 != "OK") {
-                            LogMessage("Model load error: "+ temp8, LogFilePath);
+                        if (loadResult != "OK") {
+                            LogMessage("Model load error: "+ loadResult, LogFilePath);
                             returnCode = 1;
-                            errorMessage = temp8;
+                            errorMessage = loadResult;
                         }else {
                             ModelList.Add(model);
                         }
@@ -779,10 +775,10 @@ namespace cubifyit
             int GridSize = m_Config.GridSize;
             float BeamCompensation = 0.0F;
             float ZLayerCompensation = 0.0F;
-            string temp = ".srg";      
-            if (temp == ".srg") {
+            string supportStyleExtension = ".srg";      
+            if (supportStyleExtension == ".srg") {
                 m_SupportPattern = SUPPORTTYPE.CURTAIN_SUPPORTS;
-            }else if (temp == ".frg") {
+            }else if (supportStyleExtension == ".frg") {
                 m_SupportPattern = SUPPORTTYPE.FINEPOINT_SUPPORTS;
             }
             float MinimumSupportHeight = 0.0F;
@@ -860,9 +856,8 @@ namespace cubifyit
                 partProfile = buildStyleProfile.PartMaterialLayerThicknessDensityProfile(partIndex);
             }
             //Create supports
-            bool returnSuccess, zsliceSuccess;
-            string argument;
-            returnSuccess = zsliceSuccess = false;
+            bool regionsGenerated, supportsGenerated;
+            regionsGenerated = supportsGenerated = false;
             foreach (Model model in ModelList) {
                 // The support decision comes from the first source that applies: the model's own
                 // flag if it overrides the configuration, else the config, else the build style,
@@ -886,19 +881,19 @@ namespace cubifyit
                 if (abortPrint) break;
                 // Models that are already support meshes are not given supports of their own.
                 if (model.ModelType != MODEL_TYPE.STL_SUPPORTS) {
-                    returnSuccess = _ctl2odf( model, m_Config, buildStyleProfile, partIndex);
-                    if (returnSuccess) {
+                    regionsGenerated = _ctl2odf( model, m_Config, buildStyleProfile, partIndex);
+                    if (regionsGenerated) {
                         LogMessage("Generating supports: "+  model.ModelNameOnly, LogFilePath);
                         if( OnProgressUpdate != null)
                         {
                             OnProgressUpdate( "Generating supports", 0);
                         }
-                        zsliceSuccess = _GenerateDefaults( model, m_Config, buildStyleProfile);
+                        supportsGenerated = _GenerateDefaults( model, m_Config, buildStyleProfile);
                         if( OnProgressUpdate != null)
                         {
                             OnProgressUpdate( "Generating supports", 100);
                         }
-                        if( zsliceSuccess) {
+                        if( supportsGenerated) {
                             string fileWorkName = model.ModelWorkName;
                             // The support mesh is named after the work file. For example,
                             // gear_build.stl gives gear_build_s.stl.
@@ -907,21 +902,21 @@ namespace cubifyit
                             // Config colours are 0–255, while Model takes values from 0 to 1. For
                             // example, red 255 gives 1.0.
                             float[] ModelColor = {m_Config.ModelColor.red/255F, m_Config.ModelColor.green/255F, m_Config.ModelColor.blue/255F};
-                            Model modelS;
+                            Model supportModel;
                             if (buildStyleProfile == null)
                             {
-                                modelS = new Model(ModelColor, m_Config.CUBE_LAYER_THICKNESS, MODEL_TYPE.STL_SUPPORTS, -1);
+                                supportModel = new Model(ModelColor, m_Config.CUBE_LAYER_THICKNESS, MODEL_TYPE.STL_SUPPORTS, -1);
                             }
                             else
                             {
-                                modelS = new Model(ModelColor, buildStyleProfile.LayerThickness, MODEL_TYPE.STL_SUPPORTS, -1);
+                                supportModel = new Model(ModelColor, buildStyleProfile.LayerThickness, MODEL_TYPE.STL_SUPPORTS, -1);
                             }
 
-                            modelS.ModelName = fileWorkName;
-                            modelS.ModelWorkName = fileWorkName;
-                            modelS.ModelUnits = model.ModelUnits;
-                            modelS.unitScale = model.unitScale;
-                            supportModels.Add(modelS);
+                            supportModel.ModelName = fileWorkName;
+                            supportModel.ModelWorkName = fileWorkName;
+                            supportModel.ModelUnits = model.ModelUnits;
+                            supportModel.unitScale = model.unitScale;
+                            supportModels.Add(supportModel);
                             if( m_Config.CubifyCleanUp)
                             {
                                 FileInfo ODFfile = new FileInfo( model.ODFFileName);
@@ -956,7 +951,7 @@ namespace cubifyit
                 ModelList.Add(model);
             }
             
-            int headerSize = 0;
+            int shellBorders = 0;
             // Slicing is skipped entirely if any part's support generation failed.
             if(ret == 0) {
                 foreach (Model model in ModelList) {
@@ -968,14 +963,14 @@ namespace cubifyit
                         {
                             model.CreateRaft = m_Config.CreateRaft;
                             
-                            headerSize = m_Config.CUBE_THIN_SHELL;
+                            shellBorders = m_Config.CUBE_THIN_SHELL;
                             if (m_Config.OutsideShell == Cubify.OUTSIDESHELL.Medium) {
-                                headerSize = m_Config.CUBE_MEDIUM_SHELL;
+                                shellBorders = m_Config.CUBE_MEDIUM_SHELL;
                             }
                             else if (m_Config.OutsideShell == Cubify.OUTSIDESHELL.Thick) {
-                                headerSize = m_Config.CUBE_THICK_SHELL;
+                                shellBorders = m_Config.CUBE_THICK_SHELL;
                             }
-                            model.MultipleBorders = headerSize;
+                            model.MultipleBorders = shellBorders;
 	                        
                             model.MultipleBorderOffset = (float)m_Config.MultipleBoundersOffset;
                             model.LineWidthCompensation = m_Config.LineWidthCompensation;
@@ -999,7 +994,6 @@ namespace cubifyit
                     model.sliFileName = "";
                     model.crgFileName = "";
                     model.CreateSliceParamsFile(model.ModelWorkName, model.ModelType, partProfile);
-                    argument = model.crgFileName.ToString();
                     LogMessage("Preparing: " + model.ModelName, LogFilePath);
                     if( OnProgressUpdate != null)
                     {
@@ -1008,7 +1002,7 @@ namespace cubifyit
                     // The slicer runs asynchronously. The code waits 2 s, then polls until the
                     // first layer is reported, because the total layer count is read only after
                     // that; a failure the slicer reports, or an abort, ends the wait too.
-                    zsliceAPI( argument);
+                    zsliceAPI( model.crgFileName);
                     Thread.Sleep(2000);
                     while( getCurrentLayerAPI() < 1 && getSliceStatusAPI() <= 0 && !abortPrint) Thread.Sleep(1000);
                     int totalLayers = getTotalLayersAPI();
@@ -1016,7 +1010,7 @@ namespace cubifyit
                     // Polling stops one layer short of the total, and waitForSliceToComplete waits
                     // for the rest. Progress example: layer 50 of 200 gives 25.
                     while( getCurrentLayerAPI() < (totalLayers - 1) && getSliceStatusAPI() <= 0 && !abortPrint) {
-                        percent = ((float)getCurrentLayerAPI()/(float)totalLayers)*100;
+                        percent = ((float)getCurrentLayerAPI()/totalLayers)*100;
                         if( OnProgressUpdate != null)
                         {
                             OnProgressUpdate( "Slicing layers", (int)percent);
@@ -1093,9 +1087,6 @@ namespace cubifyit
             
             if( !abortPrint && ret == 0)
             {
-                string fileWorkNameCube = CubeFileName;
-                fileWorkNameCube = Path.GetFileName(fileWorkNameCube);
-
                 // Speeds and temperatures are pushed from the config only when there is no build
                 // style profile. With a profile, CreateCubeFile3 receives the profile instead.
                 if (buildStyleProfile == null)
@@ -1356,12 +1347,12 @@ namespace cubifyit
             Triangle tri;
             BinaryWriter Writer =null;
 
-            float[] vert1 = new float[3];
-            float[] vert2 = new float[3];
+            float[] vertex = new float[3];
+            float[] transformedVertex = new float[3];
             int size;
             int i, j;
-            int numberOfMaskLoops;
-            int slider;
+            int facetsLeft;
+            int chunk;
             byte[] bytes;
 
             // The first 80 bytes are the STL header copied from the model. The remaining 4 bytes
@@ -1374,10 +1365,10 @@ namespace cubifyit
                 header[i] = model.m_header[i];
             }
             // Facets are written in chunks of 0x4000 (16384). A model with 40000 triangles is
-            // written as 16384 + 16384 + 7232. Facet index i + slider * writeSize walks through
+            // written as 16384 + 16384 + 7232. Facet index i + chunk * writeSize walks through
             // m_Triangles in order.
             int writeSize = 0x4000;		
-            vert1[0] = vert1[1] = vert1[2] = 0.0f;
+            vertex[0] = vertex[1] = vertex[2] = 0.0f;
 
             MemoryStream memStream = new MemoryStream();
            
@@ -1396,25 +1387,25 @@ namespace cubifyit
                     // The buffer is pinned so the native encryptor gets a fixed address. It must
                     // stay pinned until gch.Free.
                     GCHandle gch = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                    IntPtr pStruct = gch.AddrOfPinnedObject();
-                    SaveEncryptFile(model.ModelWorkName, pStruct, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));
+                    IntPtr bufferAddress = gch.AddrOfPinnedObject();
+                    SaveEncryptFile(model.ModelWorkName, bufferAddress, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));
                     Writer.Write(bytes, 0, bytes.Length);
                     gch.Free();
 
-                    numberOfMaskLoops = model.m_NumberOfTriangles;
+                    facetsLeft = model.m_NumberOfTriangles;
                     int numberOfFacets = 0;
-                    slider = 0;
-                    while (numberOfMaskLoops > 0)
+                    chunk = 0;
+                    while (facetsLeft > 0)
                     {
-                        if (numberOfMaskLoops > writeSize)
+                        if (facetsLeft > writeSize)
                         {
                             numberOfFacets = writeSize;
-                            numberOfMaskLoops -= writeSize;
+                            facetsLeft -= writeSize;
                         }
                         else
                         {
-                            numberOfFacets = numberOfMaskLoops;
-                            numberOfMaskLoops = 0;
+                            numberOfFacets = facetsLeft;
+                            facetsLeft = 0;
                         }
 
                         // clear the memory stream for each loop
@@ -1426,20 +1417,20 @@ namespace cubifyit
                         for (i = 0; i < numberOfFacets; i++)
                         {
 
-                            tri = new Triangle(model.m_Triangles[i + slider * writeSize]);
+                            tri = new Triangle(model.m_Triangles[i + chunk * writeSize]);
 
                             for (j = 0; j < 3; j++)
                             {
-                                vert1[0] = tri.Vertices[j].x;
-                                vert1[1] = tri.Vertices[j].y;
-                                vert1[2] = tri.Vertices[j].z;
+                                vertex[0] = tri.Vertices[j].x;
+                                vertex[1] = tri.Vertices[j].y;
+                                vertex[2] = tri.Vertices[j].z;
                                 // Every vertex is passed through the model's current matrix. The
                                 // normal is then recomputed from the transformed vertices, because
                                 // rotation and non-uniform scale change it.
-                                model.CurrentMatrix.GetTransformedVertex(vert1, vert2);
-                                tri.Vertices[j].x = vert2[0];
-                                tri.Vertices[j].y = vert2[1];
-                                tri.Vertices[j].z = vert2[2];
+                                model.CurrentMatrix.GetTransformedVertex(vertex, transformedVertex);
+                                tri.Vertices[j].x = transformedVertex[0];
+                                tri.Vertices[j].y = transformedVertex[1];
+                                tri.Vertices[j].z = transformedVertex[2];
                             }
                             tri.normal = tri.find_normal();
 
@@ -1483,11 +1474,11 @@ namespace cubifyit
 
                         bytes = memStream.ToArray();
                         gch = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                        pStruct = gch.AddrOfPinnedObject();
-                        SaveEncryptFile(model.ModelWorkName, pStruct, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));             
+                        bufferAddress = gch.AddrOfPinnedObject();
+                        SaveEncryptFile(model.ModelWorkName, bufferAddress, bytes.Length, (BlowFishCSharp.Blowfish.UnScrambleKey(keyString)));             
                         Writer.Write(bytes, 0, bytes.Length);
                         gch.Free();
-                        slider++;
+                        chunk++;
 
                     }
                 }
@@ -1519,14 +1510,14 @@ namespace cubifyit
             byte[] headerArray = new byte[4];
 
             ArrayList objList = new ArrayList(); 
-            ArrayList filelist = new ArrayList();
+            ArrayList fileModels = new ArrayList();
             using (Reader = new BinaryReader(File.Open(filename, FileMode.Open)))
             {
                 int length = (int)Reader.BaseStream.Length;  //Get the length of the file.
                 byteArray = Reader.ReadBytes(length);              //Read all bytes from the file into a byte array.
                 // The whole file is decrypted in place before any of it is parsed, so the header
                 // length below is read from plaintext.
-                BlowfishEncrypt.Decipher(byteArray, length);
+                BlowfishDecrypt.Decipher(byteArray, length);
                 Reader.Close();
 
                 stlMemStream.Write(byteArray, 0, length);
@@ -1912,7 +1903,7 @@ namespace cubifyit
                             model.HatchRetraction = fileHatchRetraction;
                             model.FillRetraction = fileFillRetraction;
                             model.FillSpacing = fileFillSpacing;
-                            model.FillMinium = fileFillMinimum;
+                            model.FillMinimum = fileFillMinimum;
 
                             model.Scale = fileScale;
                             model.RotateX = fileRotateX; 
@@ -1929,7 +1920,7 @@ namespace cubifyit
                                 model.AddDRM( key);
                             }
 
-                            filelist.Add(model);
+                            fileModels.Add(model);
     
                         }
                     } 
@@ -1982,12 +1973,12 @@ namespace cubifyit
                     }
                 }
                 if( loadFlag) {
-                    foreach( Model model in filelist) {
-                        string temp8 = model.ReadBinarySTL(ref stlMemStream);
-                        if (temp8 != "OK") {
-                            LogMessage("Model load error: "+ temp8, LogFilePath);
+                    foreach( Model model in fileModels) {
+                        string loadResult = model.ReadBinarySTL(ref stlMemStream);
+                        if (loadResult != "OK") {
+                            LogMessage("Model load error: "+ loadResult, LogFilePath);
                             ret=1;
-                            errorMessage = temp8;
+                            errorMessage = loadResult;
                         }else {
                             ModelList.Add(model);
                         }
@@ -2056,17 +2047,17 @@ namespace cubifyit
             AbortCtl2odf(false);
             AbortGenDefaults(false);
             ConvergeAbort(0);
-            byte[] keyString = System.Text.Encoding.ASCII.GetBytes(BlowFishCSharp.Blowfish.UnScrambleKey( Program.keyString));
-            BlowfishEncrypt = new BlowFishCSharp.Blowfish( keyString);
+            byte[] keyBytes = System.Text.Encoding.ASCII.GetBytes(BlowFishCSharp.Blowfish.UnScrambleKey( Program.keyString));
+            BlowfishDecrypt = new BlowFishCSharp.Blowfish( keyBytes);
             Config m_Config = Config.Load();
             int returnCode = 0;
             LogFilePath = string.Empty;
             if (args != null && args.Length > 0) {
 				string pathName = args[0];
-			    string str2 = System.IO.Path.GetExtension(pathName);
+			    string extension = System.IO.Path.GetExtension(pathName);
             
                 // The extension test ignores case, so .XML and .Stl are accepted.
-                if (string.Compare(str2, ".xml", true) == 0) {
+                if (string.Compare(extension, ".xml", true) == 0) {
                     // With no build style profile the shrink factors come from the config, as for .stl and .creation.
                     returnCode = readXmlFile(pathName, m_Config, (buildStyleProfile != null) ? buildStyleProfile.PartMaterialLayerThicknessDensityProfile( partIndex) :
                         new MaterialLayerThicknessDensityProfile { ShrinkFactorX = m_Config.ShrinkFactorX, ShrinkFactorY = m_Config.ShrinkFactorY, ShrinkFactorZ = m_Config.ShrinkFactorZ });
@@ -2076,10 +2067,10 @@ namespace cubifyit
                     }
 
                 }
-                else if (string.Compare(str2, ".creation", true) == 0) {
+                else if (string.Compare(extension, ".creation", true) == 0) {
                     returnCode = ReadCreation(pathName, m_Config);
                 }
-                else if (string.Compare(str2, ".stl", true) == 0) {
+                else if (string.Compare(extension, ".stl", true) == 0) {
 				    Units modelUnits = Units.MM;
 					bool useRaft = false;
 					bool useSupports = false;
@@ -2129,36 +2120,36 @@ namespace cubifyit
                 if( ModelList.Count > 0) {
                     foreach (Model model in ModelList) {
                         if (model.ModelType == MODEL_TYPE.STL) {
-                            string temp8 = WriteSTL(model);
-                            if (temp8 != "OK") {
-                                errorMessage = temp8;
+                            string writeResult = WriteSTL(model);
+                            if (writeResult != "OK") {
+                                errorMessage = writeResult;
                                 LogMessage("Error: " + errorMessage, LogFilePath);
                                 return 1;
                             }
                         }
                     }
                     Model firstModel = (Model)ModelList[0];
-                    string fileWorkName = firstModel.ModelName;
-                    fileWorkName = Path.GetFileName(fileWorkName);
+                    string buildFileName = firstModel.ModelName;
+                    buildFileName = Path.GetFileName(buildFileName);
                     //If there is no build style profile specified we default to the old build style Cube2
                     if (buildStyleProfile == null)
                     {
                         // The output goes next to the input file. For example, part.stl gives
                         // part.cube in the same folder.
-                        fileWorkName = fileWorkName.Remove(fileWorkName.LastIndexOf('.')) + ".cube";
-                        fileWorkName = Path.Combine(Path.GetDirectoryName(pathName), fileWorkName);
-                        returnCode = PrintModels( fileWorkName, m_Config, null, null, 0);
+                        buildFileName = buildFileName.Remove(buildFileName.LastIndexOf('.')) + ".cube";
+                        buildFileName = Path.Combine(Path.GetDirectoryName(pathName), buildFileName);
+                        returnCode = PrintModels( buildFileName, m_Config, null, null, 0);
                     }
                     else
                     {
                         //Rather than using cube as a file extension we use build for the build style file
-                        fileWorkName = fileWorkName.Remove(fileWorkName.LastIndexOf('.')) + ".build";
+                        buildFileName = buildFileName.Remove(buildFileName.LastIndexOf('.')) + ".build";
                         // With a build style profile, the output takes the .build extension. It is
                         // placed in the folder of the first model rather than the folder of the
                         // input path.
-                        fileWorkName = Path.Combine(Path.GetDirectoryName(firstModel.ModelName), fileWorkName);
+                        buildFileName = Path.Combine(Path.GetDirectoryName(firstModel.ModelName), buildFileName);
 
-                        returnCode = PrintModels(fileWorkName, m_Config, printerConfig, buildStyleProfile, partIndex);
+                        returnCode = PrintModels(buildFileName, m_Config, printerConfig, buildStyleProfile, partIndex);
                     }
                 }
             }
