@@ -599,12 +599,12 @@ namespace Axon
                 modelShells.Clear();
                 ModelsInfo mi;
 
-                double slicedModelExtentXMin = TD_INFINIT;
-                double slicedModelExtentYMin = TD_INFINIT;
-                double slicedModelExtentZMin = TD_INFINIT;
-                double slicedModelExtentXMax = -TD_INFINIT;
-                double slicedModelExtentYMax = -TD_INFINIT;
-                double slicedModelExtentZMax = -TD_INFINIT;
+                double assemblyExtentXMin = TD_INFINIT;
+                double assemblyExtentYMin = TD_INFINIT;
+                double assemblyExtentZMin = TD_INFINIT;
+                double assemblyExtentXMax = -TD_INFINIT;
+                double assemblyExtentYMax = -TD_INFINIT;
+                double assemblyExtentZMax = -TD_INFINIT;
 
                 bool? result = new DlgMessage(this, "Load additional assembly model?", "Done").ShowDialog();
                 if (result == true)
@@ -652,12 +652,12 @@ namespace Axon
                     if (modelsInfoGroupList.Count == 0)
                         return;
 
-                    slicedModelExtentXMin = TD_INFINIT;
-                    slicedModelExtentYMin = TD_INFINIT;
-                    slicedModelExtentZMin = TD_INFINIT;
-                    slicedModelExtentXMax = -TD_INFINIT;
-                    slicedModelExtentYMax = -TD_INFINIT;
-                    slicedModelExtentZMax = -TD_INFINIT;
+                    assemblyExtentXMin = TD_INFINIT;
+                    assemblyExtentYMin = TD_INFINIT;
+                    assemblyExtentZMin = TD_INFINIT;
+                    assemblyExtentXMax = -TD_INFINIT;
+                    assemblyExtentYMax = -TD_INFINIT;
+                    assemblyExtentZMax = -TD_INFINIT;
 
                     mi = new ModelsInfo();
                     mi.TranslateTransform3D = new TranslateTransform3D();
@@ -681,18 +681,18 @@ namespace Axon
                         // The merged extents are the union of the parts' boxes, taken per axis.
                         // They start at TD_INFINIT and -TD_INFINIT so the first part always
                         // replaces them.
-                        if (mf.extents[0] < slicedModelExtentXMin)
-                            slicedModelExtentXMin = mf.extents[0];
-                        if (mf.extents[1] < slicedModelExtentYMin)
-                            slicedModelExtentYMin = mf.extents[1];
-                        if (mf.extents[2] < slicedModelExtentZMin)
-                            slicedModelExtentZMin = mf.extents[2];
-                        if (mf.extents[3] > slicedModelExtentXMax)
-                            slicedModelExtentXMax = mf.extents[3];
-                        if (mf.extents[4] > slicedModelExtentYMax)
-                            slicedModelExtentYMax = mf.extents[4];
-                        if (mf.extents[5] > slicedModelExtentZMax)
-                            slicedModelExtentZMax = mf.extents[5];
+                        if (mf.extents[0] < assemblyExtentXMin)
+                            assemblyExtentXMin = mf.extents[0];
+                        if (mf.extents[1] < assemblyExtentYMin)
+                            assemblyExtentYMin = mf.extents[1];
+                        if (mf.extents[2] < assemblyExtentZMin)
+                            assemblyExtentZMin = mf.extents[2];
+                        if (mf.extents[3] > assemblyExtentXMax)
+                            assemblyExtentXMax = mf.extents[3];
+                        if (mf.extents[4] > assemblyExtentYMax)
+                            assemblyExtentYMax = mf.extents[4];
+                        if (mf.extents[5] > assemblyExtentZMax)
+                            assemblyExtentZMax = mf.extents[5];
                     }
 
                     mi.modelID = modelCount++;
@@ -701,12 +701,12 @@ namespace Axon
                     mi.modelSelected = false;
                     mi.modelShells = modelShells;
                     mi.extents = new double[6];
-                    mi.extents[0] = slicedModelExtentXMin;
-                    mi.extents[1] = slicedModelExtentYMin;
-                    mi.extents[2] = slicedModelExtentZMin;
-                    mi.extents[3] = slicedModelExtentXMax;
-                    mi.extents[4] = slicedModelExtentYMax;
-                    mi.extents[5] = slicedModelExtentZMax;
+                    mi.extents[0] = assemblyExtentXMin;
+                    mi.extents[1] = assemblyExtentYMin;
+                    mi.extents[2] = assemblyExtentZMin;
+                    mi.extents[3] = assemblyExtentXMax;
+                    mi.extents[4] = assemblyExtentYMax;
+                    mi.extents[5] = assemblyExtentZMax;
 
                     modelsInfoList.Add(mi);
                     modelsInfoGroupList.Clear();
@@ -729,7 +729,7 @@ namespace Axon
                     {                   
                         // Otherwise the model is centred in X and Y around the platform offset,
                         // and its lowest point is moved to Z = 0.
-                        ModelTranslate(mi, (slicedModelExtentXMax - slicedModelExtentXMin) / -2 - slicedModelExtentXMin + platform_X_Offset, (slicedModelExtentYMax - slicedModelExtentYMin) / -2 - slicedModelExtentYMin, -slicedModelExtentZMin);
+                        ModelTranslate(mi, (assemblyExtentXMax - assemblyExtentXMin) / -2 - assemblyExtentXMin + platform_X_Offset, (assemblyExtentYMax - assemblyExtentYMin) / -2 - assemblyExtentYMin, -assemblyExtentZMin);
                     }
 
                     // Parts are placed again with a spacing of 12, and print margins are checked
