@@ -37,12 +37,6 @@ namespace Axon
            SHELL_CUT_TRI      = 2147483646
         };
  
-        /// <summary>
-        /// Same value as SHELL_SELECTED_TRI. CopyCTLtoMeshGeometry compares against this value and
-        /// SHELL_CUT_TRI, so keep it in step with the enum.
-        /// </summary>
-        private const int TriAttributeMax = 2147483647;
-
         private WireFrame m_MV3D_WireFrame_Model = null;
         private WireFrame m_MV3D_WireFrame_Shell = null;
 
@@ -757,7 +751,7 @@ namespace Axon
               // && binds tighter than ||. This reads as (ShellNo>0 and attribute matches) or
               // (ShellNo==0 and selected or cut).
               if ((ShellNo>0) && (_Attribute == ShellNo) || 
-                  (ShellNo==0)&& ((_Attribute == TriAttributeMax)||(_Attribute == (int)TRIATTRIBUTE.SHELL_CUT_TRI))
+                  (ShellNo==0)&& ((_Attribute == (int)TRIATTRIBUTE.SHELL_SELECTED_TRI)||(_Attribute == (int)TRIATTRIBUTE.SHELL_CUT_TRI))
                  ) 
               {
                  Vtx0 = new Point3D(Vtx0_X, Vtx0_Y, Vtx0_Z);
