@@ -487,7 +487,7 @@ namespace Axon
                             {
                                 materialSettings.Add(material);
 
-                                // allowedRaftAndSupportsDisplaType == 2 means show materials in both drop downs
+                                // SupportRaftDisplayType.ENABLED shows the materials in both drop downs
                                 if (this.allowedRaftDisplayType != SupportRaftDisplayType.DISABLEDOFF)
                                 {
                                     raftMaterialSettings.Add(material);
